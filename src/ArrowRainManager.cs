@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Localization.Plurals;
 using Utils;
 using Utils.PlayerAbilities;
 

@@ -1,8 +1,5 @@
 using DG.Tweening;
 using System.Collections.Generic;
-using UI.Game.Popup.Ascension;
-using UI.Viewer;
-using UI.Viewer.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils.Ascension;

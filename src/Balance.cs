@@ -1,6 +1,5 @@
 using UnityEngine;
 using Newtonsoft.Json;
-using Utils.CoinUtils;
 using TMPro;
 using Newtonsoft.Json.Converters;
 

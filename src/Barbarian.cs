@@ -243,7 +243,7 @@ public class Barbarian : MeleeHero
         // Chests are excluded so they cannot roll extra coin drops.
         if (damagable is Chest) return;
 
-        if (!Kextension.PercentageLuck(ancientPillageChance)) return;
+        if (!KExtensions.PercentageLuck(ancientPillageChance)) return;
 
         UseBlessing(BlessingType.Barbarian_AncientPillage);
 

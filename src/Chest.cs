@@ -293,7 +293,7 @@ public class Chest : Mob
         {
             for (int i = 0; i < count; i++)
             {
-                CoinDropManager.Instance.DropCoin(Kextension.GetRandomizedDropPos(transform.position, 0.25f), false);
+                CoinDropManager.Instance.DropCoin(KExtensions.GetRandomizedDropPos(transform.position, 0.25f), false);
             }
         }
         else if (chestType == ChestType.GoldenChest)
@@ -305,7 +305,7 @@ public class Chest : Mob
                 if (itemType == ItemType.None)
                     return;
 
-                GameEvents.CombatEvents.ItemDropRequested?.Invoke(itemType, Kextension.GetRandomizedDropPos(transform.position, 0.25f));
+                GameEvents.CombatEvents.ItemDropRequested?.Invoke(itemType, KExtensions.GetRandomizedDropPos(transform.position, 0.25f));
             }
         }
     }

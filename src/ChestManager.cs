@@ -92,11 +92,11 @@ public class ChestManager : MonoBehaviour
             return;
 
         // Both rolls are independent, so one kill can spawn a wooden and a golden chest together.
-        if (woodenChestSpawn != null && Kextension.PercentageLuck(woodenChestSpawn.value, 0f))
-            SpawnChestAt(ChestType.WoodenChest, Kextension.GetRandomSpawnPoint(tileData));
+        if (woodenChestSpawn != null && KExtensions.PercentageLuck(woodenChestSpawn.value, 0f))
+            SpawnChestAt(ChestType.WoodenChest, KExtensions.GetRandomSpawnPoint(tileData));
 
-        if (goldenChestSpawn != null && Kextension.PercentageLuck(goldenChestSpawn.value, 0f))
-            SpawnChestAt(ChestType.GoldenChest, Kextension.GetRandomSpawnPoint(tileData));
+        if (goldenChestSpawn != null && KExtensions.PercentageLuck(goldenChestSpawn.value, 0f))
+            SpawnChestAt(ChestType.GoldenChest, KExtensions.GetRandomSpawnPoint(tileData));
     }
 
     public void SpawnChestAt(ChestType chestType, Vector3 position)

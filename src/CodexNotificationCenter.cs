@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Data.Scripts.Room;
 
 /// <summary>
 /// Lightweight codex notification bus. Producers raise per-tab pending events and

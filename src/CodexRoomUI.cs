@@ -1,4 +1,3 @@
-using Data.Scripts.Room;
 using DG.Tweening;
 using System;
 using System.Text;

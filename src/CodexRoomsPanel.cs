@@ -1,4 +1,3 @@
-using Data.Scripts.Room;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using Data.Scripts.Room;
 using UnityEngine;
 
 /// <summary>

@@ -206,8 +206,8 @@ public class CodexTabButton : MonoBehaviour, IPointerEnterHandler
                     StateManager.EnemyData?.Enemies?.Count(x => x != null && x.type != EnemyType.None) ?? 0);
             case CodexTab.Rooms:
                 return GetCount(
-                    StateManager.DungeonData?.Rooms?.Count(x => x != null && x.type != RoomType.None && x.type.IsRoomDiscovered()) ?? 0,
-                    StateManager.DungeonData?.Rooms?.Count(x => x != null && x.type != RoomType.None) ?? 0);
+                    StateManager.DungeonData?.Rooms?.Count(x => x != null && x.type != DungeonRoomType.None && x.type.IsRoomDiscovered()) ?? 0,
+                    StateManager.DungeonData?.Rooms?.Count(x => x != null && x.type != DungeonRoomType.None) ?? 0);
             default:
                 return string.Empty;
         }

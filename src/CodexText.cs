@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityLocStrings;
 
 public static class CodexText
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using GameEvents;
-using State.Data;
+using static GameEvents;
 using UnityEngine;
 using Utils.Coins;
 
@@ -579,7 +578,7 @@ public class CoinDropManager : MonoBehaviour
         {
             PlayerRoom room = StateManager.PlayerData.Rooms[i];
             // Null rooms count as unlocked, as do rooms of any type other than None.
-            if (room == null || room.type != RoomType.None)
+            if (room == null || room.type != DungeonRoomType.None)
                 unlockedCount++;
         }
 
@@ -595,7 +594,7 @@ public class CoinDropManager : MonoBehaviour
         for (int i = 0; i < StateManager.DungeonData.Rooms.Count; i++)
         {
             DungeonRoom room = StateManager.DungeonData.Rooms[i];
-            if (room == null || room.type != RoomType.None)
+            if (room == null || room.type != DungeonRoomType.None)
                 roomCount++;
         }
 

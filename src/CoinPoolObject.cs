@@ -1,6 +1,4 @@
-using State.Data;
 using System.Linq;
-using Utils.Monsters;
 
 public class CoinPoolObject : PoolObject
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
-using GameEvents;
-using State.Data;
+using static GameEvents;
 using UnityEngine;
 
 /// <summary>
@@ -42,12 +41,12 @@ public class DamageTextManager : MonoBehaviour
 
     private void Start()
     {
-        GameEvents.GameEvents.GameStateChanged += OnGameStateChanged;
+        GameEvents.GameStateChanged += OnGameStateChanged;
     }
 
     private void OnDestroy()
     {
-        GameEvents.GameEvents.GameStateChanged -= OnGameStateChanged;
+        GameEvents.GameStateChanged -= OnGameStateChanged;
         if (Instance == this)
             Instance = null;
     }

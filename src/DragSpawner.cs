@@ -1,4 +1,3 @@
-using Coffee.UIShiny;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;

@@ -26,7 +26,7 @@ public class DungeonPropManager : MonoBehaviour
         {
             SpriteRenderer spriteRenderer = pool.GetObjFromPoolWithIndex<SpriteRenderer>( i );
             spriteRenderer.sprite = sprites[ Random.Range( 0, sprites.Count ) ];
-            spriteRenderer.flipX = Kextension.PercentageLuck( 50, 0 );
+            spriteRenderer.flipX = KExtensions.PercentageLuck( 50, 0 );
         }
     }
 

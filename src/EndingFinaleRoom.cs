@@ -155,8 +155,8 @@ public sealed class EndingFinaleRoom : MonoBehaviour
 
     private static void ApplyFinaleEnemyHP(Mob enemy, DungeonRoomType hpScalingRoom)
     {
-        // MainEntrance keeps the prefab's own HP instead of a scaled value.
-        if (enemy == null || hpScalingRoom == DungeonRoomType.MainEntrance)
+        // None keeps the prefab's own HP instead of a scaled value.
+        if (enemy == null || hpScalingRoom == DungeonRoomType.None)
         {
             return;
         }
@@ -212,7 +212,7 @@ public sealed class EndingFinaleRoom : MonoBehaviour
             return transform.position;
         }
 
-        Vector2 localPoint = Kextension.GetRandomSpawnPoint(room);
+        Vector2 localPoint = KExtensions.GetRandomSpawnPoint(room);
         return room.transform.TransformPoint(localPoint);
     }
 

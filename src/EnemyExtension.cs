@@ -1,4 +1,3 @@
-using Manager;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -16,7 +15,7 @@ public static class EnemyExtension
 
     #region Getter Methods
 
-    public static bool IsEnemyUnlocked(EnemyType type)
+    public static bool IsEnemyUnlocked(this EnemyType type)
     {
         return StateManager.PlayerData?.Enemies != null && StateManager.PlayerData.Enemies.Any(x => x.type == type);
     }
@@ -67,7 +66,7 @@ public static class EnemyExtension
         return Mathf.Max(1f, Mathf.Round(GetBaseEnemyHP(room) * roleMultiplier));
     }
 
-    public static float GetBaseEnemyHP(DungeonRoom room)
+    public static float GetBaseEnemyHP(this DungeonRoom room)
     {
         if (room == null)
         {

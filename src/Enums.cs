@@ -179,6 +179,7 @@ public enum CodexTab
     Abilities,
     Bestiary,
     Rooms,
+    None,
 }
 [Serializable]
 public enum CoinType

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Linq;
-using UnityEngine.PlayerLoop;
 
 /// <summary>
 /// Frame-by-frame sprite player for enemies, choosing one of eight facing directions from the look

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Linq;
-using UnityEngine.PlayerLoop;
 
 /// <summary>
 /// Frame-by-frame sprite player for heroes, the same as the enemy animator plus frame and end

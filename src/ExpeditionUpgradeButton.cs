@@ -1,8 +1,6 @@
 using DG.Tweening;
-using GameEvents;
-using Localization;
+using static GameEvents;
 using TMPro;
-using UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -795,7 +795,7 @@ public class ExpeditionVisualController : MonoBehaviour
                 prop.transform.localPosition = tileData.GetRandomSpawnPoint();
                 prop.transform.localScale = Vector3.one * Random.Range(1f, 1.25f);
                 prop.sprite = room.roomTileData.props[Random.Range(0, room.roomTileData.props.Count)];
-                prop.flipX = Kextension.PercentageLuck(50f, 0f);
+                prop.flipX = KExtensions.PercentageLuck(50f, 0f);
                 prop.gameObject.SetActive(true);
                 spawnedProps.Add(prop.transform);
             }

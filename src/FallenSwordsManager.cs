@@ -148,7 +148,7 @@ public class FallenSwordsManager : Attacker
                 !PlayerAbilityExtension.HasAbility(PlayerAbilityType.FallenSwords))
                 continue;
 
-            if (Kextension.PercentageLuck(fallenSwordsChanceEverySecond))
+            if (KExtensions.PercentageLuck(fallenSwordsChanceEverySecond))
                 FallenSwordsAttack();
         }
     }

@@ -835,19 +835,19 @@ public class GameplaySimulation : MonoBehaviour
 
     bool IsCoinUnlockSkill(SkillType type)
     {
-        return type >= SkillType.UnlockCoin_Silver && type <= SkillType.UnlockCoin_Obsidian;
+        return type >= SkillType.UnlockCoin_Silver && type <= SkillType.UnlockCoin_Diamond;
     }
 
     bool IsEnemyUnlockSkill(SkillType type)
     {
-        return type >= SkillType.UnlockEnemy_Skeleton && type <= SkillType.UnlockEnemy_Knight;
+        return type >= SkillType.UnlockEnemy_Archer && type <= SkillType.UnlockEnemy_Knight;
     }
 
     bool IsHeroOrPartySkill(SkillType type)
     {
-        // && binds tighter than ||. This gives two separate ranges: party slots 7 to 12, and the
+        // && binds tighter than ||. This gives two separate ranges: party slots 1 to 4, and the
         // hero unlocks.
-        return type >= SkillType.UnlockSlot_7 && type <= SkillType.UnlockSlot_12 ||
+        return type >= SkillType.UnlockPartySlot1 && type <= SkillType.UnlockPartySlot4 ||
                type >= SkillType.UnlockHero_Barbarian && type <= SkillType.UnlockHero_Crusader;
     }
 
@@ -881,7 +881,7 @@ public class GameplaySimulation : MonoBehaviour
         // A skill whose cost has type None and count 0 is treated as the end of the simulation's
         // reach. The simulation never buys it, and ordered mode steps past it as if it were maxed.
         var cost = type.GetSkillCost();
-        return cost != null && cost.type == CostType.None && cost.count == 0;
+        return cost != null && cost.type == CoinType.None && cost.count == 0;
     }
 
     #endregion
@@ -1581,7 +1581,7 @@ public class GameplaySimulation : MonoBehaviour
     {
         var duration = stats.duration;
         var minutes = Mathf.Max(0.01F, duration / 60F);
-        return $"Session {stats.sessionIndex:000} | {stats.roomType} | {Kextension.FormatTime(duration)} | " +
+        return $"Session {stats.sessionIndex:000} | {stats.roomType} | {KExtensions.FormatTime(duration)} | " +
                $"Kills {stats.kills} ({stats.kills / minutes:0.0}/min) | XP {stats.xp} ({stats.xp / minutes:0.0}/min) | " +
                $"Coins {FormatBalances(stats.coins)} | Abilities {FormatDictionary(stats.abilityUses)}";
     }
@@ -1591,7 +1591,7 @@ public class GameplaySimulation : MonoBehaviour
         var duration = stats.duration;
         var minutes = Mathf.Max(0.01F, duration / 60F);
         AppendSessionLine($"SESSION {stats.sessionIndex:000}");
-        AppendSessionLine($"  Time: {Kextension.FormatTime(duration)}");
+        AppendSessionLine($"  Time: {KExtensions.FormatTime(duration)}");
         AppendSessionLine($"  Room: {stats.roomType}");
         AppendSessionLine($"  Kills: {stats.kills} ({stats.kills / minutes:0.0}/min)");
         AppendSessionLine($"  XP: {stats.xp} ({stats.xp / minutes:0.0}/min)");
@@ -1628,7 +1628,7 @@ public class GameplaySimulation : MonoBehaviour
         }
 
         AppendSection("RUN SUMMARY");
-        AppendReportLine($"Duration: {Kextension.FormatTime(duration)}");
+        AppendReportLine($"Duration: {KExtensions.FormatTime(duration)}");
         AppendReportLine($"Sessions: {run.sessionCount}");
         AppendReportLine($"Kills: {run.kills} ({run.kills / minutes:0.0}/min)");
         AppendReportLine($"XP: {run.xp} ({run.xp / minutes:0.0}/min)");
@@ -1658,7 +1658,7 @@ public class GameplaySimulation : MonoBehaviour
         if (run?.abilityUnlocks == null || run.abilityUnlocks.Count == 0) return "None";
 
         return string.Join(", ", run.abilityUnlocks.Select(x =>
-            $"{x.type.GetName()} @ {Kextension.FormatTime(x.elapsedTime)} ({x.completedSessions} sessions)"));
+            $"{x.type.GetName()} @ {KExtensions.FormatTime(x.elapsedTime)} ({x.completedSessions} sessions)"));
     }
 
     void WriteRunReport()
@@ -1825,7 +1825,7 @@ public class GameplaySimulation : MonoBehaviour
         lastTimelineTimes[safeCategory] = elapsed;
 
         // The fixed column widths line up with the header written in AppendReportHeader.
-        var line = $"{timelineEventCount:0000} | {Kextension.FormatTime(elapsed),8} | +{Kextension.FormatTime(delta),8} | {safeCategory,-10} | +{Kextension.FormatTime(sameTypeDelta),8} | {eventName}";
+        var line = $"{timelineEventCount:0000} | {KExtensions.FormatTime(elapsed),8} | +{KExtensions.FormatTime(delta),8} | {safeCategory,-10} | +{KExtensions.FormatTime(sameTypeDelta),8} | {eventName}";
         if (!string.IsNullOrWhiteSpace(detail)) line += $" | {detail}";
         AppendReportLine(line);
 
@@ -1849,7 +1849,7 @@ public class GameplaySimulation : MonoBehaviour
 
     string GetShortTimelineLine(string category, string eventName, string detail, float elapsed)
     {
-        var line = $"[{Kextension.FormatTime(elapsed)}] {category.ToUpperInvariant()} {eventName}";
+        var line = $"[{KExtensions.FormatTime(elapsed)}] {category.ToUpperInvariant()} {eventName}";
         if (!string.IsNullOrWhiteSpace(detail))
             line += $": {GetCompactTimelineDetail(detail)}";
 
@@ -2183,7 +2183,7 @@ public class GameplaySimulation : MonoBehaviour
 
     string ElapsedRunTime()
     {
-        return runDatas is { Count: > 0 } ? Kextension.FormatTime(Time.time - runDatas[^1].runStartTime) : Kextension.FormatTime(0F);
+        return runDatas is { Count: > 0 } ? KExtensions.FormatTime(Time.time - runDatas[^1].runStartTime) : KExtensions.FormatTime(0F);
     }
 
     Dictionary<CoinType, long> SnapshotCoins()

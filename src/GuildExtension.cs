@@ -19,13 +19,13 @@ public static class GuildExtension
         return StateManager.PlayerData.Heroes.Any(x => x.heroType == type);
     }
 
-    public static bool HasBlessing(HeroType heroType, BlessingType blessingType)
+    public static bool HasBlessing(this HeroType heroType, BlessingType blessingType)
     {
         PlayerHero playerHero = GetPlayerHero(heroType);
         return playerHero?.blessings != null && playerHero.blessings.Any(x => x == blessingType);
     }
 
-    public static Cost GetBlessingCost(HeroType type)
+    public static Cost GetBlessingCost(this HeroType type)
     {
         // The cost doubles the current level, and each purchase raises the level by one. As a
         // result, successive costs grow by 2 tokens.
@@ -85,7 +85,7 @@ public static class GuildExtension
 
     #region Blessings
 
-    public static int GetTotalTokensPurchased(HeroType type)
+    public static int GetTotalTokensPurchased(this HeroType type)
     {
         PlayerHero hero = GetPlayerHero(type);
         if (hero == null || hero.blessings == null)
@@ -111,7 +111,7 @@ public static class GuildExtension
         return totalTokens;
     }
 
-    public static void ResetHero(HeroType type)
+    public static void ResetHero(this HeroType type)
     {
         // The refund must be computed before the blessings are cleared below, since it is derived
         // from their count.
@@ -174,12 +174,12 @@ public static class GuildExtension
         GameEvents.ProgressionEvents.OnHeroUnlocked?.Invoke(type);
     }
 
-    public static HeroData GetHeroData(HeroType type)
+    public static HeroData GetHeroData(this HeroType type)
     {
         return StateManager.HeroesData.Heroes.FirstOrDefault(x => x.heroType == type);
     }
 
-    public static Blessing GetBlessing(HeroType hero, BlessingType blessing)
+    public static Blessing GetBlessing(this HeroType hero, BlessingType blessing)
     {
         List<Blessing> blessings = GetHeroData(hero)?.blessings;
         return blessings?.FirstOrDefault(x => x.type == blessing);
@@ -229,7 +229,7 @@ public static class GuildExtension
         GameEvents.UpgradeEvents.BlessingUnlocked?.Invoke(blessingUI, heroType, blessingType);
     }
 
-    public static void UnlockRandomBlessing(HeroType heroType)
+    public static void UnlockRandomBlessing(this HeroType heroType)
     {
         BlessingType blessingType = BlessingType.None;
 

@@ -661,7 +661,7 @@ public class Hero : Attacker
     {
         while (true)
         {
-            if (Kextension.PercentageLuck(chance))
+            if (KExtensions.PercentageLuck(chance))
             {
                 action?.Invoke();
             }

@@ -89,7 +89,7 @@ public class HeroSelectionPopup : Popup
     public void OnHeroUnlocked(HeroType type)
     {
         var obj = Instantiate(heroClickUIPrefab, heroContainer);
-        obj.GetComponent<HeroClickUI>().Init(type, null, null);
+        obj.GetComponent<HeroClickUI>().Init(type, (HeroSlot)null, null);
         SetEmptyText(false);
     }
 

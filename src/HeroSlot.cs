@@ -1,11 +1,9 @@
-using Coffee.UIShiny;
 using DG.Tweening;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Localization.Tables;
 using UnityEngine.UI;
 
 /// <summary>

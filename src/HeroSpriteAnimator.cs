@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using Unity.VisualScripting;
+using Utils.Extensions;
 
 [System.Serializable]
 public class HeroSpriteAnimationData

@@ -10,12 +10,12 @@ public static class ItemExtension
         return StateManager.PlayerData.Inventory.Any(x => x.type == type);
     }
 
-    public static PlayerItem GetItem(ItemType type)
+    public static PlayerItem GetItem(this ItemType type)
     {
         return HasItem(type) ? StateManager.PlayerData.Inventory.FirstOrDefault(x => x.type == type) : null;
     }
 
-    public static Item GetItemData(ItemType type)
+    public static Item GetItemData(this ItemType type)
     {
         return StateManager.ItemData.Items.FirstOrDefault(x => x.type == type);
     }
@@ -54,7 +54,7 @@ public static class ItemExtension
         GameEvents.UpgradeEvents.ItemSold?.Invoke(type);
     }
 
-    public static void UseItem(ItemCost cost)
+    public static void UseItem(this ItemCost cost)
     {
         if (!HasItem(cost.type))
         {
@@ -88,7 +88,7 @@ public static class ItemExtension
         StateManager.PlayerData.Inventory.Add(playerItem);
     }
 
-    public static bool IsAffordable(ItemCost cost)
+    public static bool IsAffordable(this ItemCost cost)
     {
         if (!HasItem(cost.type))
         {

@@ -29,15 +29,44 @@ public class Kextension : MonoBehaviour
 
     #endregion
 
+    #region Coroutine Methods
+
+    public static Coroutine Delay(float time, Action action)
+    {
+        return instance.StartCoroutine(instance.DelayCR(time, action));
+    }
+
+    private IEnumerator DelayCR(float time, Action action)
+    {
+        yield return new WaitForSeconds(time);
+        action?.Invoke();
+    }
+
+    public static Coroutine WaitEndOfFrame(Action action)
+    {
+        return instance.StartCoroutine(instance.WaitEndOfFrameCR(action));
+    }
+
+    private IEnumerator WaitEndOfFrameCR(Action action)
+    {
+        yield return new WaitForEndOfFrame();
+        action?.Invoke();
+    }
+
+    #endregion
+}
+
+public static class KExtensions
+{
     #region Formula Methods
 
-    public static bool PercentageLuck(float luck, float bonus = 0)
+    public static bool PercentageLuck(this float luck, float bonus = 0)
     {
         // The integer roll is 0 to 99. Example: a luck of 25 succeeds on 25 of the 100 values.
         return UnityEngine.Random.Range(0, 100) < luck + bonus;
     }
 
-    public static Vector2 GetRandomSpawnPoint(TileData tileData)
+    public static Vector2 GetRandomSpawnPoint(this TileData tileData)
     {
         float r1 =
             UnityEngine.Random.value;
@@ -64,35 +93,9 @@ public class Kextension : MonoBehaviour
     }
     #endregion
 
-    #region Coroutine Methods
-
-    public static Coroutine Delay(float time, Action action)
-    {
-        return instance.StartCoroutine(instance.DelayCR(time, action));
-    }
-
-    private IEnumerator DelayCR(float time, Action action)
-    {
-        yield return new WaitForSeconds(time);
-        action?.Invoke();
-    }
-
-    public static Coroutine WaitEndOfFrame(Action action)
-    {
-        return instance.StartCoroutine(instance.WaitEndOfFrameCR(action));
-    }
-
-    private IEnumerator WaitEndOfFrameCR(Action action)
-    {
-        yield return new WaitForEndOfFrame();
-        action?.Invoke();
-    }
-
-    #endregion
-
     #region Time Methods
 
-    public static string FormatTime(float seconds)
+    public static string FormatTime(this float seconds)
     {
         int minutes = (int)(seconds / 60);
         // Fractions are truncated, and minutes are not capped, so 3725 seconds shows as 62:05.

@@ -105,7 +105,7 @@ public class LightningManager : Attacker
             return;
         }
 
-        if (Kextension.PercentageLuck(lightningSpawnChanceAfterKill))
+        if (KExtensions.PercentageLuck(lightningSpawnChanceAfterKill))
         {
             LightningAttack();
         }

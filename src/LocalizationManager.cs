@@ -1,5 +1,4 @@
 using UnityEngine.Localization.Settings;
-using UnityEngine.Localization.Tables;
 
 public static class LocalizationManager
 {

@@ -1,6 +1,4 @@
-using CodeStage.AntiCheat.Utils;
 using DG.Tweening;
-using GarneNix;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

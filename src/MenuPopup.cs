@@ -2,10 +2,8 @@ using Newtonsoft.Json.Linq;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Rendering.Universal;
-using UnityEngine.Networking;
 using static AudioManager;
 
 public class MenuPopup : Popup

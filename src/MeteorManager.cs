@@ -174,7 +174,7 @@ public class MeteorManager : Attacker
                 !PlayerAbilityType.Meteor.HasAbility())
                 continue;
 
-            if (!Kextension.PercentageLuck(meteorChanceEverySecond))
+            if (!KExtensions.PercentageLuck(meteorChanceEverySecond))
                 continue;
 
             PlayerAbility ability = PlayerAbilityType.Meteor.GetAbility();
@@ -369,7 +369,7 @@ public class MeteorManager : Attacker
             weapon.hitSFX.clip,
             AudioType.Gameplay,
             weapon.hitSFX.volume,
-            pitch: RandomPitch.Medium,
+            randomPitch: RandomPitch.Medium,
             priority: weapon.hitSFX.priority);
     }
 

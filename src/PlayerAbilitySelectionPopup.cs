@@ -79,7 +79,7 @@ public class PlayerAbilitySelectionPopup : Popup
     /// </summary>
     private bool CreateAbilityUI(PlayerAbilityType type, PlayerAbilitySlot slot)
     {
-        if (type == PlayerAbilityType.NONE || type.IsSelectedInAnySlot())
+        if (type == PlayerAbilityType.None || type.IsSelectedInAnySlot())
             return false;
 
         var obj = Instantiate(abilityClickUIPrefab, abilityContainer);

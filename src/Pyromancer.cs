@@ -289,7 +289,7 @@ public class Pyromancer : RangedHero
             return;
 
         // The chance is given as a percentage, e.g. 25 for a one-in-four roll.
-        if (!Kextension.PercentageLuck(combustionChance, 0f))
+        if (!KExtensions.PercentageLuck(combustionChance, 0f))
             return;
 
         AreaDamageEffect explosion = PoolManager.instance.GetCombustionExplosion();
@@ -494,7 +494,7 @@ public class Pyromancer : RangedHero
         if (!CanBurn(mob))
             return;
 
-        if (!Kextension.PercentageLuck(cursedFireChance, 0f))
+        if (!KExtensions.PercentageLuck(cursedFireChance, 0f))
             return;
 
         UseBlessing(BlessingType.Pyromancer_CursedFire);

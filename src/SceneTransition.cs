@@ -80,10 +80,10 @@ public class SceneTransition : MonoBehaviour
         curtainSequence = DOTween.Sequence()
             .AppendCallback(() =>
             {
-                AudioManager.Play(openingSFX.clip, AudioType.Gameplay, openingSFX.volume, pitch: RandomPitch.Low, priority: openingSFX.priority);
+                AudioManager.Play(openingSFX.clip, AudioType.Gameplay, openingSFX.volume, randomPitch: RandomPitch.Low, priority: openingSFX.priority);
                 // Fire starts silent and fades up over the cover move; the returned source is kept
                 // so the reveal step can fade it back out.
-                fire = AudioManager.Play(fireSFX.clip, AudioType.Gameplay, 0f, pitch: RandomPitch.Low, priority: fireSFX.priority);
+                fire = AudioManager.Play(fireSFX.clip, AudioType.Gameplay, 0f, randomPitch: RandomPitch.Low, priority: fireSFX.priority);
                 AudioManager.VolumeHandler(fire, fireSFX.volume, duration * 0.3f);
             })
             .Append(MoveCurtainToY(0f, duration * 0.3f))
@@ -100,7 +100,7 @@ public class SceneTransition : MonoBehaviour
             .AppendInterval(duration * 0.4f)
             .AppendCallback(() =>
             {
-                AudioManager.Play(closingSFX.clip, AudioType.Gameplay, closingSFX.volume, pitch: RandomPitch.Low, priority: closingSFX.priority);
+                AudioManager.Play(closingSFX.clip, AudioType.Gameplay, closingSFX.volume, randomPitch: RandomPitch.Low, priority: closingSFX.priority);
                 AudioManager.VolumeHandler(fire, 0f, duration * 0.3f);
                 // Closed again before reveal in case the skill info popup was opened during the
                 // hold.

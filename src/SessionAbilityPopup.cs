@@ -1,5 +1,4 @@
 using UnityEngine;
-using Enums;
 using Utils.PlayerAbilities;
 
 public class SessionAbilityPopup : Popup

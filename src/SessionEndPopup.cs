@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Enums;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

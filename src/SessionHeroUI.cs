@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.Serialization;
 using TMPro;
+using Utils.Extensions;
 using static GameEvents.CombatEvents;
 using static GameEvents.GameplayEvents;
 

@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using TMPro;
+using Utils.Extensions;
 using DG.Tweening;
 using static GameEvents.GameplayEvents;
 

@@ -440,7 +440,7 @@ public class Shaman : SupportHero
             return;
 
         // spiritChainChance is a percentage, default 25.
-        if (!Kextension.PercentageLuck(spiritChainChance, 0f))
+        if (!KExtensions.PercentageLuck(spiritChainChance, 0f))
             return;
 
         // Fills the reused buffer with enemies around the killed mob's position.

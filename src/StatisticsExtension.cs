@@ -166,11 +166,11 @@ public static class StatisticsExtension
     public static void DiscoverCoin(CoinType type) => RecordDiscovery(Codex?.Coins, type);
     public static void DiscoverWeapon(WeaponType type) => RecordDiscovery(Codex?.Weapons, type);
 
-    public static bool IsHeroDiscovered(HeroType type) => Codex?.Heroes?.Contains(type) == true;
-    public static bool IsEnemyDiscovered(EnemyType type) => Codex?.Enemies?.Contains(type) == true;
-    public static bool IsRoomDiscovered(DungeonRoomType type) => Codex?.Rooms?.Contains(type) == true;
+    public static bool IsHeroDiscovered(this HeroType type) => Codex?.Heroes?.Contains(type) == true;
+    public static bool IsEnemyDiscovered(this EnemyType type) => Codex?.Enemies?.Contains(type) == true;
+    public static bool IsRoomDiscovered(this DungeonRoomType type) => Codex?.Rooms?.Contains(type) == true;
     public static bool IsCoinDiscovered(CoinType type) => Codex?.Coins?.Contains(type) == true;
-    public static bool IsAbilityDiscovered(PlayerAbilityType type) => Codex?.Abilities?.Contains(type) == true;
+    public static bool IsAbilityDiscovered(this PlayerAbilityType type) => Codex?.Abilities?.Contains(type) == true;
     public static bool IsWeaponDiscovered(WeaponType type) => Codex?.Weapons?.Contains(type) == true;
 
     /// <summary>
@@ -420,7 +420,7 @@ public static class StatisticsExtension
     /// <summary>
     /// Same get-or-create rule as the hero lookup, and None returns null.
     /// </summary>
-    public static EnemyStatistic GetEnemyStatistic(EnemyType type)
+    public static EnemyStatistic GetEnemyStatistic(this EnemyType type)
     {
         var statistics = Statistics;
         if (statistics == null || type == EnemyType.None) { return null; }
@@ -572,7 +572,7 @@ public static class StatisticsExtension
         return hero != null && IsCodexHero(hero.heroType);
     }
 
-    public static bool IsCodexHero(HeroData hero)
+    public static bool IsCodexHero(this HeroData hero)
     {
         return hero != null && IsCodexHero(hero.heroType);
     }

@@ -114,18 +114,18 @@ public static class TestEnvironmentService
     public static void UnlockAllFromCurrentOptions(TestEnvironmentOptions options)
     {
         // Guarantees a profile exists before Apply, which makes Apply keep the current progress
-        // rather than take its own fresh-profile path when the options ask for CurrentProgress.
+        // rather than take its own fresh-profile path when the options ask for CurrentSave.
         if (!EnsureCurrentPlayerData())
         {
             return;
         }
 
         // A new options object is built so a null argument still yields a complete set: all unlock
-        // flags on, 999999 coins per type, 999 of each item, SwordCoin equipped and the Starting
-        // room active.
+        // flags on, 999999 coins per type, 999 of each item, ThiefsDagger equipped and
+        // MossyAntechamber active.
         Apply(new TestEnvironmentOptions
         {
-            profile = options != null ? options.profile : TestEnvironmentProfile.CurrentProgress,
+            profile = options != null ? options.profile : TestEnvironmentProfile.CurrentSave,
             unlockAllWeapons = options != null ? options.unlockAllWeapons : true,
             unlockAllEnemies = options != null ? options.unlockAllEnemies : true,
             unlockAllItems = options != null ? options.unlockAllItems : true,
@@ -137,8 +137,8 @@ public static class TestEnvironmentService
             unlockAllCoinTypes = options != null ? options.unlockAllCoinTypes : true,
             coinsPerType = options != null ? options.coinsPerType : 999999,
             itemsPerType = options != null ? options.itemsPerType : 999,
-            equippedWeapon = options != null ? options.equippedWeapon : WeaponType.SwordCoin,
-            activeRoom = options != null ? options.activeRoom : DungeonRoomType.Starting
+            equippedWeapon = options != null ? options.equippedWeapon : WeaponType.ThiefsDagger,
+            activeRoom = options != null ? options.activeRoom : DungeonRoomType.MossyAntechamber
         });
     }
 

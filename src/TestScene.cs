@@ -1,4 +1,4 @@
-using GameEvents;
+using static GameEvents;
 using UnityEngine;
 
 /// <summary>

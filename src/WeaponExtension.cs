@@ -47,7 +47,7 @@ public static class WeaponExtension
             .FirstOrDefault(w => w.weaponType == type).weaponType;
     }
 
-    public static WeaponData GetWeapon(WeaponType type)
+    public static WeaponData GetWeapon(this WeaponType type)
     {
         return StateManager.WeaponsData.weapons
             .FirstOrDefault(w => w.weaponType == type);
@@ -72,14 +72,14 @@ public static class WeaponExtension
         return HasEnoughCoins(NextWeapon()) && HasEnoughItems(NextWeapon());
     }
 
-    public static float GetWeaponDamage(WeaponType type)
+    public static float GetWeaponDamage(this WeaponType type)
     {
         // The WeaponDamage shared value is a percent bonus: base 10 with value 25 gives 12.5. No
         // entry yields the default value 0.
         return GetWeapon(type).damage * (1f + StateManager.PlayerData.SharedValues.FirstOrDefault(x => x.type == SharedValueType.WeaponDamage).value / 100f);
     }
 
-    public static float GetWeaponAttackDuration(WeaponType type)
+    public static float GetWeaponAttackDuration(this WeaponType type)
     {
         var attackCooldownReductionPercent = StateManager.PlayerData.SharedValues
             .FirstOrDefault(x => x.type == SharedValueType.WeaponAttackDuration).value;
@@ -90,37 +90,37 @@ public static class WeaponExtension
             GetWeapon(type).attackCooldown * (1 - attackCooldownReductionPercent / 100f));
     }
 
-    public static float GetWeaponCriticalHitChance(WeaponType type)
+    public static float GetWeaponCriticalHitChance(this WeaponType type)
     {
         // The crit bonus scales the base chance by a percent and the result is held within 0..1,
         // e.g. 0.4 with 200 gives 1.
         return Mathf.Clamp01(GetWeapon(type).criticalChance * (1f + StateManager.PlayerData.SharedValues.FirstOrDefault(x => x.type == SharedValueType.WeaponCritChance).value / 100f));
     }
 
-    public static bool HasWeapon(WeaponType type)
+    public static bool HasWeapon(this WeaponType type)
     {
         return StateManager.PlayerData.Weapons.Any(w => w == type);
     }
 
-    public static Sprite GetIcon(WeaponType type)
+    public static Sprite GetIcon(this WeaponType type)
     {
         return StateManager.WeaponsData.weapons
             .FirstOrDefault(w => w.weaponType == type).icon;
     }
 
-    public static float GetIconSize(WeaponType type)
+    public static float GetIconSize(this WeaponType type)
     {
         return StateManager.WeaponsData.weapons
             .FirstOrDefault(w => w.weaponType == type).iconSize;
     }
 
-    public static string GetName(WeaponType type)
+    public static string GetName(this WeaponType type)
     {
         return StateManager.WeaponsData.weapons
             .FirstOrDefault(w => w.weaponType == type).weaponName.GetLocalizedString();
     }
 
-    public static bool IsShowcased(WeaponType type)
+    public static bool IsShowcased(this WeaponType type)
     {
         // Looks up the list position of the last unlocked weapon; the weapon after it is the
         // showcased one.
@@ -130,11 +130,11 @@ public static class WeaponExtension
         return type == StateManager.WeaponsData.weapons[currentWeaponIndex + 1].weaponType;
     }
 
-    public static bool IsUnlockable(WeaponType type)
+    public static bool IsUnlockable(this WeaponType type)
     {
         return HasEnoughCoins(type) && HasEnoughItems(type);
     }
-    public static bool HasEnoughCoins(WeaponType type)
+    public static bool HasEnoughCoins(this WeaponType type)
     {
         WeaponData weaponData = GetWeapon(type);
         for (int i = 0; i < weaponData.Coins.Count; i++)
@@ -146,7 +146,7 @@ public static class WeaponExtension
         return true;
     }
 
-    public static bool HasEnoughItems(WeaponType type)
+    public static bool HasEnoughItems(this WeaponType type)
     {
         WeaponData weaponData = GetWeapon(type);
         for (int i = 0; i < weaponData.Items.Count; i++)
@@ -159,7 +159,7 @@ public static class WeaponExtension
     }
 
 
-    public static void ForgeWeapon(WeaponType type)
+    public static void ForgeWeapon(this WeaponType type)
     {
         if (HasWeapon(type))
         {

@@ -1,7 +1,6 @@
 using DG.Tweening;
 using JetBrains.Annotations;
 using TMPro;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils.Extensions;

@@ -6,7 +6,6 @@ using UnityEngine.Localization;
 using Utils.Coins;
 using Utils.Extensions;
 using Utils.Progression;
-using Utils.Rewards;
 using Utils.Skills;
 
 namespace Utils.Ascension
@@ -237,7 +236,7 @@ namespace Utils.Ascension
             SaveManager.Save();
         }
 
-        public static bool IsPurchased(AscensionNodeType type)
+        public static bool IsPurchased(this AscensionNodeType type)
         {
             return StateManager.PlayerData?.AscensionNodes?.FirstOrDefault(x => x.type == type)?.isPurchased == true;
         }
@@ -467,14 +466,14 @@ namespace Utils.Ascension
             }
         }
 
-        public static string GetNodeName(AscensionNodeType type)
+        public static string GetNodeName(this AscensionNodeType type)
         {
             AscensionNode node = GetNode(type);
 
             return FormatNodeText(GetNodeText(node).GetName(), node);
         }
 
-        public static string GetNodeUpgradeDescription(AscensionNodeType type)
+        public static string GetNodeUpgradeDescription(this AscensionNodeType type)
         {
             AscensionNode node = GetNode(type);
 

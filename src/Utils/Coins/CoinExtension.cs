@@ -25,12 +25,12 @@ namespace Utils.Coins
             StatisticsExtension.DiscoverCoin(type);
         }
 
-        public static bool HasCoin(CoinType type)
+        public static bool HasCoin(this CoinType type)
         {
             return StateManager.PlayerData.Coins.Any(x => x.type == type);
         }
 
-        public static bool IsPurchasable(Cost cost)
+        public static bool IsPurchasable(this Cost cost)
         {
             if (!HasCoin(cost.type)) return false;
             return GetCoinValue(cost.type) >= cost.count;
@@ -39,7 +39,7 @@ namespace Utils.Coins
         /// <summary>
         /// Ignored for coins not yet unlocked, so rewards for a locked coin are lost.
         /// </summary>
-        public static void SetCoinBalance(CoinType type, long value)
+        public static void SetCoinBalance(this CoinType type, long value)
         {
             if (!HasCoin(type))
             {
@@ -54,7 +54,7 @@ namespace Utils.Coins
         /// Stores a higher score, but returns true only when it beats an earlier positive score. A
         /// first record returns false.
         /// </summary>
-        public static bool RegisterSessionLootHighScore(CoinType type, long value)
+        public static bool RegisterSessionLootHighScore(this CoinType type, long value)
         {
             if (type == CoinType.None || value <= 0 || StateManager.PlayerData == null)
             {
@@ -83,12 +83,12 @@ namespace Utils.Coins
             return previousHighScore > 0L;
         }
 
-        public static Balance GetCoinBalance(CoinType type)
+        public static Balance GetCoinBalance(this CoinType type)
         {
             return !HasCoin(type) ? null : StateManager.PlayerData.Coins.FirstOrDefault(x => x.type == type);
         }
 
-        public static long GetCoinValue(CoinType type)
+        public static long GetCoinValue(this CoinType type)
         {
             // Returns -1 for coins not unlocked.
             return !HasCoin(type) ? -1 : StateManager.PlayerData.Coins.FirstOrDefault(x => x.type == type).value;
@@ -116,7 +116,7 @@ namespace Utils.Coins
             return Mathf.Max(0f, sharedValuePercent);
         }
 
-        public static void Purchase(Cost cost)
+        public static void Purchase(this Cost cost)
         {
             if (!HasCoin(cost.type)) return;
             // The caller is expected to check IsPurchasable; the balance is not checked here and
@@ -149,7 +149,7 @@ namespace Utils.Coins
         /// Locked or filtered coins give their rate to the remaining coins in equal shares, so the
         /// total matches the room's; e.g. rates 50/30/20 with the 20 locked become 60/40.
         /// </summary>
-        public static List<CoinDropRate> GetUnlockedCoinDropRates(DungeonRoom room, System.Func<CoinType, bool> canInclude = null)
+        public static List<CoinDropRate> GetUnlockedCoinDropRates(this DungeonRoom room, System.Func<CoinType, bool> canInclude = null)
         {
             List<CoinDropRate> availableCoinDropRates = new List<CoinDropRate>();
             if (room?.coinDropRates == null)

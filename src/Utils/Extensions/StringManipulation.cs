@@ -6,13 +6,13 @@ using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 
 namespace Utils.Extensions {
-    public class StringManipulation : MonoBehaviour {
+    public static class StringManipulation {
 
         /// <summary>
         /// Text in the form "Name = Description" gives the trimmed part before the first '='.
         /// Without '=' the whole text is returned untrimmed.
         /// </summary>
-        public static string GetName(string text) {
+        public static string GetName(this string text) {
 
             if (!text.Contains("=")) return text;
             var splitIndex = text.IndexOf("=");
@@ -23,7 +23,7 @@ namespace Utils.Extensions {
         /// Gives the trimmed part after the first '='. Without '=' the whole text is returned
         /// untrimmed.
         /// </summary>
-        public static string GetDescription(string text) {
+        public static string GetDescription(this string text) {
 
             if (!text.Contains("=")) return text;
             var splitIndex = text.IndexOf("=");
@@ -43,42 +43,45 @@ namespace Utils.Extensions {
         /// <summary>
         /// Throws on an empty string, because text[0] is read.
         /// </summary>
+        public static string NullIfEmpty(this string text) {
+            return string.IsNullOrEmpty(text) ? null : text;
+        }
         public static string CapitalizeFirstLetter(string text) {
             return char.ToUpper(text[0]) + text.Substring(1).ToLower();
         }
-        public static string Format(string str, string val) {
+        public static string Format(this string str, string val) {
             return string.Format(str, val);
         }
-        public static string Format(string str, string val1, string val2) {
+        public static string Format(this string str, string val1, string val2) {
             return string.Format(str, val1, val2);
         }
-        public static string Format(string str, string val1, string val2, string val3) {
+        public static string Format(this string str, string val1, string val2, string val3) {
             return string.Format(str, val1, val2, val3);
         }
-        public static string Format(string str, int val) {
+        public static string Format(this string str, int val) {
             return string.Format(str, val);
         }
         /// <summary>
         /// The float is turned into a string with the current culture before formatting, so the
         /// decimal separator follows the locale.
         /// </summary>
-        public static string Format(string str, float val) {
+        public static string Format(this string str, float val) {
             return string.Format(str, val.ToString());
         }
-        public static string Format(string str, float val1, float val2) {
+        public static string Format(this string str, float val1, float val2) {
             return string.Format(str, val1, val2);
         }
-        public static string Format(string str, float val1, float val2, float val3) {
+        public static string Format(this string str, float val1, float val2, float val3) {
             return string.Format(str, val1, val2, val3);
         }
-        public static string Format(string str, float val1, float val2, float val3, float val4) {
+        public static string Format(this string str, float val1, float val2, float val3, float val4) {
             return string.Format(str, val1, val2, val3, val4);
         }
         /// <summary>
         /// A null or empty list returns the format string unchanged. Lists of one to four values
         /// use the fixed overloads; longer lists are boxed into an object array.
         /// </summary>
-        public static string Format(string str, IReadOnlyList<float> values) {
+        public static string Format(this string str, IReadOnlyList<float> values) {
             if (values == null || values.Count == 0) return str;
 
             switch (values.Count) {
@@ -98,14 +101,14 @@ namespace Utils.Extensions {
             return args;
         }
 
-        public static string FormatBigNumber(int value, int decimalPlaces = 2) {
+        public static string FormatBigNumber(this int value, int decimalPlaces = 2) {
             return FormatBigNumber((long)value, decimalPlaces);
         }
         /// <summary>
         /// Works in decimal so the absolute value of long.MinValue can be taken without overflow,
         /// which negating a long would throw on.
         /// </summary>
-        public static string FormatBigNumber(long value, int decimalPlaces = 2) {
+        public static string FormatBigNumber(this long value, int decimalPlaces = 2) {
             decimal absoluteValue = value < 0L ? -(decimal)value : value;
 
             // Values below 1000 get no suffix and no decimals, for example -999 prints as "-999".
@@ -170,14 +173,14 @@ namespace Utils.Extensions {
         /// Expects text such as "1920x1080". The width is the part before the first 'x'; int.Parse
         /// throws if that part is not a number.
         /// </summary>
-        public static int GetScreenWidth(string res) {
+        public static int GetScreenWidth(this string res) {
             return int.Parse(res.Split('x')[0].Trim());
         }
         /// <summary>
         /// Takes the part after the first 'x'. Text with no 'x' throws IndexOutOfRangeException
         /// here.
         /// </summary>
-        public static int GetScreenHeight(string res) {
+        public static int GetScreenHeight(this string res) {
             return int.Parse(res.Split('x')[1].Trim());
         }
     }

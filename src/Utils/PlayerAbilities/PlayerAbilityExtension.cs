@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
 using Utils.Ascension;
-using Utils.Audio;
 using Utils.Extensions;
 
 namespace Utils.PlayerAbilities
@@ -11,7 +10,7 @@ namespace Utils.PlayerAbilities
     public static class PlayerAbilityExtension
     {
         // PlayerAbilityType -> PlayerAbility SO instance (PlayerAbilityData uzerinden cache'siz dolasir).
-        public static PlayerAbility GetAbility(PlayerAbilityType type)
+        public static PlayerAbility GetAbility(this PlayerAbilityType type)
         {
             // Looks the ability up by a linear scan on every call, with no cache, so the result
             // always reflects the current contents of PlayerAbilityData. Returns the first
@@ -37,7 +36,7 @@ namespace Utils.PlayerAbilities
         }
 
         // PlayerData.Abilities listesinde var mi?
-        public static bool HasAbility(PlayerAbilityType type)
+        public static bool HasAbility(this PlayerAbilityType type)
         {
             // None is never owned; without PlayerData there is nothing to check, so the answer is
             // false.
@@ -52,7 +51,7 @@ namespace Utils.PlayerAbilities
             return StateManager.PlayerData.PlayerAbilities.Contains(type);
         }
 
-        public static bool IsSelectable(PlayerAbilityType type)
+        public static bool IsSelectable(this PlayerAbilityType type)
         {
             // Selectable means both owned by the player and backed by an ability asset, so stale
             // saved types that no longer have data cannot be equipped.
@@ -96,7 +95,7 @@ namespace Utils.PlayerAbilities
                 : StateManager.PlayerData.SelectedPlayerAbility;
         }
 
-        public static bool IsSelectedInAnySlot(PlayerAbilityType type)
+        public static bool IsSelectedInAnySlot(this PlayerAbilityType type)
         {
             return type != PlayerAbilityType.None &&
                    StateManager.PlayerData != null &&
@@ -136,12 +135,12 @@ namespace Utils.PlayerAbilities
         }
 
         // UI equip select flow — secili ability degistiginde cagir.
-        public static bool SelectAbility(PlayerAbilityType type)
+        public static bool SelectAbility(this PlayerAbilityType type)
         {
             return SelectAbility(type, PlayerAbilitySlotType.Primary);
         }
 
-        public static bool SelectAbility(PlayerAbilityType type, PlayerAbilitySlotType slotType)
+        public static bool SelectAbility(this PlayerAbilityType type, PlayerAbilitySlotType slotType)
         {
             if (StateManager.PlayerData == null)
             {
@@ -186,12 +185,12 @@ namespace Utils.PlayerAbilities
             return true;
         }
 
-        public static Sprite GetIcon(PlayerAbilityType type)
+        public static Sprite GetIcon(this PlayerAbilityType type)
         {
             return GetAbility(type)?.icon;
         }
 
-        public static float GetIconSize(PlayerAbilityType type)
+        public static float GetIconSize(this PlayerAbilityType type)
         {
             // Falls back to a scale of 1 when the ability has no asset.
             return GetAbility(type)?.iconSize ?? 1f;
@@ -218,12 +217,12 @@ namespace Utils.PlayerAbilities
             return null;
         }
 
-        public static float GetCooldown(PlayerAbilityType type)
+        public static float GetCooldown(this PlayerAbilityType type)
         {
             return PlayerAbilityStatResolver.ResolveCooldown(type);
         }
 
-        public static float GetRadius(PlayerAbilityType type)
+        public static float GetRadius(this PlayerAbilityType type)
         {
             // Unlike the other stat getters, this passes the ability asset, which may be null,
             // rather than the type.
@@ -235,7 +234,7 @@ namespace Utils.PlayerAbilities
             return PlayerAbilityStatResolver.ResolveDamageMultiplier(type);
         }
 
-        public static float GetDamage(PlayerAbilityType type)
+        public static float GetDamage(this PlayerAbilityType type)
         {
             return PlayerAbilityStatResolver.ResolveDamage(type);
         }
@@ -254,7 +253,7 @@ namespace Utils.PlayerAbilities
         /// Falls back to the enum name when there is no asset, no localization key, or the
         /// localized name is empty.
         /// </summary>
-        public static string GetName(PlayerAbilityType type)
+        public static string GetName(this PlayerAbilityType type)
         {
             PlayerAbility ability = GetAbility(type);
             if (ability?.abilityKey != null)
@@ -270,7 +269,7 @@ namespace Utils.PlayerAbilities
             return type.ToString();
         }
 
-        public static string GetDescription(PlayerAbilityType type)
+        public static string GetDescription(this PlayerAbilityType type)
         {
             PlayerAbility ability = GetAbility(type);
             if (ability?.abilityKey != null)
@@ -292,7 +291,7 @@ namespace Utils.PlayerAbilities
             return PlayerAbilityValueResolver.Resolve(GetAbility(type), valueType);
         }
 
-        public static int GetAbilityValueInt(PlayerAbilityType type, PlayerAbilityValueType valueType)
+        public static int GetAbilityValueInt(this PlayerAbilityType type, PlayerAbilityValueType valueType)
         {
             // Mathf.RoundToInt rounds .5 to the nearest even number, so 2.5 gives 2 and 3.5 gives
             // 4.
@@ -318,7 +317,7 @@ namespace Utils.PlayerAbilities
             }
         }
 
-        public static PlayerAbilityType GetAbilityType(WeaponType weaponType)
+        public static PlayerAbilityType GetAbilityType(this WeaponType weaponType)
         {
             switch (weaponType)
             {

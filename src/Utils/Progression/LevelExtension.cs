@@ -256,7 +256,7 @@ namespace Utils.Progression
         /// since its max level then counts as 0. Levels beyond the table, or rooms missing from it,
         /// fall back to 3000.
         /// </summary>
-        public static int GetRoomLevelRequirement(DungeonRoomType type, int currentLevel)
+        public static int GetRoomLevelRequirement(this DungeonRoomType type, int currentLevel)
         {
             int maxLevel = StateManager.DungeonData?.Rooms?.FirstOrDefault(x => x.type == type)?.bonuses?.Count ?? 0;
             if (currentLevel >= maxLevel) return 0;
@@ -296,7 +296,7 @@ namespace Utils.Progression
             }
         }
 
-        public static bool HasRoom(DungeonRoomType type)
+        public static bool HasRoom(this DungeonRoomType type)
         {
             return type != DungeonRoomType.None && StateManager.PlayerData?.Rooms != null && StateManager.PlayerData.Rooms.Any(x => x.type == type);
         }
@@ -308,7 +308,7 @@ namespace Utils.Progression
             room.EXP.level = level;
         }
 
-        public static int GetLevel(DungeonRoomType type)
+        public static int GetLevel(this DungeonRoomType type)
         {
             return StateManager.PlayerData.Rooms.FirstOrDefault(x => x.type == type)?.EXP?.level ?? 0;
         }
@@ -320,7 +320,7 @@ namespace Utils.Progression
             room.EXP.currentXP = exp;
         }
 
-        public static int GetCurrentXP(DungeonRoomType type)
+        public static int GetCurrentXP(this DungeonRoomType type)
         {
             return StateManager.PlayerData.Rooms.FirstOrDefault(x => x.type == type)?.EXP?.currentXP ?? 0;
         }
@@ -332,7 +332,7 @@ namespace Utils.Progression
             room.EXP.nextLevelXP = GetRoomLevelRequirement(type, room.EXP.level);
         }
 
-        public static int GetNextLevelXP(DungeonRoomType type)
+        public static int GetNextLevelXP(this DungeonRoomType type)
         {
             var room = StateManager.PlayerData.Rooms.FirstOrDefault(x => x.type == type);
             if (room == null) return 0;
@@ -344,18 +344,18 @@ namespace Utils.Progression
             return room.EXP.nextLevelXP;
         }
 
-        public static float GetRoomBonusValue(DungeonRoomType type, RoomBonusType bonus)
+        public static float GetRoomBonusValue(this DungeonRoomType type, RoomBonusType bonus)
         {
             var room = StateManager.DungeonData.Rooms.FirstOrDefault(x => x.type == type);
             return room?.bonuses?.FirstOrDefault(x => x.type == bonus)?.value ?? 0f;
         }
 
-        public static bool HasRoomBonus(DungeonRoomType type, RoomBonusType bonus)
+        public static bool HasRoomBonus(this DungeonRoomType type, RoomBonusType bonus)
         {
             return StateManager.PlayerData.Rooms.FirstOrDefault(x => x.type == type)?.bonuses.Contains(bonus) ?? false;
         }
 
-        public static float GetUnlockedRoomBonusValue(DungeonRoomType type, RoomBonusType bonus)
+        public static float GetUnlockedRoomBonusValue(this DungeonRoomType type, RoomBonusType bonus)
         {
             return HasRoomBonus(type, bonus) ? GetRoomBonusValue(type, bonus) : 0f;
         }
@@ -368,7 +368,7 @@ namespace Utils.Progression
             return StateManager.DungeonData.Rooms.FirstOrDefault(x => x.type == type).bonuses.Count;
         }
 
-        public static bool IsMaxLevel(DungeonRoomType type)
+        public static bool IsMaxLevel(this DungeonRoomType type)
         {
             return GetLevel(type) >= GetMaxLevel(type);
         }
@@ -377,7 +377,7 @@ namespace Utils.Progression
         /// Bat bonus percent is count times bonus, each floored at 0; e.g. 3 bats at 5% turn 100
         /// into floor(100 * 1.15) = 115.
         /// </summary>
-        public static void AddXP(DungeonRoomType type, int amount)
+        public static void AddXP(this DungeonRoomType type, int amount)
         {
             if (IsMaxLevel(type)) return;
 
@@ -440,7 +440,7 @@ namespace Utils.Progression
         /// Grants every skipped level's bonus, then clears experience, so progress toward the next
         /// level is lost.
         /// </summary>
-        public static void ForceLevelTo(DungeonRoomType type, int targetLevel)
+        public static void ForceLevelTo(this DungeonRoomType type, int targetLevel)
         {
             var room = StateManager.PlayerData.Rooms.FirstOrDefault(x => x.type == type);
             if (room == null) return;

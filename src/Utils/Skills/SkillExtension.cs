@@ -60,7 +60,7 @@ namespace Utils.Skills {
         /// first match. The returned object is the shared data entry, so changes to it affect every
         /// caller.
         /// </summary>
-        public static Skill GetSkill(SkillType type) {
+        public static Skill GetSkill(this SkillType type) {
             Skill newSkill = new Skill();
 
             newSkill = StateManager.SkillTreeData.skillData.ProgressionSkills.FirstOrDefault(x => x.type == type);
@@ -74,7 +74,7 @@ namespace Utils.Skills {
 
             return CloneExtension.Clone(newSkill);
         }
-        public static bool IsMaxLevel(SkillType type) {
+        public static bool IsMaxLevel(this SkillType type) {
             if (!HasSkill(type)) return false;
             // A player's level is stored zero-based, with -1 meaning not owned. The skill is at
             // max when level + 1 reaches the upgrade count.
@@ -84,14 +84,14 @@ namespace Utils.Skills {
         /// An upgrade count of zero or less is treated as 1, so such a skill is at max level after
         /// a single purchase.
         /// </summary>
-        public static int GetSkillUpgradeCount(SkillType type) {
+        public static int GetSkillUpgradeCount(this SkillType type) {
             var upgradeCount = GetSkill(type).upgradeCount;
             return upgradeCount > 0 ? upgradeCount : 1;
         }
         /// <summary>
         /// An entry with level -1 means the skill was unlocked or discovered but never bought.
         /// </summary>
-        public static bool HasSkill(SkillType type) {
+        public static bool HasSkill(this SkillType type) {
             if (!StateManager.PlayerData.Skills.Any(x => x.type == type)) return false;
             return StateManager.PlayerData.Skills.FirstOrDefault(x => x.type == type).level > -1;
         }
@@ -99,10 +99,10 @@ namespace Utils.Skills {
         /// True for any entry in the player's skill list, including level -1 entries that are not
         /// revealed.
         /// </summary>
-        public static bool IsUnlocked(SkillType type) {
+        public static bool IsUnlocked(this SkillType type) {
             return StateManager.PlayerData.Skills.Any(x => x.type == type);
         }
-        public static bool IsRevealed(SkillType type) {
+        public static bool IsRevealed(this SkillType type) {
             PlayerSkill skill = StateManager.PlayerData.Skills.FirstOrDefault(x => x.type == type);
             return skill != null && skill.isRevealed;
         }
@@ -110,7 +110,7 @@ namespace Utils.Skills {
         /// Returns false at max level because GetSkillCost then gives null, and also when the
         /// cost's coin type is not yet owned.
         /// </summary>
-        public static bool IsPurchasable(SkillType type) {
+        public static bool IsPurchasable(this SkillType type) {
             var cost = GetSkillCost(type);
             if (cost == null) return false;
             if (!CoinExtension.HasCoin(cost.type)) return false;
@@ -120,7 +120,7 @@ namespace Utils.Skills {
         /// <summary>
         /// Gives a one-based level for display: 0 when not owned, 1 after the first purchase.
         /// </summary>
-        public static int GetSkillLevel(SkillType type) {
+        public static int GetSkillLevel(this SkillType type) {
             if (HasSkill(type)) return StateManager.PlayerData.Skills.FirstOrDefault(x => x.type == type).level + 1;
             return 0;
         }
@@ -128,7 +128,7 @@ namespace Utils.Skills {
         /// Returns -1 when the skill is not owned. The value is the same upgrade value for every
         /// level.
         /// </summary>
-        public static float GetSkillValue(SkillType type) {
+        public static float GetSkillValue(this SkillType type) {
             if (!HasSkill(type)) return -1f;
             return GetSkill(type).upgrade.value;
         }
@@ -136,7 +136,7 @@ namespace Utils.Skills {
             return GetSkill(type).upgrade.value;
         }
 
-        public static Cost GetSkillCost(SkillType type) {
+        public static Cost GetSkillCost(this SkillType type) {
             if (IsMaxLevel(type)) return null;
             return GetSkill(type).upgrade.cost;
         }
@@ -145,7 +145,7 @@ namespace Utils.Skills {
         /// Adds the skill already revealed at level -1. A skill that already exists, or
         /// SkillType.None, is left unchanged.
         /// </summary>
-        public static void UnlockSkill(SkillType type) {
+        public static void UnlockSkill(this SkillType type) {
             if (type == SkillType.None || IsUnlocked(type)) return;
             StateManager.PlayerData.Skills.Add(new PlayerSkill(type, -1, true));
             GameEvents.UpgradeEvents.UnlockSkill?.Invoke(type);
@@ -154,7 +154,7 @@ namespace Utils.Skills {
         /// Like UnlockSkill, but adds the skill hidden, so it cannot be bought until RevealSkill is
         /// called. Both raise the same UnlockSkill event.
         /// </summary>
-        public static void DiscoverSkill(SkillType type) {
+        public static void DiscoverSkill(this SkillType type) {
             if (type == SkillType.None || IsUnlocked(type)) return;
             StateManager.PlayerData.Skills.Add(new PlayerSkill(type, -1, false));
             GameEvents.UpgradeEvents.UnlockSkill?.Invoke(type);
@@ -163,7 +163,7 @@ namespace Utils.Skills {
         /// A skill with no entry yet is added as revealed. An entry that is already revealed raises
         /// no event.
         /// </summary>
-        public static void RevealSkill(SkillType type) {
+        public static void RevealSkill(this SkillType type) {
             PlayerSkill skill = StateManager.PlayerData.Skills.FirstOrDefault(x => x.type == type);
 
             if (skill == null) {
@@ -176,7 +176,7 @@ namespace Utils.Skills {
             skill.isRevealed = true;
             GameEvents.UpgradeEvents.UnlockSkill?.Invoke(type);
         }
-        public static void PurchaseSkill(SkillType type) {
+        public static void PurchaseSkill(this SkillType type) {
             // The cost is read before the level goes up. Reading it afterwards could give null at
             // the new max level, and the coins would not be charged.
             var cost = GetSkillCost(type);
@@ -278,11 +278,11 @@ namespace Utils.Skills {
             return false;
         }
 
-        public static string GetSkillName(SkillType type) {
+        public static string GetSkillName(this SkillType type) {
             Skill skill = GetSkill(type);
             return FormatSkillText(StringManipulation.GetName(GetSkillText(skill)), skill, null);
         }
-        public static string GetSkillUpgradeDescription(SkillType type) {
+        public static string GetSkillUpgradeDescription(this SkillType type) {
             Skill skill = GetSkill(type);
             string description = StringManipulation.GetDescription(GetSkillText(skill));
 
@@ -420,7 +420,7 @@ namespace Utils.Skills {
                 return arg.TableEntryReference.Key;
             }
         }
-        public static string GetSkillTotalValueDescription(SkillType type) {
+        public static string GetSkillTotalValueDescription(this SkillType type) {
             if (GetSkill(type).sharedType == SharedValueType.None) return null;
 
             string description = GetSharedValueDesc(GetSkill(type).sharedType);
@@ -442,10 +442,10 @@ namespace Utils.Skills {
             if (!HasSkill(type)) return null;
             return StringManipulation.Format(description, GetSkillValue(type));
         }
-        public static bool IsSharedSkill(SkillType type) {
+        public static bool IsSharedSkill(this SkillType type) {
             return GetSkill(type).sharedType != SharedValueType.None;
         }
-        public static SharedValue GetSharedValue(SkillType type) {
+        public static SharedValue GetSharedValue(this SkillType type) {
             if (!IsSharedSkill(type)) return null;
 
             return GetSharedValue(GetSkill(type).sharedType);
@@ -454,7 +454,7 @@ namespace Utils.Skills {
         /// The shared value list is created on first use. A type with no entry is added once with
         /// its default value, so later calls return and change the same object.
         /// </summary>
-        public static SharedValue GetSharedValue(SharedValueType type) {
+        public static SharedValue GetSharedValue(this SharedValueType type) {
             if (type == SharedValueType.None || StateManager.PlayerData == null) return null;
 
             if (StateManager.PlayerData.SharedValues == null) {

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[CreateAssetMenu(fileName = "SandboxBuildSettings", menuName = "ScriptableObjects/SandboxBuildSettings", order = 1)]
+public class SandboxBuildSettings : ScriptableObject
+{
+    public SandboxBuildMode buildMode;
+}

@@ -1,0 +1,7 @@
+public static class SandboxBuildSettingsProvider
+{
+    public static bool IsSandboxBuild()
+    {
+        return StateManager.sandboxBuildSettings != null && StateManager.sandboxBuildSettings.buildMode == SandboxBuildMode.Sandbox;
+    }
+}
