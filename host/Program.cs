@@ -35,6 +35,9 @@ namespace Host
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))))
                 method.Invoke(null, null);
+            Console.WriteLine(File.Exists(Path.Combine(Application.persistentDataPath, "PlayerData.json"))
+                ? $"Save folder {Application.persistentDataPath}: loading PlayerData.json"
+                : $"Save folder {Application.persistentDataPath}: no save, a fresh profile is made");
             var scene = new Scene(Scene.FindAssets());
             scene.Build(simulate);
             EngineLoop.Step();

@@ -92,6 +92,8 @@ namespace Host
             if (parent != null) go.transform.SetParent(parent, false);
             else if (!prefab) go.SetActive(false);
             if ((bool?)definition["rect"] == true || parent is RectTransform) go.AddComponent<RectTransform>();
+            if (definition["position"] is JArray at) ((RectTransform)go.transform).anchoredPosition = new Vector2((float)at[0], (float)at[1]);
+            if (definition["size"] is JArray size) ((RectTransform)go.transform).sizeDelta = new Vector2((float)size[0], (float)size[1]);
             foreach (JObject component in definition["components"] ?? new JArray())
                 AddComponent(go, FindType((string)component["type"]));
             foreach (JObject child in definition["children"] ?? new JArray())
@@ -177,8 +179,17 @@ namespace Host
             return asset;
         }
 
+        static readonly Dictionary<Type, Type> Preferred = new()
+        {
+            [typeof(TMPro.TMP_Text)] = typeof(TMPro.TextMeshProUGUI),
+            [typeof(UnityEngine.UI.Graphic)] = typeof(UnityEngine.UI.Image),
+            [typeof(UnityEngine.UI.MaskableGraphic)] = typeof(UnityEngine.UI.Image),
+            [typeof(Renderer)] = typeof(SpriteRenderer),
+        };
+
         static Type Concrete(Type type)
         {
+            if (Preferred.TryGetValue(type, out var preferred)) return preferred;
             if (!type.IsAbstract) return type;
             return type.Assembly.GetTypes().First(t => !t.IsAbstract && type.IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null);
         }

@@ -186,6 +186,10 @@ public static class StatisticsExtension
         {
             host.AddComponent<StatisticsEventBridge>();
         }
+        if (SteamManager.Initialized && !host.TryGetComponent(out SteamAchievementTracker _))
+        {
+            host.AddComponent<SteamAchievementTracker>();
+        }
     }
 
     public static void RegisterDamage(long value)

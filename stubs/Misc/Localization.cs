@@ -219,13 +219,24 @@ namespace UnityEngine.Localization.Settings
 
         public static Locale SelectedLocale
         {
-            get => selected ??= AvailableLocales.Locales[0];
+            get => selected ??= StartupLocale();
             set
             {
                 if (ReferenceEquals(selected, value)) return;
                 selected = value;
+                if (value != null) File.WriteAllText(SelectedLocalePref, value.Identifier.Code);
                 SelectedLocaleChanged?.Invoke(value);
             }
+        }
+
+        // The package's PlayerPrefLocaleSelector: the chosen locale is kept as the "selected-locale" preference
+        // (here a file beside the save) and is the first pick at the next start; otherwise the first locale.
+        static string SelectedLocalePref => Path.Combine(Application.persistentDataPath, "selected-locale");
+
+        static Locale StartupLocale()
+        {
+            string code = File.Exists(SelectedLocalePref) ? File.ReadAllText(SelectedLocalePref).Trim() : "";
+            return AvailableLocales.GetLocale(code) ?? AvailableLocales.Locales[0];
         }
 
         internal static string AssetsFolder => assetsFolder ??= FindAssetsFolder();

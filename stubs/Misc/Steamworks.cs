@@ -1,4 +1,4 @@
-// Stand-in for Steamworks.NET: an in-memory achievement service that logs each achievement set.
+// Stand-in for Steamworks.NET: an in-memory achievement and stat service that logs each achievement and stat set.
 using System;
 using System.Collections.Generic;
 
@@ -7,6 +7,7 @@ namespace Steamworks
     public static class SteamUserStats
     {
         static readonly HashSet<string> achievements = new HashSet<string>();
+        static readonly Dictionary<string, int> stats = new Dictionary<string, int>();
         
         public static bool GetAchievement(string name, out bool achieved)
         {
@@ -17,7 +18,22 @@ namespace Steamworks
         public static bool SetAchievement(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;
-            if (achievements.Add(name)) Console.WriteLine($"Steam: achievement {name} unlocked");
+            achievements.Add(name);
+            Console.WriteLine($"Steam: achievement {name} unlocked");
+            return true;
+        }
+
+        public static bool GetStat(string name, out int data)
+        {
+            stats.TryGetValue(name ?? "", out data);
+            return !string.IsNullOrEmpty(name);
+        }
+
+        public static bool SetStat(string name, int data)
+        {
+            if (string.IsNullOrEmpty(name)) return false;
+            stats[name] = data;
+            Console.WriteLine($"Steam: stat {name} = {data}");
             return true;
         }
 
@@ -25,6 +41,7 @@ namespace Steamworks
 
         public static bool ResetAllStats(bool achievementsToo)
         {
+            stats.Clear();
             if (achievementsToo) achievements.Clear();
             return true;
         }

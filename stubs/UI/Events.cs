@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.Events (UnityEvent, UnityAction): listener lists invoked in order.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 
 namespace UnityEngine.Events
 {
@@ -18,6 +20,34 @@ namespace UnityEngine.Events
         protected void Remove(Delegate d) { int i = Calls.LastIndexOf(d); if (i >= 0) Calls.RemoveAt(i); }
         protected Delegate[] Snapshot() => Calls.ToArray();
         public void RemoveAllListeners() => Calls.Clear();
+
+        // Listeners set in the scene or prefab: "Type.Method" on a component of the target object, run before the ones added at run time.
+        [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        protected void InvokePersistent(object[] args)
+        {
+            foreach (var call in m_PersistentCalls)
+            {
+                int dot = call.method.LastIndexOf('.');
+                foreach (Component c in call.target.GetComponents<Component>())
+                {
+                    if (c.GetType().Name != call.method.Substring(0, dot)) continue;
+                    string name = call.method.Substring(dot + 1);
+                    var method = Array.Find(c.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance), m => m.Name == name && m.GetParameters().Length == args.Length)
+                        ?? c.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                    try { method.Invoke(c, method.GetParameters().Length == 0 ? null : args); }
+                    catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                    break;
+                }
+            }
+        }
+    }
+
+    [Serializable]
+    public class PersistentCall
+    {
+        public GameObject target;
+        public string method;
     }
 
     [Serializable]
@@ -25,7 +55,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
         public void RemoveListener(UnityAction call) => Remove(call);
-        public void Invoke() { foreach (UnityAction c in Snapshot()) c(); }
+        public void Invoke() { InvokePersistent(new object[0]); foreach (UnityAction c in Snapshot()) c(); }
     }
 
     [Serializable]
@@ -33,6 +63,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
         public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in Snapshot()) c(arg0); }
+        public void Invoke(T0 arg0) { InvokePersistent(new object[] { arg0 }); foreach (UnityAction<T0> c in Snapshot()) c(arg0); }
     }
 }

@@ -138,6 +138,7 @@ namespace UnityEngine
             DG.Tweening.DOTween.Clear();
             Physics2D.ResetContacts();
             Input.Reset();
+            UnityEngine.Localization.Settings.LocalizationSettings.Reload();
         }
 
         static void Guard(Action a) { try { a(); } catch (Exception e) { LogException(e); } }
