@@ -62,6 +62,10 @@ namespace Host
                         Input.PressMouseButton(words.Length > 1 && words[1] == "right" ? 1 : 0);
                         EngineLoop.Step();
                         return "";
+                    case "wheel":
+                        Input.SetScroll(new Vector2(0f, float.Parse(words[1], CultureInfo.InvariantCulture)));
+                        EngineLoop.Step();
+                        return "";
                     case "key":
                         Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), words[1], true));
                         EngineLoop.Step();

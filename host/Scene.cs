@@ -91,11 +91,15 @@ namespace Host
             var go = prefab ? EngineLoop.CreatePrefab(name) : new GameObject(name);
             if (parent != null) go.transform.SetParent(parent, false);
             else if (!prefab) go.SetActive(false);
+            if (definition["layer"] != null) go.layer = LayerMask.NameToLayer((string)definition["layer"]);
             if ((bool?)definition["rect"] == true || parent is RectTransform) go.AddComponent<RectTransform>();
-            if (definition["position"] is JArray at) ((RectTransform)go.transform).anchoredPosition = new Vector2((float)at[0], (float)at[1]);
+            if (definition["position"] is JArray at)
+                if (go.transform is RectTransform rect) rect.anchoredPosition = new Vector2((float)at[0], (float)at[1]);
+                else go.transform.localPosition = new Vector3((float)at[0], (float)at[1], 0f);
             if (definition["size"] is JArray size) ((RectTransform)go.transform).sizeDelta = new Vector2((float)size[0], (float)size[1]);
             foreach (JObject component in definition["components"] ?? new JArray())
-                AddComponent(go, FindType((string)component["type"]));
+                if (AddComponent(go, FindType((string)component["type"])) is Behaviour behaviour && (bool?)component["enabled"] == false)
+                    behaviour.enabled = false;
             foreach (JObject child in definition["children"] ?? new JArray())
             {
                 var childObject = CreateTree(child, go.transform);

@@ -111,7 +111,7 @@ namespace UnityEngine.Tilemaps
         Dictionary<Vector3Int, TileBase> tiles = new Dictionary<Vector3Int, TileBase>();
         Dictionary<Vector3Int, Color> cellColors = new Dictionary<Vector3Int, Color>();
         Dictionary<Vector3Int, TileFlags> cellFlags = new Dictionary<Vector3Int, TileFlags>();
-        Vector3Int boundsMin, boundsSize;
+        [SerializeField] Vector3Int boundsMin, boundsSize;
 
         public Color color { get; set; } = Color.white;
         public Vector3 tileAnchor { get; set; } = new Vector3(0.5f, 0.5f, 0f);

@@ -33,9 +33,15 @@ namespace UnityEngine.Events
                 {
                     if (c.GetType().Name != call.method.Substring(0, dot)) continue;
                     string name = call.method.Substring(dot + 1);
-                    var method = Array.Find(c.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance), m => m.Name == name && m.GetParameters().Length == args.Length)
+                    var methods = c.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    // A call set with an object argument (e.g. Back(Button) given the button itself) gets that object's component of the parameter's type.
+                    var method = (call.argument != null ? Array.Find(methods, m => m.Name == name && m.GetParameters().Length == 1) : null)
+                        ?? Array.Find(methods, m => m.Name == name && m.GetParameters().Length == args.Length)
                         ?? c.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
-                    try { method.Invoke(c, method.GetParameters().Length == 0 ? null : args); }
+                    var parameters = method.GetParameters();
+                    object[] values = parameters.Length == 0 ? null : parameters.Length == args.Length ? args
+                        : new object[] { parameters[0].ParameterType == typeof(GameObject) ? call.argument : call.argument.GetComponent(parameters[0].ParameterType) };
+                    try { method.Invoke(c, values); }
                     catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
                     break;
                 }
@@ -48,6 +54,7 @@ namespace UnityEngine.Events
     {
         public GameObject target;
         public string method;
+        public GameObject argument;
     }
 
     [Serializable]

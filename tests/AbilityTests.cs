@@ -1,0 +1,83 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class AbilityTests
+    {
+        // The hub's primary ability slot sits at (480, 80); the picker opens just above it. In a run the
+        // ability bar's auto-use toggle sits at (1110, 90).
+        const string PrimarySlot = "mouse 480 80", Picker = "mouse 480 112", AutoUseToggle = "mouse 1110 90";
+
+        // Owns Meteor (5) and Lightning (1); loading selects the first owned one, Meteor, for the primary slot.
+        static Game Hub()
+        {
+            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
+                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1],\"PlayerAbilities\":[5,1]," +
+                "\"Enemies\":[{\"type\":1,\"HP\":15}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":0}]}"));
+            game.Do("call MenuPopup.ContinueButton", "run 1");
+            return game;
+        }
+
+        static Game Run()
+        {
+            var game = Hub();
+            game.Do("call UpgradePopup.PlayButton", "run 3", "call TutorialPopup.OnButtonClick", "run 6");
+            return game;
+        }
+
+        static string Screen(Vector3 world)
+        {
+            var screen = StateManager.cameraController.cam.WorldToScreenPoint(world);
+            return $"mouse {screen.x} {screen.y}";
+        }
+
+        static float MeteorCooldown => StateManager.playerAbilityManager.GetRemainingCooldown(PlayerAbilityType.Meteor);
+
+        [Fact]
+        public void PickingAnAbilityForTheSlotIsSaved()
+        {
+            using var game = Hub();
+            var picker = game.Do(PrimarySlot, "click", "run 0.5", "show PlayerAbilitySelectionPopup");
+            Assert.Contains("Name: \"Lightning\"", picker);
+            Assert.DoesNotContain("Meteor", picker);
+            var hub = game.Do(Picker, "click", "run 0.5", "show UpgradePopup");
+            Assert.Contains("Name: \"Lightning\"", hub);
+            game.Do("quit");
+            var save = JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
+            Assert.Equal((int)PlayerAbilityType.Lightning, (int)save["SelectedPlayerAbility"]);
+        }
+
+        [Fact]
+        public void AMeteorOnAnEnemyKillsItAndItsCooldownRefusesTheNextCast()
+        {
+            using var game = Run();
+            game.Do("mouse 5 5", "click", "run 0.1");
+            Assert.Equal(0f, MeteorCooldown);
+
+            var mob = Object.FindObjectsOfType<Mob>().First(m => m.gameObject.activeInHierarchy && m.currentState != UnitState.Die);
+            game.Do(Screen(mob.transform.position), "click", "run 0.7");
+            Assert.True(mob.HP <= 0);
+            Assert.InRange(MeteorCooldown, 7f, 7.4f);
+            Assert.Matches("CooldownText: \"7\\.\\d\"", game.Do("show SessionAbilityPopup"));
+
+            game.Do("click", "run 0.1");
+            Assert.InRange(MeteorCooldown, 7f, 7.3f);
+        }
+
+        [Fact]
+        public void TheAutoUseToggleCastsWithoutAClick()
+        {
+            using var game = Run();
+            game.Do("run 2");
+            Assert.Equal(0f, MeteorCooldown);
+            var bar = game.Do(AutoUseToggle, "click", "run 1", "show SessionAbilityPopup");
+            Assert.Contains("AutoUseToggle [on]", bar);
+            Assert.True(MeteorCooldown > 6f);
+            Assert.True(StateManager.PlayerData.settingsData.IsAutoUseAbilitiesEnabled);
+        }
+    }
+}
