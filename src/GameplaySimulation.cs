@@ -1205,6 +1205,9 @@ public class GameplaySimulation : MonoBehaviour
     public IEnumerator OnGameplay()
     {
         yield return new WaitUntil(() => SceneTransition.instance.isCompleted);
+        yield return new WaitUntil(() => isSessionActive is true || !Viewers.IsNull(ViewerType.TutorialPopup));
+        if (!isSessionActive)
+            Viewers.Popups.TutorialPopup().OnButtonClick();
         yield return new WaitUntil(() => isSessionActive is true);
         yield return new WaitUntil(() => StateManager.attacker != null);
 

@@ -10,14 +10,13 @@ namespace Tests
     {
         // The hub's primary ability slot sits at (480, 80); the picker opens just above it. In a run the
         // ability bar's auto-use toggle sits at (1110, 90).
-        const string PrimarySlot = "mouse 480 80", Picker = "mouse 480 112", AutoUseToggle = "mouse 1110 90";
+        const string PrimarySlot = "mouse 480 80", Picker = "mouse 240 127", AutoUseToggle = "mouse 1110 90";
 
         // Owns Meteor (5) and Lightning (1); loading selects the first owned one, Meteor, for the primary slot.
         static Game Hub()
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1],\"PlayerAbilities\":[5,1]," +
-                "\"Enemies\":[{\"type\":1,\"HP\":15}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":0}]}"));
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1],\"PlayerAbilities\":[5,1]," +
+                "\"Enemies\":[{\"type\":1,\"HP\":15}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":0}]}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }

@@ -12,17 +12,11 @@ namespace Tests
 
         static Game Hub(string save)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1]," + save + "}"));
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1]," + save + "}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }
 
-        static JObject Saved(Game game)
-        {
-            game.Do("quit");
-            return JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
-        }
 
         [Fact]
         public void AscendingResetsTheRunKeepsNodesCodexAndTotalsAndPaysTokens()
@@ -34,7 +28,7 @@ namespace Tests
             Assert.Contains("Blessings: \"You receive 12 ascension tokens.\"", game.Do("show AscensionConfirmPopup"));
             game.Do("call AscensionConfirmPopup.OnYesButtonClicked", "run 2");
             Assert.Contains("FinalizeButton", game.Do("show AscensionTreePopup"));
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(1, (int)save["AscensionCount"]);
             Assert.True((bool)save["AscensionTreeUnlocked"]);
             Assert.Equal(15, (long)save["Coins"].First(c => (int)c["type"] == 8)["value"]);
@@ -52,7 +46,7 @@ namespace Tests
         {
             using var game = Hub("\"AscensionCount\":1,\"Skills\":[{\"type\":10,\"level\":0}],\"Coins\":[{\"type\":1,\"value\":0}]");
             Assert.Contains("no live AscensionConfirmPopup", game.Do("call UpgradePopup.Ascension", "run 0.5", "show AscensionConfirmPopup"));
-            Assert.Equal(1, (int)Saved(game)["AscensionCount"]);
+            Assert.Equal(1, (int)game.Saved()["AscensionCount"]);
         }
 
         [Fact]
@@ -67,7 +61,7 @@ namespace Tests
             game.Do("click", "run 0.3", TwinCoinage, "click", "run 0.3", BattleHardened, "click", "run 0.3");
             game.Do("call AscensionTreePopup.OnFinalizeButtonClicked", "run 0.5", "call AscensionFinalizationPopup.OnYesButtonClicked", "run 2");
             Assert.Contains("PlayButton", game.Do("show UpgradePopup"));
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(0, (long)save["Coins"].First(c => (int)c["type"] == 8)["value"]);
             var bought = save["AscensionNodes"].Where(n => (bool)n["isPurchased"]).Select(n => (int)n["type"]).ToList();
             Assert.Equal(new[] { 10, 20 }, bought.OrderBy(t => t));
@@ -78,10 +72,10 @@ namespace Tests
             [Fact]
         public void TheTier1BossFightIsQueuedFoughtThroughItsPortalWaveAndWon()
         {
-            using var game = Hub("\"AscensionCount\":1,\"RoomType\":8,\"Enemies\":[{\"type\":1,\"HP\":15}],\"Skills\":[{\"type\":10,\"level\":0}]," +
-                "\"SharedValues\":[{\"type\":1,\"value\":6},{\"type\":2,\"value\":600},{\"type\":9,\"value\":300},{\"type\":10,\"value\":3000}]");
-            game.Do("call Utils.Skills.SkillExtension.OnSkillPurchase UnlockRoom_SanctumOfTheDeadKing",
-                "call Utils.Skills.SkillExtension.OnSkillPurchase DemonicSkeletonLord", "call UpgradePopup.PlayButton", "run 3");
+            using var game = Hub("\"AscensionCount\":1,\"RoomType\":8,\"Enemies\":[{\"type\":1,\"HP\":15}],\"Skills\":[{\"type\":10,\"level\":0},{\"type\":660,\"level\":-1}]," +
+                "\"Coins\":[{\"type\":2,\"value\":100},{\"type\":7,\"value\":0}],\"SharedValues\":[{\"type\":1,\"value\":6},{\"type\":2,\"value\":600},{\"type\":9,\"value\":300},{\"type\":10,\"value\":3000}]");
+            // The tier-1 skill tree holds the boss room (0, -480) and, opened by it, the boss skill (160, -480).
+            game.Do("mouse 960 60", "click", "run 0.3", "mouse 1120 60", "click", "run 0.3", "call UpgradePopup.PlayButton", "run 3");
             Assert.Contains("HpBarText: \"3K / 3K HP\"", game.Do("show BossHealthPopup"));
             game.Do("mouse 960 540", "run 6");
             // The boss hides in its portal and a wave floods the room: sweep the weapon over it until the boss falls.
@@ -89,7 +83,7 @@ namespace Tests
                 for (int y = 100; y < 1000; y += 100)
                     for (int x = 100; x < 1900; x += 150)
                         game.Do($"mouse {x} {y}", "run 0.1");
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.True((bool)save["BossTier1Completed"]);
             Assert.Equal(0, (int)save["PendingBossTier"]);
             Assert.True((long)save["Statistics"]["TotalEnemiesKilled"] > 250);

@@ -16,21 +16,15 @@ namespace Tests
         // A hub save that owns the dagger and the bow (the Grove Staff is next) with bronze and bone shards.
         static Game Hub(long bronze, int boneShards)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"PlayerTutorials\":[1,3],\"Weapon\":2,\"Weapons\":[1,2]," +
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"PlayerTutorials\":[1,3],\"Weapon\":2,\"Weapons\":[1,2]," +
                 "\"Skills\":[{\"type\":10,\"level\":0},{\"type\":30,\"level\":0}],\"SharedValues\":[{\"type\":6,\"value\":5}]," +
                 "\"Enemies\":[{\"type\":1,\"HP\":15,\"itemDrop\":{\"type\":1,\"dropChance\":5}}]," +
                 "\"Coins\":[{\"type\":1,\"value\":" + bronze + "},{\"type\":7,\"value\":0}]," +
-                "\"Inventory\":[{\"type\":1,\"count\":" + boneShards + ",\"price\":{\"type\":1,\"value\":4}}]}"));
+                "\"Inventory\":[{\"type\":1,\"count\":" + boneShards + ",\"price\":{\"type\":1,\"value\":4}}]}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }
 
-        static JObject Saved(Game game)
-        {
-            game.Do("quit");
-            return JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
-        }
 
         [Fact]
         public void ForgingTheNextWeaponPaysItsCostEquipsItAndArmsTheNextRun()
@@ -51,7 +45,7 @@ namespace Tests
             Assert.Equal(WeaponType.GroveStaff, hover.weapon.weaponType);
             Assert.Equal(15f, hover.weapon.damage);
 
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal((int)WeaponType.GroveStaff, (int)save["Weapon"]);
             Assert.Equal(3, save["Weapons"].Count());
             Assert.Equal(50, (long)save["Coins"][0]["value"]);
@@ -67,7 +61,7 @@ namespace Tests
             var screen = game.Do(BlacksmithTab, "click", "run 1", GroveStaff, "click", "run 0.5", ForgeButton, "click", "run 0.5", "show BlacksmithPopup");
             Assert.Contains("ForgeButton\n", screen);
             Assert.Contains("Equipped\n    Title: \"Equipped\"\n    Name: \"Wooden Bow\"", screen);
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal((int)WeaponType.WoodenBow, (int)save["Weapon"]);
             Assert.Equal(2, save["Weapons"].Count());
             Assert.Equal(bronze, (long)save["Coins"][0]["value"]);
@@ -92,7 +86,7 @@ namespace Tests
             Assert.Contains("Count: \"x6\"", sold);
             Assert.Contains("SliderCount: \"2/6\"", sold);
             Assert.Contains("Value: \"308\"", game.Do("show UpgradePopup"));
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(308, (long)save["Coins"][0]["value"]);
             Assert.Equal(6, (int)save["Inventory"][0]["count"]);
         }

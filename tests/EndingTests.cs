@@ -10,9 +10,8 @@ namespace Tests
     {
         static Game Hub(string skills)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Skills\":[" + skills +
-                "],\"Heroes\":[{\"heroType\":1,\"blessings\":[]}],\"Party\":[1],\"Coins\":[{\"type\":1,\"value\":100},{\"type\":7,\"value\":0}]}"));
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Skills\":[" + skills +
+                "],\"Heroes\":[{\"heroType\":1,\"blessings\":[]}],\"Party\":[1],\"Coins\":[{\"type\":1,\"value\":100},{\"type\":7,\"value\":0}]}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }

@@ -11,20 +11,14 @@ namespace Tests
 
         static Game Hub(string expedition, string party, long bronze)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"PlayerTutorials\":[\"Expedition\"]," +
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"PlayerTutorials\":[\"Expedition\"]," +
                 "\"Skills\":[{\"type\":10,\"level\":-1},{\"type\":320,\"level\":0}],\"Coins\":[{\"type\":1,\"value\":" + bronze + "},{\"type\":7,\"value\":0}]," +
                 "\"Heroes\":[{\"heroType\":1,\"level\":1,\"blessings\":[]},{\"heroType\":2,\"level\":1,\"blessings\":[]}]," +
-                "\"Rooms\":[{\"type\":1,\"bonuses\":[]}],\"Party\":" + party + ",\"Expedition\":" + expedition + "}"));
+                "\"Rooms\":[{\"type\":1,\"bonuses\":[]}],\"Party\":" + party + ",\"Expedition\":" + expedition + "}");
             game.Do("call MenuPopup.ContinueButton", "run 1", "call UpgradeTabButton.OpenExpedition", "run 0.5");
             return game;
         }
 
-        static JObject Saved(Game game)
-        {
-            game.Do("quit");
-            return JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
-        }
 
         [Fact]
         public void AHeroSentToARoomBringsItsCoinsAfterTheCooldownUntilPutBackInTheParty()
@@ -41,7 +35,7 @@ namespace Tests
             Assert.Contains("Value: \"61\"", game.Do("show ResourceUI"));
             Assert.DoesNotContain("Barbarian", game.Do("show UpgradePopup"));
             game.Do("call HeroSlot.Assign Barbarian", "run 11");
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(61, (long)save["Coins"][0]["value"]);
             Assert.Equal(1, (int)save["Party"][0]);
             Assert.Equal(0, (int)save["Expedition"]["Slot"]["AssignedHero"]);
@@ -53,7 +47,7 @@ namespace Tests
         {
             using var game = Hub("{\"IsUnlocked\":true,\"Slot\":{\"AssignedHero\":1,\"SelectedRoomType\":1}}", "[0,2]", 60);
             game.Do(CoinMultiplierButton, "click", "run 0.2", "click", "run 10.2");
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(12, (long)save["Coins"][0]["value"]);
             Assert.Equal(1, (int)save["Expedition"]["Upgrades"]["CoinMultiplierLevel"]);
         }

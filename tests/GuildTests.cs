@@ -10,10 +10,9 @@ namespace Tests
     {
         static Game Hub(string party, long tokens, string barbarian = "[]", int resets = 6)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Skills\":[{\"type\":10,\"level\":-1}],\"Enemies\":[{\"type\":1}]," +
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Skills\":[{\"type\":10,\"level\":-1}],\"Enemies\":[{\"type\":1}]," +
                 "\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":" + tokens + "}],\"Heroes\":[{\"heroType\":1,\"level\":1,\"resetCount\":" + resets +
-                ",\"blessings\":" + barbarian + "},{\"heroType\":3,\"level\":1,\"resetCount\":6,\"blessings\":[]}],\"Party\":[" + party + "]}"));
+                ",\"blessings\":" + barbarian + "},{\"heroType\":3,\"level\":1,\"resetCount\":6,\"blessings\":[]}],\"Party\":[" + party + "]}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }
@@ -26,11 +25,6 @@ namespace Tests
 
         static HeroUI Row(HeroType type) => Object.FindObjectsOfType<HeroUI>().Single(h => h.dragger.type == type);
 
-        static JObject Saved(Game game)
-        {
-            game.Do("quit");
-            return JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
-        }
 
         static void BuyFirstOffer(Game game, HeroType type)
         {
@@ -75,7 +69,7 @@ namespace Tests
             var popup = game.Do("call HeroUI.OnResetButtonClicked", "run 0.5", "show BlessingResetPopup");
             Assert.Contains("get 12 guild tokens back", popup);
             game.Do("call BlessingResetPopup.OnResetButtonClicked", "run 0.5");
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(12, (long)save["Coins"].Single(c => (int)c["type"] == 7)["value"]);
             Assert.Empty(save["Heroes"][0]["blessings"]);
             Assert.Equal(5, (int)save["Heroes"][0]["resetCount"]);
@@ -100,6 +94,22 @@ namespace Tests
             game.Do("call UpgradePopup.PlayButton", "run 25");
             Assert.True(StateManager.SessionData.GatheredKills >= 3);
             Assert.Contains(Object.FindObjectsOfType<ProjectileCollider>(true), p => p.name == "BloodWave(Clone)");
+        }
+
+        [Fact]
+        public void APyromancerCombustionExplosionDamagesTheMobsUnderIt()
+        {
+            using var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Skills\":[{\"type\":10,\"level\":-1}],\"Enemies\":[{\"type\":1}]," +
+                "\"Heroes\":[{\"heroType\":5,\"level\":2,\"resetCount\":6,\"blessings\":[17]}],\"Party\":[5]}");
+            game.Do("call MenuPopup.ContinueButton", "run 1", "call UpgradePopup.PlayButton", "run 3");
+            var pyromancer = Object.FindObjectsOfType<Pyromancer>().Single();
+            var mob = Object.FindObjectsOfType<Mob>().First(m => m.currentState != UnitState.Die);
+            var explosion = PoolManager.instance.GetCombustionExplosion();
+            explosion.gameObject.SetActive(true);
+            explosion.Play(pyromancer, mob.transform.position, 9999);
+            game.Do("run 0.5");
+            Assert.Equal(UnitState.Die, mob.currentState);
+            Assert.Same(pyromancer, mob.LastAttacker);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -12,13 +13,23 @@ namespace Tests
     {
         public readonly string SaveFolder = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 
-        public Game(Action<string> prepareSave = null)
+        public Game(Action<string> prepareSave = null, bool simulate = false)
         {
             Directory.CreateDirectory(SaveFolder);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", SaveFolder);
             prepareSave?.Invoke(SaveFolder);
             EngineLoop.Reset();
-            Host.Program.Boot();
+            UnityEngine.Random.InitState(7);
+            Host.Program.Boot(simulate);
+        }
+
+        public static Game FromSave(string json) =>
+            new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"), json));
+
+        public JObject Saved()
+        {
+            Do("quit");
+            return JObject.Parse(File.ReadAllText(Path.Combine(SaveFolder, "PlayerData.json")));
         }
 
         public string Do(params string[] lines)

@@ -15,15 +15,14 @@ namespace Tests
         // Mossy Antechamber and Rusty Mines unlocked, Crystal Hollows (third on the map) locked.
         static Game Hub(int mossyXP = 0, string sharedValues = "", int guildXP = 0)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":\"MossyAntechamber\",\"Weapon\":\"ThiefsDagger\",\"Weapons\":[\"ThiefsDagger\"]," +
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":\"MossyAntechamber\",\"Weapon\":\"ThiefsDagger\",\"Weapons\":[\"ThiefsDagger\"]," +
                 "\"PlayerTutorials\":[\"Gameplay\"],\"XP\":{\"level\":0,\"currentXP\":" + guildXP + ",\"nextLevelXP\":0}," +
                 "\"Coins\":[{\"type\":\"Bronze\",\"value\":0},{\"type\":\"GuildToken\",\"value\":0}]," +
                 "\"Rooms\":[{\"type\":\"MossyAntechamber\",\"bonuses\":[],\"EXP\":{\"level\":0,\"currentXP\":" + mossyXP + ",\"nextLevelXP\":255}}," +
                 "{\"type\":\"RustyMines\",\"bonuses\":[],\"EXP\":{\"level\":0,\"currentXP\":0,\"nextLevelXP\":1250}}]," +
                 "\"Enemies\":[{\"type\":\"Warrior\",\"HP\":15,\"itemDrop\":{\"type\":\"BoneShards\",\"dropChance\":5}},{\"type\":\"Archer\",\"HP\":12,\"itemDrop\":{\"type\":\"LeatherBracelet\",\"dropChance\":3}}]," +
                 "\"Inventory\":[{\"type\":\"BoneShards\",\"count\":0,\"price\":{\"type\":\"Bronze\",\"value\":5}},{\"type\":\"LeatherBracelet\",\"count\":0,\"price\":{\"type\":\"Bronze\",\"value\":8}}]," +
-                "\"SharedValues\":[" + sharedValues + "]}"));
+                "\"SharedValues\":[" + sharedValues + "]}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }
@@ -45,11 +44,6 @@ namespace Tests
             }
         }
 
-        static JObject Saved(Game game)
-        {
-            game.Do("quit");
-            return JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
-        }
 
         [Fact]
         public void TheMapShowsEachRoomAndItsInfoRefusesALockedRoomAndPlaysTheChosenOne()
@@ -129,7 +123,7 @@ namespace Tests
             var picked = StateManager.SessionData.items.First(i => i.count > 0);
             Assert.Contains($"text: \"x{picked.count}\"", game.Do("run 0.5", "show SessionInventoryPopup"));
             game.Do("run 40");
-            var saved = Saved(game);
+            var saved = game.Saved();
             Assert.True((int)saved["Inventory"].First(i => (string)i["type"] == picked.type.ToString() || (int)i["type"] == (int)picked.type)["count"] >= picked.count);
         }
     }

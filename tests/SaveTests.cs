@@ -29,12 +29,11 @@ namespace Tests
             return File.ReadAllText(SavePath(game));
         }
 
-        static Game Start(string json) => new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"), json));
 
         [Fact]
         public void ExitSavesAndTheNextStartContinuesToTheHubWithTheSavedCoinsAndParty()
         {
-            using var game = Start(PlayedSave());
+            using var game = Game.FromSave(PlayedSave());
             Assert.Contains("  continueButton\n", game.Do("show MenuPopup"));
             var hub = game.Do("call MenuPopup.ContinueButton", "run 1", "show UpgradePopup");
             Assert.Contains("Value: \"1.23K\"", hub);
@@ -45,7 +44,7 @@ namespace Tests
         [Fact]
         public void ContinueGoesToTheAscensionTreeWhenItIsUnlocked()
         {
-            using var game = Start(PlayedSave(ascensionTreeUnlocked: true));
+            using var game = Game.FromSave(PlayedSave(ascensionTreeUnlocked: true));
             game.Do("call MenuPopup.ContinueButton", "run 1");
             Assert.False(Viewers.IsNull(ViewerType.AscensionTreePopup));
             Assert.True(Viewers.IsNull(ViewerType.UpgradePopup));
@@ -55,7 +54,7 @@ namespace Tests
         [Fact]
         public void AnOlderSaveIsMigratedAndSavedWithTheNewVersion()
         {
-            using var game = Start("{ \"ApplicationVersion\": \"1.0.8\", \"isTutorialDone\": true, \"Party\": [1]," +
+            using var game = Game.FromSave("{ \"ApplicationVersion\": \"1.0.8\", \"isTutorialDone\": true, \"Party\": [1]," +
                                    " \"Heroes\": [ { \"heroType\": 1, \"level\": 4, \"resetCount\": 3, \"blessings\": [] } ] }");
             var saved = JObject.Parse(File.ReadAllText(SavePath(game)));
             Assert.Equal(Application.version, (string)saved["ApplicationVersion"]);
@@ -69,7 +68,7 @@ namespace Tests
         public void ACorruptSaveIsMovedAsideAndAFreshProfileStarts()
         {
             const string corrupt = "{ \"ApplicationVersion\": \"1.1.3\", \"Coins\": [ {";
-            using var game = Start(corrupt);
+            using var game = Game.FromSave(corrupt);
             var backup = Directory.GetFiles(game.SaveFolder, "PlayerData.invalid-*.json").Single();
             Assert.Equal(corrupt, File.ReadAllText(backup));
             var fresh = JObject.Parse(File.ReadAllText(SavePath(game)));
@@ -80,7 +79,7 @@ namespace Tests
         [Fact]
         public void PlayOnAFinishedTutorialAsksFirstExitKeepsTheSaveContinueWipesIt()
         {
-            using var game = Start(PlayedSave());
+            using var game = Game.FromSave(PlayedSave());
             Assert.Contains("Start a new game?", game.Do("call MenuPopup.PlayButton", "run 0.5", "show NewGamePopup"));
             game.Do("call NewGamePopup.Exit", "run 0.5");
             Assert.True(Viewers.IsNull(ViewerType.NewGamePopup));

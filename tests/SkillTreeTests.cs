@@ -11,18 +11,12 @@ namespace Tests
 
         static Game Hub(string skills, long bronze)
         {
-            var game = new Game(folder => File.WriteAllText(Path.Combine(folder, "PlayerData.json"),
-                "{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Skills\":[" + skills +
-                "],\"Coins\":[{\"type\":1,\"value\":" + bronze + "},{\"type\":7,\"value\":0}]}"));
+            var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Skills\":[" + skills +
+                "],\"Coins\":[{\"type\":1,\"value\":" + bronze + "},{\"type\":7,\"value\":0}]}");
             game.Do("call MenuPopup.ContinueButton", "run 1");
             return game;
         }
 
-        static JObject Saved(Game game)
-        {
-            game.Do("quit");
-            return JObject.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "PlayerData.json")));
-        }
 
         [Fact]
         public void BuyingNodesRevealsChildrenAndAPartySlotOpensTheGuildTab()
@@ -37,7 +31,7 @@ namespace Tests
             Assert.Contains("Value: \"75\"", hub);
             Assert.Contains("HeroSlot(Clone)", hub);
             Assert.Contains("GuildTab\n      Text: \"Guild\"", hub);
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Single(save["Party"]);
             Assert.Contains(save["Skills"], s => (int)s["type"] == 500 && (int)s["level"] == 0);
             Assert.Contains(save["Skills"], s => (int)s["type"] == 700 && (bool)s["isRevealed"]);
@@ -48,7 +42,7 @@ namespace Tests
         {
             using var game = Hub("{\"type\":10,\"level\":-1},{\"type\":500,\"level\":0}", 4);
             game.Do(MoreSkeletons, "click", "run 0.1", PartySlot, "click", "run 0.5");
-            var save = Saved(game);
+            var save = game.Saved();
             Assert.Equal(4, (long)save["Coins"][0]["value"]);
             Assert.Equal(-1, (int)save["Skills"][0]["level"]);
             Assert.Equal(0, (int)save["Skills"][1]["level"]);

@@ -113,8 +113,11 @@ namespace UnityEngine
             RunTimers();
             Guard(() => DG.Tweening.DOTween.EngineStep(Time.deltaTime, Time.unscaledDeltaTime));
             RunPhase(1);
+            Guard(UI.LayoutRebuilder.EngineStep);
             Coroutine.Resume(Coroutine.EndOfFrame);
             ProcessDestroys();
+            if (quit)
+                foreach (var g in objects.ToArray()) if (!g.destroyed && !g.isAsset && g.transform.parentT is null) DestroyNow(g);
             Guard(Input.EndFrame);
         }
 
