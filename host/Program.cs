@@ -132,6 +132,11 @@ namespace Host
             var go = transform.gameObject;
             text.Append(' ', depth * 2).Append(go.name);
             if (!go.activeSelf) text.Append(" (hidden)");
+            if (go.GetComponent<SpriteRenderer>() != null && !(transform is RectTransform) && Camera.main is { } camera)
+            {
+                var screen = camera.WorldToScreenPoint(transform.position);
+                text.Append($" @{Mathf.RoundToInt(screen.x)},{Mathf.RoundToInt(screen.y)}");
+            }
             foreach (var label in go.GetComponents<TMPro.TMP_Text>())
                 if (!string.IsNullOrEmpty(label.text)) text.Append(": \"").Append(label.text).Append('"');
             foreach (var slider in go.GetComponents<UnityEngine.UI.Slider>()) text.Append(" [slider ").Append(slider.value).Append(']');
