@@ -68,6 +68,24 @@ namespace Tests
         }
 
         [Fact]
+        public void TheBoughtSecondarySlotTakesLightningAndTheRightButtonCastsItWithItsCooldownReset()
+        {
+            // Second Hand (380) sits at (1280, 860) in the skill tree and the hub's secondary slot at (580, 80); CooldownResetChance (31) is 100.
+            using var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1],\"PlayerAbilities\":[5,1]," +
+                "\"Skills\":[{\"type\":10,\"level\":0},{\"type\":30,\"level\":0},{\"type\":1000,\"level\":0},{\"type\":380,\"level\":-1,\"isRevealed\":true}]," +
+                "\"SharedValues\":[{\"type\":31,\"value\":100}],\"Enemies\":[{\"type\":1,\"HP\":15}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":2,\"value\":20},{\"type\":7,\"value\":0}]}");
+            game.Do("call MenuPopup.ContinueButton", "run 1", "mouse 1280 860", "click", "run 1", "mouse 580 80", "click", "run 0.5", "mouse 340 127", "click", "run 0.5");
+            Assert.Equal(PlayerAbilityType.Lightning, StateManager.PlayerData.SelectedSecondaryPlayerAbility);
+            game.Do("call UpgradePopup.PlayButton", "run 3", "call TutorialPopup.OnButtonClick", "run 6");
+
+            var mob = Object.FindObjectsOfType<Mob>().First(m => m.gameObject.activeInHierarchy && m.currentState != UnitState.Die);
+            game.Do(Screen(mob.transform.position), "click right", "run 0.3", "click right", "run 0.1");
+            Assert.Equal(2, StatisticsExtension.GetAbilityStatistic(PlayerAbilityType.Lightning).UseCount);
+            Assert.True(StatisticsExtension.GetAbilityStatistic(PlayerAbilityType.Lightning).TotalDamageDealt > 0);
+            Assert.Equal(0f, MeteorCooldown);
+        }
+
+        [Fact]
         public void TheAutoUseToggleCastsWithoutAClick()
         {
             using var game = Run();

@@ -69,6 +69,20 @@ namespace Tests
             Assert.Equal(5f, (float)save["AscensionValues"].First(v => (int)v["type"] == 2)["value"]);
             Assert.False((bool)save["AscensionTreeUnlocked"]);
         }
+
+        [Fact]
+        public void AHeroInThePartyFocusesTheBoss()
+        {
+            using var game = Hub("\"AscensionCount\":1,\"RoomType\":8,\"Enemies\":[{\"type\":1,\"HP\":15}],\"Skills\":[{\"type\":10,\"level\":0},{\"type\":660,\"level\":-1}]," +
+                "\"Heroes\":[{\"heroType\":1,\"blessings\":[]}],\"Party\":[1],\"Coins\":[{\"type\":2,\"value\":100},{\"type\":7,\"value\":0}],\"SharedValues\":[{\"type\":2,\"value\":600}]");
+            // The weapon waits in a corner, off the room, so only the hero hurts the boss.
+            game.Do("mouse 960 60", "click", "run 0.3", "mouse 1120 60", "click", "run 0.3", "call UpgradePopup.PlayButton", "run 3", "mouse 5 5", "run 4");
+            var hero = UnityEngine.Object.FindObjectOfType<Hero>();
+            var target = typeof(Hero).GetField("currentTarget", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hero);
+            Assert.Same(BossFightRuntime.Boss, target);
+            Assert.True(BossFightRuntime.Boss.HP < 3000);
+        }
+
             [Fact]
         public void TheTier1BossFightIsQueuedFoughtThroughItsPortalWaveAndWon()
         {

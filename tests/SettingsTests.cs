@@ -66,6 +66,24 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSettingsButtonsOfTheHubAndTheMapAndEscapeOnTheHubOpenTheSettings()
+        {
+            // The hub's and the map's settings buttons sit at (1840, 1020), the hub's map button at (1780, 160).
+            using var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1]," +
+                "\"Skills\":[{\"type\":10,\"level\":0}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":0}]}");
+            game.Do("call MenuPopup.ContinueButton", "run 1");
+            Assert.Contains("languageName", game.Do("mouse 1840 1020", "click", "run 0.5", "show SettingsPopup"));
+            game.Do("key Escape", "run 0.5");
+            Assert.True(Viewers.IsNull(ViewerType.SettingsPopup));
+            game.Do("key Escape", "run 0.5");
+            Assert.False(Viewers.IsNull(ViewerType.SettingsPopup));
+            game.Do("call SettingsPopup.Close", "run 0.5", "mouse 1780 160", "click", "run 2");
+            Assert.Contains("BackButton", game.Do("show RoomSelectionPopup"));
+            game.Do("mouse 1840 1020", "click", "run 0.5");
+            Assert.False(Viewers.IsNull(ViewerType.SettingsPopup));
+        }
+
+        [Fact]
         public void QuitFromTheSettingsSavesAndEndsTheProgram()
         {
             using var game = new Game();
