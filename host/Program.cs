@@ -82,7 +82,8 @@ namespace Host
         }
 
         static Type FindType(string name) =>
-            typeof(GameManager).Assembly.GetType(name) ?? typeof(Object).Assembly.GetTypes().FirstOrDefault(t => t.Name == name);
+            typeof(GameManager).Assembly.GetType(name) ?? typeof(GameManager).Assembly.GetTypes().FirstOrDefault(t => t.Name == name)
+            ?? typeof(Object).Assembly.GetTypes().FirstOrDefault(t => t.Name == name);
 
         static string Call(string target, string[] args)
         {
@@ -132,15 +133,15 @@ namespace Host
             var go = transform.gameObject;
             text.Append(' ', depth * 2).Append(go.name);
             if (!go.activeSelf) text.Append(" (hidden)");
+            foreach (var label in go.GetComponents<TMPro.TMP_Text>())
+                if (!string.IsNullOrEmpty(label.text)) text.Append(": \"").Append(label.text).Append('"');
+            foreach (var slider in go.GetComponents<UnityEngine.UI.Slider>()) text.Append(" [slider ").Append(slider.value).Append(']');
+            foreach (var toggle in go.GetComponents<UnityEngine.UI.Toggle>()) text.Append(toggle.isOn ? " [on]" : " [off]");
             if (go.GetComponent<SpriteRenderer>() != null && !(transform is RectTransform) && Camera.main is { } camera)
             {
                 var screen = camera.WorldToScreenPoint(transform.position);
                 text.Append($" @{Mathf.RoundToInt(screen.x)},{Mathf.RoundToInt(screen.y)}");
             }
-            foreach (var label in go.GetComponents<TMPro.TMP_Text>())
-                if (!string.IsNullOrEmpty(label.text)) text.Append(": \"").Append(label.text).Append('"');
-            foreach (var slider in go.GetComponents<UnityEngine.UI.Slider>()) text.Append(" [slider ").Append(slider.value).Append(']');
-            foreach (var toggle in go.GetComponents<UnityEngine.UI.Toggle>()) text.Append(toggle.isOn ? " [on]" : " [off]");
             text.Append('\n');
             for (int i = 0; i < transform.childCount; i++)
                 Describe(transform.GetChild(i), depth + 1, text);

@@ -41,6 +41,9 @@ namespace Tests
 
         public void Dispose()
         {
+            // A process start clears the game's statics; one test process keeps them, so a boss fight or session left open is closed here.
+            BossFightRuntime.End();
+            StateManager.SessionData = null;
             EngineLoop.Reset();
             Directory.Delete(SaveFolder, true);
         }
