@@ -86,6 +86,22 @@ namespace Tests
         }
 
         [Fact]
+        public void WithTwinAndEchoCastCertainOneMeteorFallsTwiceAndEchoesLightning()
+        {
+            // EchoCastChance (29) and TwinCastChance (30) are 100: the twin meteor follows 0.1 s later, the echo casts the other owned ability at once.
+            using var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1],\"PlayerAbilities\":[5,1]," +
+                "\"SharedValues\":[{\"type\":29,\"value\":100},{\"type\":30,\"value\":100}],\"Enemies\":[{\"type\":1,\"HP\":15}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":0}]}");
+            game.Do("call MenuPopup.ContinueButton", "run 1", "call UpgradePopup.PlayButton", "run 3", "call TutorialPopup.OnButtonClick", "run 6");
+            var mob = Object.FindObjectsOfType<Mob>().First(m => m.gameObject.activeInHierarchy && m.currentState != UnitState.Die);
+            game.Do(Screen(mob.transform.position), "click", "run 0.15");
+            Assert.Equal(2, Object.FindObjectsOfType<MeteorEffect>().Length);
+            game.Do("run 0.7");
+            Assert.Equal(1, StatisticsExtension.GetAbilityStatistic(PlayerAbilityType.Meteor).UseCount);
+            Assert.True(StatisticsExtension.GetAbilityStatistic(PlayerAbilityType.Lightning).TotalDamageDealt > 0);
+            Assert.Equal(0f, StateManager.playerAbilityManager.GetRemainingCooldown(PlayerAbilityType.Lightning));
+        }
+
+        [Fact]
         public void TheAutoUseToggleCastsWithoutAClick()
         {
             using var game = Run();
