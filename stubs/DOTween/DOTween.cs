@@ -79,22 +79,12 @@ namespace DG.Tweening
             return n;
         }
 
-        public static int KillAll(bool complete = false)
-        {
-            var all = tweens.ToArray();
-            foreach (var t in all) if (t.parent == null) t.KillRoot(complete);
-            tweens.Clear();
-            return all.Length;
-        }
-
         // Drops every tween without callbacks (a fresh scene).
         public static void Clear()
         {
             foreach (var t in tweens) { t.active = false; t.isPlaying = false; }
             tweens.Clear();
         }
-
-        public static int TotalActiveTweens() => tweens.FindAll(t => t.active && t.parent == null).Count;
 
         // Called by the engine loop once per frame, after Update and coroutines.
         public static void EngineStep(float deltaTime, float unscaledDeltaTime)

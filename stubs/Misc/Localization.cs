@@ -68,12 +68,9 @@ namespace UnityEngine.Localization
     [Serializable]
     public struct TableEntryReference
     {
-        [SerializeField] long m_KeyId;
         [SerializeField] string m_Key;
         public string Key => m_Key ?? "";
-        public long KeyId => m_KeyId;
         public static implicit operator TableEntryReference(string key) => new TableEntryReference { m_Key = key };
-        public static implicit operator TableEntryReference(long id) => new TableEntryReference { m_KeyId = id };
         public override string ToString() => Key;
     }
 
@@ -83,45 +80,14 @@ namespace UnityEngine.Localization
         [SerializeField] TableReference m_TableReference;
         [SerializeField] TableEntryReference m_TableEntryReference;
 
-        public delegate void ChangeHandler(string value);
-
-        public LocalizedString() { }
-        public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
-        {
-            m_TableReference = tableReference;
-            m_TableEntryReference = entryReference;
-        }
-
-        public TableReference TableReference { get => m_TableReference; set => m_TableReference = value; }
         public TableEntryReference TableEntryReference { get => m_TableEntryReference; set => m_TableEntryReference = value; }
         public IList<object> Arguments { get; set; }
         public bool IsEmpty => string.IsNullOrEmpty(m_TableReference.TableCollectionName) || string.IsNullOrEmpty(m_TableEntryReference.Key);
-
-        public void SetReference(TableReference table, TableEntryReference entry)
-        {
-            m_TableReference = table;
-            m_TableEntryReference = entry;
-            RefreshString();
-        }
 
         public string GetLocalizedString() => GetLocalizedString(Arguments?.ToArray());
 
         public string GetLocalizedString(params object[] arguments)
             => LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference, arguments);
-
-        ChangeHandler stringChanged;
-        public event ChangeHandler StringChanged
-        {
-            add { stringChanged += value; value(GetLocalizedString()); }
-            remove { stringChanged -= value; }
-        }
-
-        public bool RefreshString()
-        {
-            if (stringChanged == null) return false;
-            stringChanged(GetLocalizedString());
-            return true;
-        }
 
         public override string ToString() => $"{m_TableReference}/{m_TableEntryReference}";
     }

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's Grid/GridLayout, BoundsInt and UnityEngine.Tilemaps (Tilemap, tiles, TilemapRenderer).
 using System;
 using System.Collections.Generic;
-using UnityEngine.Tilemaps;
 
 namespace UnityEngine
 {
@@ -10,7 +9,6 @@ namespace UnityEngine
         public Vector3Int position, size;
 
         public BoundsInt(Vector3Int position, Vector3Int size) { this.position = position; this.size = size; }
-        public BoundsInt(int x, int y, int z, int sizeX, int sizeY, int sizeZ) : this(new Vector3Int(x, y, z), new Vector3Int(sizeX, sizeY, sizeZ)) { }
 
         public int x => position.x;
         public int y => position.y;
@@ -23,9 +21,6 @@ namespace UnityEngine
         public int zMax => position.z + size.z;
         public Vector3Int min => position;
         public Vector3Int max => new Vector3Int(xMax, yMax, zMax);
-        public Vector3 center => new Vector3(x + size.x / 2f, y + size.y / 2f, z + size.z / 2f);
-
-        public bool Contains(Vector3Int p) => p.x >= xMin && p.y >= yMin && p.z >= zMin && p.x < xMax && p.y < yMax && p.z < zMax;
 
         public IEnumerable<Vector3Int> allPositionsWithin
         {
@@ -99,11 +94,9 @@ namespace UnityEngine.Tilemaps
 
     public class Tile : TileBase
     {
-        public enum ColliderType { None, Sprite, Grid }
         public Sprite sprite;
         public Color color = Color.white;
         public TileFlags flags = TileFlags.LockColor;
-        public ColliderType colliderType = ColliderType.Sprite;
     }
 
     public class Tilemap : GridLayout
@@ -114,7 +107,6 @@ namespace UnityEngine.Tilemaps
         [SerializeField] Vector3Int boundsMin, boundsSize;
 
         public Color color { get; set; } = Color.white;
-        public Vector3 tileAnchor { get; set; } = new Vector3(0.5f, 0.5f, 0f);
 
         public Grid layoutGrid => GetComponentInParent<Grid>();
         public override Vector3 cellSize { get => layoutGrid != null ? layoutGrid.cellSize : base.cellSize; set => base.cellSize = value; }
@@ -123,7 +115,6 @@ namespace UnityEngine.Tilemaps
         public override CellSwizzle cellSwizzle { get => layoutGrid != null ? layoutGrid.cellSwizzle : base.cellSwizzle; set => base.cellSwizzle = value; }
 
         public BoundsInt cellBounds => new BoundsInt(boundsMin, boundsSize);
-        public Vector3Int origin { get => boundsMin; set => boundsMin = value; }
         public Vector3Int size { get => boundsSize; set => boundsSize = value; }
 
         public Bounds localBounds
@@ -148,11 +139,6 @@ namespace UnityEngine.Tilemaps
             Grow(position);
         }
 
-        public void SetTiles(Vector3Int[] positions, TileBase[] tileArray)
-        {
-            for (int i = 0; i < positions.Length; i++) SetTile(positions[i], tileArray[i]);
-        }
-
         public void SetTilesBlock(BoundsInt position, TileBase[] tileArray)
         {
             int i = 0;
@@ -163,23 +149,8 @@ namespace UnityEngine.Tilemaps
             }
         }
 
-        public TileBase[] GetTilesBlock(BoundsInt bounds)
-        {
-            var list = new List<TileBase>();
-            foreach (var p in bounds.allPositionsWithin) list.Add(GetTile(p));
-            return list.ToArray();
-        }
-
         public TileBase GetTile(Vector3Int position) => tiles.TryGetValue(position, out var t) && t != null ? t : null;
-        public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
         public bool HasTile(Vector3Int position) => GetTile(position) != null;
-        public Sprite GetSprite(Vector3Int position) => (GetTile(position) as Tile)?.sprite;
-
-        public void ClearAllTiles()
-        {
-            tiles.Clear(); cellColors.Clear(); cellFlags.Clear();
-            boundsMin = Vector3Int.zero; boundsSize = Vector3Int.zero;
-        }
 
         public void CompressBounds()
         {
@@ -203,26 +174,6 @@ namespace UnityEngine.Tilemaps
             mx = new Vector3Int(Math.Max(mx.x, p.x + 1), Math.Max(mx.y, p.y + 1), Math.Max(mx.z, p.z + 1));
             boundsMin = mn;
             boundsSize = new Vector3Int(mx.x - mn.x, mx.y - mn.y, mx.z - mn.z);
-        }
-
-        public void SetTileFlags(Vector3Int position, TileFlags flags) { if (HasTile(position)) cellFlags[position] = flags; }
-        public TileFlags GetTileFlags(Vector3Int position) => cellFlags.TryGetValue(position, out var f) ? f : TileFlags.None;
-
-        public void SetColor(Vector3Int position, Color c)
-        {
-            if (HasTile(position) && (GetTileFlags(position) & TileFlags.LockColor) == 0) cellColors[position] = c;
-        }
-
-        public Color GetColor(Vector3Int position) => cellColors.TryGetValue(position, out var c) ? c : Color.white;
-
-        public void RefreshTile(Vector3Int position) { }
-        public void RefreshAllTiles() { }
-
-        public int GetUsedTilesCount()
-        {
-            var set = new HashSet<TileBase>();
-            foreach (var t in tiles.Values) set.Add(t);
-            return set.Count;
         }
     }
 

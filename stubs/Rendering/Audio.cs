@@ -6,12 +6,6 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; set; } = 1f;
-        public int frequency { get; set; } = 44100;
-        public int channels { get; set; } = 2;
-        public int samples => (int)(length * frequency);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
     }
 
     public class AudioSource : Behaviour
@@ -20,11 +14,9 @@ namespace UnityEngine
         public float volume { get => vol; set => vol = Mathf.Clamp01(value); }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public int priority { get; set; } = 128;
-        public bool ignoreListenerPause { get; set; }
 
         float vol = 1f;
         bool playing, paused;
@@ -64,14 +56,6 @@ namespace UnityEngine
         }
 
         public void Stop() { playing = false; paused = false; oneShotEnd = float.NegativeInfinity; startTime = Now; }
-        public void Pause() { if (!paused && isPlaying) { paused = true; pausedAt = Now; } }
-        public void UnPause() { if (paused) { startTime += Now - pausedAt; paused = false; } }
-
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
-        {
-            if (oneShot == null) return;
-            oneShotEnd = Math.Max(oneShotEnd, Now + oneShot.length / Rate);
-        }
 
         void OnEnable()
         {

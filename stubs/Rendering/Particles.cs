@@ -21,9 +21,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax, curveMultiplier;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
-            public float constant { get => constantMax; set { constantMin = constantMax = value; } }
-            public float Evaluate(float time) => mode == ParticleSystemCurveMode.TwoConstants ? Mathf.Lerp(constantMin, constantMax, 0.5f) : constantMax;
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -32,8 +29,6 @@ namespace UnityEngine
             public ParticleSystemGradientMode mode;
             public Color colorMin, colorMax;
             public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
-            public Color color { get => colorMax; set { colorMin = colorMax = value; } }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
@@ -43,17 +38,10 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public float duration { get => ps.duration; set => ps.duration = value; }
             public bool loop { get => ps.loop; set => ps.loop = value; }
-            public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
             public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
-            public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
-            public MinMaxCurve startDelay { get => ps.startDelay; set => ps.startDelay = value; }
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
             public ParticleSystemStopAction stopAction { get => ps.stopAction; set => ps.stopAction = value; }
             public ParticleSystemCullingMode cullingMode { get => ps.cullingMode; set => ps.cullingMode = value; }
-            public float simulationSpeed { get => ps.simulationSpeed; set => ps.simulationSpeed = value; }
-            public bool useUnscaledTime { get => ps.useUnscaledTime; set => ps.useUnscaledTime = value; }
-            public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
 
         public struct EmissionModule
@@ -64,22 +52,14 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
         }
 
-        public struct EmitParams
-        {
-            public Vector3 position;
-            public Color32 startColor;
-            public float startSize, startLifetime;
-        }
-
         static readonly HashSet<ParticleSystem> running = new HashSet<ParticleSystem>();
 
-        float duration = 5f, simulationSpeed = 1f;
-        bool loop = true, playOnAwake = true, useUnscaledTime, emissionEnabled = true;
-        MinMaxCurve startLifetime = 5f, startSize = 1f, startSpeed = 5f, startDelay = 0f, rateOverTime = 10f;
+        float duration = 5f;
+        bool loop = true, useUnscaledTime, emissionEnabled = true;
+        MinMaxCurve startLifetime = 5f, rateOverTime = 10f;
         MinMaxGradient startColor = Color.white;
         ParticleSystemStopAction stopAction;
         ParticleSystemCullingMode cullingMode;
-        int maxParticles = 1000;
 
         bool playing, paused, emittingStopped;
         float startTime, stopTime, pauseTime;
@@ -103,22 +83,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying => playing && !emittingStopped && Clock < EndTime;
-        public bool isEmitting => playing && !paused && Clock < EmitEnd;
-        public bool isPaused => paused;
-        public bool isStopped => !playing || Clock >= EndTime;
-        public float time { get => playing ? Math.Min(Clock - startTime, duration) : 0f; set => startTime = Clock - value; }
-
-        public int particleCount
-        {
-            get
-            {
-                if (!playing) return 0;
-                float now = Clock, from = Math.Max(startTime, now - Lifetime), to = Math.Min(now, EmitEnd);
-                int count = emissionEnabled && to > from ? (int)(rateOverTime.constantMax * (to - from)) : 0;
-                foreach (float d in burstDeaths) if (d > now) count++;
-                return Math.Min(count, maxParticles);
-            }
-        }
 
         List<ParticleSystem> Targets(bool withChildren)
         {
@@ -149,12 +113,6 @@ namespace UnityEngine
             }
         }
 
-        public void Pause(bool withChildren = true)
-        {
-            foreach (var ps in Targets(withChildren))
-                if (ps.playing && !ps.paused) { ps.paused = true; ps.pauseTime = ps.Now; }
-        }
-
         public void Clear(bool withChildren = true)
         {
             foreach (var ps in Targets(withChildren)) ps.ClearOne();
@@ -166,26 +124,6 @@ namespace UnityEngine
             if (!playing) return;
             if (emittingStopped) { stopTime = startTime = Clock - Lifetime; }
             else startTime = Clock;
-        }
-
-        public void Emit(int count)
-        {
-            float death = Now + Lifetime;
-            for (int i = 0; i < count; i++) burstDeaths.Add(death);
-            if (!playing) { playing = true; emittingStopped = true; startTime = stopTime = Now - Lifetime; }
-            running.Add(this);
-        }
-
-        public void Emit(EmitParams emitParams, int count) => Emit(count);
-
-        public void Simulate(float t, bool withChildren = true, bool restart = true)
-        {
-            foreach (var ps in Targets(withChildren))
-            {
-                if (restart || !ps.playing) { ps.playing = true; ps.emittingStopped = false; running.Add(ps); ps.startTime = ps.Now - t; }
-                else ps.startTime -= t;
-                ps.paused = true; ps.pauseTime = ps.Now;
-            }
         }
 
         internal static void EngineTick()

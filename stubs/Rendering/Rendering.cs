@@ -1,11 +1,9 @@
 // Stand-in for UnityEngine's renderers, materials, shaders, TextMesh and Animator: they keep the values set on them; nothing is drawn.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
 
     public class Shader : Object
     {
@@ -34,25 +32,10 @@ namespace UnityEngine
         internal Dictionary<int, object> values = new Dictionary<int, object>();
 
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
-
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => values[id] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => Get(id, 0f);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int id) => (int)GetFloat(id);
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => values[id] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public virtual Color GetColor(int id) => Get(id, default(Color));
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int id, Vector4 value) => values[id] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int id) => Get(id, default(Vector4));
-        public bool HasProperty(string name) => true;
-        public bool HasProperty(int id) => true;
     }
 
     public class Material : Object
@@ -77,33 +60,12 @@ namespace UnityEngine
             keywords = new HashSet<string>(source.keywords);
             renderQueue = source.renderQueue;
         }
-
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
-        public void SetFloat(string name, float value) => store.SetFloat(name, value);
-        public void SetFloat(int id, float value) => store.SetFloat(id, value);
-        public float GetFloat(string name) => store.GetFloat(name);
-        public float GetFloat(int id) => store.GetFloat(id);
-        public void SetInt(string name, int value) => store.SetInt(name, value);
-        public int GetInt(string name) => store.GetInt(name);
-        public void SetColor(string name, Color value) => store.SetColor(name, value);
         public void SetColor(int id, Color value) => store.SetColor(id, value);
-        public Color GetColor(string name) => store.GetColor(name);
         public Color GetColor(int id) => store.GetColor(id);
-        public void SetVector(string name, Vector4 value) => store.SetVector(name, value);
-        public void SetVector(int id, Vector4 value) => store.SetVector(id, value);
-        public Vector4 GetVector(string name) => store.GetVector(name);
-        public Vector4 GetVector(int id) => store.GetVector(id);
-        public bool HasProperty(string name) => true;
-        public bool HasProperty(int id) => true;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock : ShaderPropertyStore
     {
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) => values = new Dictionary<int, object>(other.values);
     }
@@ -119,10 +81,8 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material sharedMaterial { get => sharedMats.Length > 0 ? sharedMats[0] : null; set { sharedMats = new[] { value }; instanced = false; } }
-        public Material[] sharedMaterials { get => (Material[])sharedMats.Clone(); set { sharedMats = (Material[])value.Clone(); instanced = false; } }
 
         public Material material
         {
@@ -146,7 +106,6 @@ namespace UnityEngine
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
-        public bool HasPropertyBlock() => !block.isEmpty;
     }
 
     public struct SortingLayer
@@ -165,8 +124,6 @@ namespace UnityEngine
         }
 
         public static string IDToName(int id) => id >= 0 && id < names.Count ? names[id] : null;
-        public static int GetLayerValueFromID(int id) => id;
-        public static int GetLayerValueFromName(string name) => NameToID(name);
     }
 
     public class SpriteRenderer : Renderer
@@ -174,9 +131,7 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
-        public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
         Vector2 explicitSize;
         public Vector2 size
         {

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Rendering (Volume, VolumeProfile) and URP 2D (Light2D, PixelPerfectCamera): they keep the values set on them; nothing is drawn.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
@@ -13,15 +12,6 @@ namespace UnityEngine.Rendering
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
 
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (var c in components)
-                if (c is T t) { component = t; return true; }
-            component = null;
-            return false;
-        }
-
-
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
             var c = ScriptableObject.CreateInstance<T>();
@@ -32,7 +22,6 @@ namespace UnityEngine.Rendering
 
     public class Volume : MonoBehaviour
     {
-        public bool isGlobal = true;
         public float weight = 1f;
         public float priority;
         public VolumeProfile sharedProfile;
@@ -43,7 +32,6 @@ namespace UnityEngine.Rendering
             get => instanceProfile != null ? instanceProfile : sharedProfile;
             set => instanceProfile = value;
         }
-
     }
 }
 
@@ -51,14 +39,8 @@ namespace UnityEngine.Rendering.Universal
 {
     public class Light2D : MonoBehaviour
     {
-        public enum LightType { Parametric = 0, Freeform = 1, Sprite = 2, Point = 3, Global = 4 }
-
-        public LightType lightType = LightType.Point;
         public float intensity = 1f;
         public Color color = Color.white;
-        public float pointLightOuterRadius = 1f;
-        public float pointLightInnerRadius;
-        public float falloffIntensity = 0.5f;
     }
 }
 
@@ -66,8 +48,5 @@ namespace UnityEngine.Experimental.Rendering.Universal
 {
     public class PixelPerfectCamera : MonoBehaviour
     {
-        public int assetsPPU = 100;
-        public int refResolutionX = 320;
-        public int refResolutionY = 180;
     }
 }

@@ -164,7 +164,6 @@ namespace TMPro
         {
             public string text;
             public OptionData() { }
-            public OptionData(string text) { this.text = text; }
         }
 
         [SerializeField] private List<OptionData> m_Options = new List<OptionData>();

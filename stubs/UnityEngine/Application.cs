@@ -10,8 +10,6 @@ namespace UnityEngine
 
         public static string version => "1.1.3";
         public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
         public static string dataPath => Directory.GetCurrentDirectory();
 
         public static string persistentDataPath
@@ -35,13 +33,11 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Console.WriteLine(message);
-        public static void Log(object message, Object context) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogWarning(object message, Object context) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogError(object message, Object context) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
-        public static void LogException(Exception exception, Object context) => Console.WriteLine("Exception: " + exception);
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -58,7 +54,6 @@ namespace UnityEngine
 
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
 
         public static bool fullScreen
@@ -68,13 +63,6 @@ namespace UnityEngine
         }
 
         public static Resolution currentResolution => fullScreen ? new Resolution { width = width, height = height } : desktop;
-
-        public static Resolution[] resolutions => new[]
-        {
-            new Resolution { width = 1280, height = 720 },
-            new Resolution { width = 1600, height = 900 },
-            new Resolution { width = 1920, height = 1080 },
-        };
 
         public static void SetResolution(int width, int height, bool fullscreen)
         {

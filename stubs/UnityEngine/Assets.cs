@@ -19,7 +19,6 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; } = new Texture2D(100, 100);
         public Rect rect { get; private set; } = new Rect(0f, 0f, 100f, 100f);
         public Vector2 pivot { get; private set; } = new Vector2(50f, 50f);
         public float pixelsPerUnit { get; private set; } = 100f;
@@ -33,14 +32,5 @@ namespace UnityEngine
                 return new Bounds(new Vector3(w * 0.5f - px, h * 0.5f - py, 0f), new Vector3(w, h, 0f));
             }
         }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
-            };
     }
 }

@@ -34,31 +34,6 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double end = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (end < 0) end = Time.ut + waitTime;
-                if (Time.ut + 1e-6 < end) return true;
-                end = -1;
-                return false;
-            }
-        }
-        public override void Reset() { end = -1; }
-    }
-
     public sealed partial class Coroutine : YieldInstruction
     {
         internal const int Frame = 0, Seconds = 1, EndOfFrame = 2, Fixed = 3, Custom = 4, Instruction = 5, Routine = 6;
@@ -91,12 +66,6 @@ namespace UnityEngine
         }
 
         internal static void Stop(Coroutine c) { if (c != null && !c.done) c.End(); }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            if (routine == null || owner.routines == 0) return;
-            foreach (var c in all.ToArray()) if (!c.done && ReferenceEquals(c.owner, owner) && ReferenceEquals(c.root, routine)) c.End();
-        }
 
         internal static void StopAll(MonoBehaviour owner)
         {

@@ -25,9 +25,7 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => buttonsHeld.Contains(button);
         public static bool GetMouseButtonDown(int button) => buttonsDown.Contains(button);
         public static bool GetMouseButtonUp(int button) => buttonsUp.Contains(button);
-        public static bool GetKey(KeyCode key) => keysHeld.Contains(key);
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => keysUp.Contains(key);
 
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
         public static void SetScroll(Vector2 delta) => mouseScrollDelta = delta;

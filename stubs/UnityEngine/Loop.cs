@@ -11,18 +11,10 @@ namespace UnityEngine
         internal static double t, ut, ft;
         static float scale = 1f;
         public static float time => (float)t;
-        public static double timeAsDouble => t;
         public static float unscaledTime => (float)ut;
-        public static double unscaledTimeAsDouble => ut;
-        public static float realtimeSinceStartup => (float)ut;
-        public static double realtimeSinceStartupAsDouble => ut;
-        public static float timeSinceLevelLoad => (float)t;
-        public static float fixedTime => (float)ft;
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime => scale > 0f ? EngineLoop.FrameDuration * scale : EngineLoop.FrameDuration;
-        public static float fixedUnscaledDeltaTime => EngineLoop.FrameDuration;
         public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
         public static int frameCount { get; internal set; }
     }
@@ -58,16 +50,6 @@ namespace UnityEngine
             {
                 if (value && !quit) { quit = true; SendToAll("OnApplicationQuit"); }
                 quit = value;
-            }
-        }
-
-        public static List<GameObject> RootObjects
-        {
-            get
-            {
-                var l = new List<GameObject>();
-                foreach (var g in objects) if (!g.destroyed && !g.isAsset && g.transform.parentT is null) l.Add(g);
-                return l;
             }
         }
 
@@ -280,15 +262,6 @@ namespace UnityEngine
             return g;
         }
 
-        public static void MarkPrefab(GameObject g)
-        {
-            g.transform.SetParent(null, false);
-            g.isAsset = true;
-            g.RefreshActive();
-        }
-
-        public static bool IsPrefab(GameObject g) => g.transform.root.go.isAsset;
-
         // --- finding ---
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
@@ -348,9 +321,6 @@ namespace UnityEngine
 
         internal static void CancelInvoke(MonoBehaviour owner, string method)
             => timers.RemoveAll(x => ReferenceEquals(x.owner, owner) && (method == null || x.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => timers.Exists(x => ReferenceEquals(x.owner, owner) && (method == null || x.method == method));
 
         static void RunTimers()
         {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
     public enum Space { World, Self }
 
     public partial class Object
@@ -22,8 +21,6 @@ namespace UnityEngine
             get => this is Component c && c.go is not null ? c.go.objName : objName;
             set { if (this is Component c && c.go is not null) c.go.objName = value; else objName = value; }
         }
-
-        public int GetInstanceID() => id;
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override string ToString() => destroyed ? "null" : $"{name} ({GetType().FullName})";
@@ -35,9 +32,7 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Dead(o);
 
         public static void Destroy(Object obj) => EngineLoop.QueueDestroy(obj, 0f);
-        public static void Destroy(Object obj, float t) => EngineLoop.QueueDestroy(obj, t);
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiator.Clone(original, null, false, null, default);
@@ -45,19 +40,12 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiator.Clone(original, parent, worldPositionStays, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiator.Clone(original, null, false, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiator.Clone(original, parent, false, position, rotation);
-        public static Object Instantiate(Object original) => Instantiator.Clone(original, null, false, null, default);
-        public static Object Instantiate(Object original, Transform parent) => Instantiator.Clone(original, parent, false, null, default);
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) => Instantiator.Clone(original, parent, worldPositionStays, null, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiator.Clone(original, null, false, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Instantiator.Clone(original, parent, false, position, rotation);
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
         public static Object FindObjectOfType(Type type, bool includeInactive) { foreach (var o in EngineLoop.FindAll(type, includeInactive)) return o; return null; }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { var l = new List<T>(); foreach (var o in EngineLoop.FindAll(typeof(T), includeInactive)) l.Add((T)o); return l.ToArray(); }
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => new List<Object>(EngineLoop.FindAll(type, includeInactive)).ToArray();
     }
 
@@ -88,7 +76,6 @@ namespace UnityEngine
         }
 
         public void SetActive(bool value) { if (self == value) return; self = value; RefreshActive(); }
-        public bool CompareTag(string t) => tag == t;
 
         internal void RefreshActive()
         {
@@ -153,32 +140,16 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in comps) if (c is T t) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in comps) if (type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in comps) if (c.GetType().Name == type) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); foreach (var c in comps) if (c is T t) l.Add(t); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in comps) if (c is T t) results.Add(t); }
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); foreach (var c in comps) if (type.IsInstanceOfType(c)) l.Add(c); return l.ToArray(); }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(transform, includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { var l = new List<Component>(); Collect(transform, includeInactive, type, l, true); return l.Count > 0 ? l[0] : null; }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); CollectT(transform, includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); CollectT(transform, includeInactive, results); }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = transform; t is not null; t = t.parentT)
                 if (includeInactive || t.go.activeH) { var c = t.go.GetComponent<T>(); if (c != null) return c; }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (var t = transform; t is not null; t = t.parentT)
-                if (includeInactive || t.go.activeH) foreach (var c in t.go.comps) if (c is T x) l.Add(x);
-            return l.ToArray();
         }
 
         static T InChildren<T>(Transform t, bool inc)
@@ -210,26 +181,15 @@ namespace UnityEngine
         internal virtual bool IsEnabled => true;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public Component GetComponent(string type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => go.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -245,14 +205,8 @@ namespace UnityEngine
         internal int routines;
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => Coroutine.Stop(routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutine.Stop(this, routine);
         public void StopAllCoroutines() => Coroutine.StopAll(this);
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => EngineLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object
@@ -291,7 +245,6 @@ namespace UnityEngine
             get => parentT is null ? lrot : LoopMath.Mul(parentT.rotation, lrot);
             set => lrot = parentT is null ? value : LoopMath.Mul(LoopMath.Inverse(parentT.rotation), value);
         }
-        public Vector3 eulerAngles { get => LoopMath.ToEuler(rotation); set => rotation = LoopMath.FromEuler(value); }
         public Vector3 lossyScale => parentT is null ? lscale : LoopMath.Mul(parentT.lossyScale, lscale);
         public Vector3 right => LoopMath.Rotate(rotation, new Vector3(1f, 0f, 0f));
         public Vector3 up => LoopMath.Rotate(rotation, new Vector3(0f, 1f, 0f));
@@ -317,8 +270,6 @@ namespace UnityEngine
             var q = parentT is null ? v : parentT.InverseTransformVector(v);
             return LoopMath.Div(LoopMath.Rotate(LoopMath.Inverse(lrot), q), lscale);
         }
-        public Vector3 TransformDirection(Vector3 d) => LoopMath.Rotate(rotation, d);
-        public Vector3 InverseTransformDirection(Vector3 d) => LoopMath.Rotate(LoopMath.Inverse(rotation), d);
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT is not null) t = t.parentT; return t; } }
@@ -363,7 +314,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var ch in children.ToArray()) ch.SetParent(null); }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 
@@ -379,7 +329,6 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get => aPos; set => aPos = value; }
         public Vector2 sizeDelta { get => size; set => size = value; }
         public Vector2 pivot { get => piv; set => piv = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(aPos.x, aPos.y, lpos.z); set { aPos = new Vector2(value.x, value.y); lpos.z = value.z; } }
 
         void ParentRect(out float px, out float py, out float pw, out float ph)
         {
