@@ -5,31 +5,20 @@ namespace UnityEngine
 {
     internal static class LoopMath
     {
-        public static Vector3 Add(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 Sub(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 Mul(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
-        public static Quaternion Q(float x, float y, float z, float w) { Quaternion q = default; q.x = x; q.y = y; q.z = z; q.w = w; return q; }
-        public static Quaternion Identity => Q(0, 0, 0, 1);
-        static Quaternion Fix(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Identity : q;
+        static Quaternion Fix(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Quaternion.identity : q;
 
-        public static Quaternion Mul(Quaternion a, Quaternion b)
-        {
-            a = Fix(a); b = Fix(b);
-            return Q(a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-                     a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
-                     a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
-                     a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-        }
+        public static Quaternion Mul(Quaternion a, Quaternion b) => Fix(a) * Fix(b);
 
         public static Quaternion Inverse(Quaternion q)
         {
             q = Fix(q);
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
-            return Q(-q.x / n, -q.y / n, -q.z / n, q.w / n);
+            return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
         public static Vector3 Rotate(Quaternion q, Vector3 v)
@@ -41,15 +30,7 @@ namespace UnityEngine
             return new Vector3(v.x + q.w * t.x + c.x, v.y + q.w * t.y + c.y, v.z + q.w * t.z + c.z);
         }
 
-        // Unity's order: about z, then x, then y.
-        public static Quaternion FromEuler(Vector3 e)
-        {
-            const float h = (float)(Math.PI / 360.0);
-            Quaternion qx = Q(MathF.Sin(e.x * h), 0, 0, MathF.Cos(e.x * h));
-            Quaternion qy = Q(0, MathF.Sin(e.y * h), 0, MathF.Cos(e.y * h));
-            Quaternion qz = Q(0, 0, MathF.Sin(e.z * h), MathF.Cos(e.z * h));
-            return Mul(Mul(qy, qx), qz);
-        }
+        public static Quaternion FromEuler(Vector3 e) => Quaternion.Euler(e.x, e.y, e.z);
 
         public static Vector3 ToEuler(Quaternion q)
         {

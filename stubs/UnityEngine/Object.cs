@@ -227,7 +227,7 @@ namespace UnityEngine
         internal Transform parentT;
         internal List<Transform> children = new List<Transform>();
         internal Vector3 lpos;
-        internal Quaternion lrot = LoopMath.Identity;
+        internal Quaternion lrot = Quaternion.identity;
         internal Vector3 lscale = new Vector3(1f, 1f, 1f);
 
         internal virtual Vector3 LocalPos { get => lpos; set => lpos = value; }
@@ -252,13 +252,13 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            var q = LoopMath.Add(LocalPos, LoopMath.Rotate(lrot, LoopMath.Mul(lscale, p)));
+            var q = LocalPos + LoopMath.Rotate(lrot, LoopMath.Mul(lscale, p));
             return parentT is null ? q : parentT.TransformPoint(q);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = parentT is null ? p : parentT.InverseTransformPoint(p);
-            return LoopMath.Div(LoopMath.Rotate(LoopMath.Inverse(lrot), LoopMath.Sub(q, LocalPos)), lscale);
+            return LoopMath.Div(LoopMath.Rotate(LoopMath.Inverse(lrot), q - LocalPos), lscale);
         }
         public Vector3 TransformVector(Vector3 v)
         {
