@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using Utils.Extensions;
+using Unity.VisualScripting;
 
 /// <summary>
 /// Plays directional frame animations for a guild hero. Non-looping clips fall back to the last

@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using Utils.Extensions;
+using Unity.VisualScripting;
 
 [System.Serializable]
 public class HeroSpriteAnimationData

@@ -247,13 +247,13 @@ public sealed class SteamAchievementTracker : MonoBehaviour
     }
 
     /// <summary>
-    /// Steam stats are ints: larger totals are held at int.MaxValue, and an unchanged value is not
-    /// set again.
+    /// Steam stats are ints: larger totals are held at int.MaxValue. The stats are lifetime, so a
+    /// value is only ever raised.
     /// </summary>
     private static void SetStat(string id, long value)
     {
         int stat = (int)Math.Min(value, int.MaxValue);
-        if (SteamUserStats.GetStat(id, out int current) && current == stat) { return; }
+        if (SteamUserStats.GetStat(id, out int current) && current >= stat) { return; }
         SteamUserStats.SetStat(id, stat);
     }
 }

@@ -30,7 +30,7 @@ public static class TestEnvironmentService
         // player's language, display and audio choices instead of the defaults a new profile would
         // carry.
         SettingsData settingsCopy = CloneSettings(StateManager.PlayerData?.settingsData);
-        // A missing session profile forces a fresh one even when CurrentProgress was requested,
+        // A missing session profile forces a fresh one even when CurrentSave was requested,
         // because every unlock step below writes into playerData and needs a non-null target.
         bool shouldCreateFreshProfile = options.profile == TestEnvironmentProfile.FreshSandbox || StateManager.PlayerData == null;
         PlayerData playerData = shouldCreateFreshProfile ? CreateFreshPlayerData(settingsCopy) : StateManager.PlayerData;

@@ -52,5 +52,17 @@ namespace Tests
             Assert.DoesNotContain("ACH_UNLOCK_ROOM_RUSTY_MINES", log);
             Assert.Contains("Steam: stat STAT_SKILL_PURCHASES = 1", log);
         }
+
+        [Fact]
+        public void ANewGameLeavesTheLifetimeStatsWhereTheyWere()
+        {
+            SteamUserStats.ResetAllStats(true);
+            SteamUserStats.SetStat(SteamStatIds.SessionsPlayed, 3);
+            using var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1]}");
+            game.Do("call MenuPopup.PlayButton", "run 0.5", "call NewGamePopup.Continue", "run 2");
+            Assert.False(StateManager.PlayerData.isTutorialDone);
+            Assert.True(SteamUserStats.GetStat(SteamStatIds.SessionsPlayed, out int sessions));
+            Assert.Equal(3, sessions);
+        }
     }
 }

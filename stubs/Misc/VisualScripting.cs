@@ -1,4 +1,4 @@
-// Stand-in for Unity.VisualScripting: the one helper the game calls (ComponentHolderProtocol.GetComponent).
+// Stand-in for Unity.VisualScripting: the two helpers the game calls (ComponentHolderProtocol.GetComponent, StringUtility.NullIfEmpty).
 namespace Unity.VisualScripting
 {
     public static class ComponentHolderProtocol
@@ -9,5 +9,10 @@ namespace Unity.VisualScripting
             UnityEngine.Component c => c.GetComponent<T>(),
             _ => default
         };
+    }
+
+    public static class StringUtility
+    {
+        public static string NullIfEmpty(this string s) => string.IsNullOrEmpty(s) ? null : s;
     }
 }

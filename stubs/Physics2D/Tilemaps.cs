@@ -10,9 +10,6 @@ namespace UnityEngine
 
         public BoundsInt(Vector3Int position, Vector3Int size) { this.position = position; this.size = size; }
 
-        public int x => position.x;
-        public int y => position.y;
-        public int z => position.z;
         public int xMin => position.x;
         public int yMin => position.y;
         public int zMin => position.z;
@@ -115,7 +112,6 @@ namespace UnityEngine.Tilemaps
         public override CellSwizzle cellSwizzle { get => layoutGrid != null ? layoutGrid.cellSwizzle : base.cellSwizzle; set => base.cellSwizzle = value; }
 
         public BoundsInt cellBounds => new BoundsInt(boundsMin, boundsSize);
-        public Vector3Int size { get => boundsSize; set => boundsSize = value; }
 
         public Bounds localBounds
         {

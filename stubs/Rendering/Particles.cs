@@ -48,14 +48,13 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
         }
 
         static readonly HashSet<ParticleSystem> running = new HashSet<ParticleSystem>();
 
         float duration = 5f;
-        bool loop = true, useUnscaledTime, emissionEnabled = true;
+        bool loop = true, useUnscaledTime;
         MinMaxCurve startLifetime = 5f, rateOverTime = 10f;
         MinMaxGradient startColor = Color.white;
         ParticleSystemStopAction stopAction;

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-
     public class Shader : Object
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
 
         public static int PropertyToID(string name)
         {
@@ -17,12 +14,6 @@ namespace UnityEngine
                 if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
                 return id;
             }
-        }
-
-        public static Shader Find(string name)
-        {
-            if (!shaders.TryGetValue(name, out var s)) shaders[name] = s = new Shader { name = name };
-            return s;
         }
     }
 
@@ -41,7 +32,6 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Store store = new Store();
-        readonly HashSet<string> keywords = new HashSet<string>();
 
         sealed class Store : ShaderPropertyStore
         {
@@ -49,17 +39,8 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            store.values = new Dictionary<int, object>(source.store.values);
-            keywords = new HashSet<string>(source.keywords);
-            renderQueue = source.renderQueue;
-        }
         public void SetColor(int id, Color value) => store.SetColor(id, value);
         public Color GetColor(int id) => store.GetColor(id);
     }
@@ -72,31 +53,13 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        Material[] sharedMats = new Material[1];
-        bool instanced;
         MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
-
-        public Material sharedMaterial { get => sharedMats.Length > 0 ? sharedMats[0] : null; set { sharedMats = new[] { value }; instanced = false; } }
-
-        public Material material
-        {
-            get
-            {
-                if (!instanced && sharedMaterial != null)
-                {
-                    sharedMats[0] = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                    instanced = true;
-                }
-                return sharedMaterial;
-            }
-            set { sharedMats = new[] { value }; instanced = true; }
-        }
+        public string sortingLayerName { get; set; }
+        public Material material { get; set; }
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
@@ -108,36 +71,11 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
     }
 
-    public struct SortingLayer
-    {
-        static readonly List<string> names = new List<string> { "Default" };
-
-        public int id;
-        public string name => IDToName(id);
-
-        public static int NameToID(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return 0;
-            int i = names.IndexOf(name);
-            if (i < 0) { names.Add(name); i = names.Count - 1; }
-            return i;
-        }
-
-        public static string IDToName(int id) => id >= 0 && id < names.Count ? names[id] : null;
-    }
-
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
-        Vector2 explicitSize;
-        public Vector2 size
-        {
-            get => drawMode != SpriteDrawMode.Simple || sprite == null ? explicitSize : (Vector2)sprite.bounds.size;
-            set => explicitSize = value;
-        }
 
         public override Bounds bounds
         {
@@ -145,7 +83,7 @@ namespace UnityEngine
             {
                 if (sprite == null) return new Bounds(transform.position, Vector3.zero);
                 Bounds local = sprite.bounds;
-                Vector3 s = transform.lossyScale, sz = drawMode == SpriteDrawMode.Simple ? local.size : (Vector3)explicitSize;
+                Vector3 s = transform.lossyScale, sz = local.size;
                 return new Bounds(transform.TransformPoint(local.center), new Vector3(Mathf.Abs(sz.x * s.x), Mathf.Abs(sz.y * s.y), Mathf.Abs(sz.z * s.z)));
             }
         }

@@ -1,29 +1,13 @@
 // Stand-in for UnityEngine.Rendering (Volume, VolumeProfile) and URP 2D (Light2D, PixelPerfectCamera): they keep the values set on them; nothing is drawn.
-using System.Collections.Generic;
-
 namespace UnityEngine.Rendering
 {
-    public class VolumeComponent : ScriptableObject
-    {
-        public bool active = true;
-    }
-
     public class VolumeProfile : ScriptableObject
     {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
-
-        public T Add<T>(bool overrides = false) where T : VolumeComponent
-        {
-            var c = ScriptableObject.CreateInstance<T>();
-            components.Add(c);
-            return c;
-        }
     }
 
     public class Volume : MonoBehaviour
     {
         public float weight = 1f;
-        public float priority;
         public VolumeProfile sharedProfile;
         VolumeProfile instanceProfile;
 

@@ -3,17 +3,11 @@ namespace UnityEngine
 {
     public class Texture2D : Object
     {
-        public int width { get; }
-        public int height { get; }
-        public Texture2D() : this(1, 1) { }
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
     }
 
     public class TextAsset : Object
     {
-        public string text { get; }
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { this.text = text; }
+        public string text { get; } = "";
         public override string ToString() => text;
     }
 

@@ -55,7 +55,7 @@ namespace UnityEngine
         {
             var sg = st.go;
             var g = new GameObject(sg.objName, true, st is RectTransform);
-            g.self = sg.self; g.layer = sg.layer; g.tag = sg.tag; g.hideFlags = sg.hideFlags;
+            g.self = sg.self; g.layer = sg.layer; g.tag = sg.tag;
             map[sg] = g;
             var t = g.transform;
             map[st] = t;

@@ -12,7 +12,6 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
         public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
         public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
         public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum Space { World, Self }
 
     public partial class Object
     {
@@ -14,7 +12,6 @@ namespace UnityEngine
         int id = ++nextId;
         internal string objName = "";
         internal bool destroyed;
-        public HideFlags hideFlags { get; set; }
 
         public string name
         {
@@ -163,11 +160,6 @@ namespace UnityEngine
             if (inc || t.go.activeH) foreach (var c in t.go.comps) if (c is T x) l.Add(x);
             foreach (var ch in t.children) CollectT(ch, inc, l);
         }
-        static void Collect(Transform t, bool inc, Type type, List<Component> l, bool first)
-        {
-            if (inc || t.go.activeH) foreach (var c in t.go.comps) if (type.IsInstanceOfType(c)) { l.Add(c); if (first) return; }
-            foreach (var ch in t.children) { Collect(ch, inc, type, l, first); if (first && l.Count > 0) return; }
-        }
     }
 
     public partial class Component : Object
@@ -246,8 +238,6 @@ namespace UnityEngine
             set => lrot = parentT is null ? value : LoopMath.Mul(LoopMath.Inverse(parentT.rotation), value);
         }
         public Vector3 lossyScale => parentT is null ? lscale : LoopMath.Mul(parentT.lossyScale, lscale);
-        public Vector3 right => LoopMath.Rotate(rotation, new Vector3(1f, 0f, 0f));
-        public Vector3 up => LoopMath.Rotate(rotation, new Vector3(0f, 1f, 0f));
         public Vector3 forward => LoopMath.Rotate(rotation, new Vector3(0f, 0f, 1f));
 
         public Vector3 TransformPoint(Vector3 p)
@@ -320,7 +310,6 @@ namespace UnityEngine
     public partial class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         internal Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), aPos, size = new Vector2(100f, 100f), piv = new Vector2(0.5f, 0.5f);
 

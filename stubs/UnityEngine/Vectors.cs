@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's vector value types: Vector2, Vector3, Vector4, Vector2Int, Vector3Int.
+// Stand-in for UnityEngine's vector value types: Vector2, Vector3, Vector2Int, Vector3Int.
 using System;
 using System.Globalization;
 using Newtonsoft.Json;
@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public static Vector2 zero => new(0f, 0f);
         public static Vector2 one => new(1f, 1f);
-        public static Vector2 up => new(0f, 1f);
         public static Vector2 down => new(0f, -1f);
         public static Vector2 left => new(-1f, 0f);
         public static Vector2 right => new(1f, 0f);
@@ -67,10 +66,7 @@ namespace UnityEngine
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 up => new(0f, 1f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
@@ -132,10 +128,6 @@ namespace UnityEngine
         public Vector3Int(int x, int y, int z = 0) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3Int zero => new(0, 0, 0);
-        public static Vector3Int one => new(1, 1, 1);
-        public static Vector3Int up => new(0, 1, 0);
-        public static Vector3Int left => new(-1, 0, 0);
-        public static Vector3Int right => new(1, 0, 0);
         public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
 

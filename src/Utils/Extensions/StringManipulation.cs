@@ -43,9 +43,6 @@ namespace Utils.Extensions {
         /// <summary>
         /// Throws on an empty string, because text[0] is read.
         /// </summary>
-        public static string NullIfEmpty(this string text) {
-            return string.IsNullOrEmpty(text) ? null : text;
-        }
         public static string CapitalizeFirstLetter(string text) {
             return char.ToUpper(text[0]) + text.Substring(1).ToLower();
         }
