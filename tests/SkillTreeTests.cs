@@ -6,8 +6,8 @@ namespace Tests
 {
     public class SkillTreeTests
     {
-        // The skill tree popup fills the screen; a node at (x, y) in it sits at (960 + x, 540 + y).
-        const string MoreSkeletons = "mouse 960 540", PartySlot = "mouse 800 540";
+        // The skill tree popup fills the screen; a node at (x, y) in it sits at (960 + x, 540 + y); the hub's tabs are at y = 1020.
+        const string MoreSkeletons = "mouse 960 540", PartySlot = "mouse 800 540", GuildTab = "mouse 660 1020";
 
         static Game Hub(string skills, long bronze)
         {
@@ -47,6 +47,15 @@ namespace Tests
             Assert.Equal(-1, (int)save["Skills"][0]["level"]);
             Assert.Equal(0, (int)save["Skills"][1]["level"]);
             Assert.Empty(save["Party"]);
+        }
+
+        [Fact]
+        public void ALockedTabOpensNothingUntilItsSkillIsBought()
+        {
+            using var game = Hub("{\"type\":10,\"level\":-1}", 100);
+            Assert.Equal("no live GuildPopup\n", game.Do(GuildTab, "click", "run 0.5", "show GuildPopup"));
+            game.Do(MoreSkeletons, "click", "run 0.1", PartySlot, "click", "run 0.5");
+            Assert.Contains("Title: \"Guild\"", game.Do(GuildTab, "click", "run 0.5", "show GuildPopup"));
         }
     }
 }

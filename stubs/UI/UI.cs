@@ -38,7 +38,8 @@ namespace UnityEngine.UI
     public partial class Selectable : UIBehaviour
     {
         [SerializeField] private Graphic m_TargetGraphic;
-        public bool interactable { get; set; } = true;
+        [SerializeField] private bool m_Interactable = true;
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
 
         // As the editor does when the component is added, the target defaults to the Graphic beside it.
         public Graphic targetGraphic
