@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Events (UnityEvent, UnityAction): listener lists invoked in order.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
@@ -34,13 +35,16 @@ namespace UnityEngine.Events
                     if (c.GetType().Name != call.method.Substring(0, dot)) continue;
                     string name = call.method.Substring(dot + 1);
                     var methods = c.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    // A call set with an object argument (e.g. Back(Button) given the button itself) gets that object's component of the parameter's type.
-                    var method = (call.argument != null ? Array.Find(methods, m => m.Name == name && m.GetParameters().Length == 1) : null)
+                    // A call set with an object argument (e.g. Back(Button) given the button itself) gets that object's component of the parameter's type,
+                    // one set with a value (e.g. SetZoomLevel(int) given 2) gets that value.
+                    bool constant = call.argument != null || !string.IsNullOrEmpty(call.value);
+                    var method = (constant ? Array.Find(methods, m => m.Name == name && m.GetParameters().Length == 1) : null)
                         ?? Array.Find(methods, m => m.Name == name && m.GetParameters().Length == args.Length)
                         ?? c.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
                     var parameters = method.GetParameters();
                     object[] values = parameters.Length == 0 ? null : parameters.Length == args.Length ? args
-                        : new object[] { parameters[0].ParameterType == typeof(GameObject) ? call.argument : call.argument.GetComponent(parameters[0].ParameterType) };
+                        : new object[] { call.argument == null ? Convert.ChangeType(call.value, parameters[0].ParameterType, CultureInfo.InvariantCulture)
+                            : parameters[0].ParameterType == typeof(GameObject) ? call.argument : call.argument.GetComponent(parameters[0].ParameterType) };
                     try { method.Invoke(c, values); }
                     catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
                     break;
@@ -55,6 +59,7 @@ namespace UnityEngine.Events
         public GameObject target;
         public string method;
         public GameObject argument;
+        public string value;
     }
 
     [Serializable]
