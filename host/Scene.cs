@@ -211,7 +211,12 @@ namespace Host
                     if (type == typeof(GameObject))
                         field.SetValue(component, Child(component, field.Name).gameObject);
                     else if (typeof(Component).IsAssignableFrom(type) && type.Assembly == EngineAssembly)
-                        field.SetValue(component, AddComponent(Child(component, field.Name).gameObject, Concrete(type)));
+                    {
+                        var blank = AddComponent(Child(component, field.Name).gameObject, Concrete(type));
+                        // Missing art takes no clicks from what the prefab really holds.
+                        if (blank is UnityEngine.UI.Graphic graphic) graphic.raycastTarget = false;
+                        field.SetValue(component, blank);
+                    }
                     else if (type == typeof(Material))
                         field.SetValue(component, new Material((Shader)null) { name = field.Name });
                 }

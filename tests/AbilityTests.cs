@@ -17,7 +17,7 @@ namespace Tests
         {
             var game = Game.FromSave("{\"ApplicationVersion\":\"1.1.3\",\"isTutorialDone\":true,\"RoomType\":1,\"Weapon\":1,\"Weapons\":[1],\"PlayerAbilities\":[5,1]," +
                 "\"Enemies\":[{\"type\":1,\"HP\":15}],\"Coins\":[{\"type\":1,\"value\":0},{\"type\":7,\"value\":0}]}");
-            game.Do("call MenuPopup.ContinueButton", "run 1");
+            game.Do("call MenuPopup.ContinueButton", "run 1.5");
             return game;
         }
 

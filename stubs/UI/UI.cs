@@ -35,7 +35,8 @@ namespace UnityEngine.UI
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
     }
 
-    public partial class Selectable : UIBehaviour
+    // Like Unity's, a selectable takes the press and its release, so they do not reach the objects behind it.
+    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
     {
         [SerializeField] private Graphic m_TargetGraphic;
         [SerializeField] private bool m_Interactable = true;
@@ -57,6 +58,9 @@ namespace UnityEngine.UI
         public virtual bool IsInteractable() => interactable && CanvasGroup.Allows(transform, g => g.interactable);
 
         protected bool Accepts(PointerEventData e) => e.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable();
+
+        public virtual void OnPointerDown(PointerEventData eventData) { }
+        public virtual void OnPointerUp(PointerEventData eventData) { }
     }
 
     public partial class Button : Selectable, IPointerClickHandler
@@ -97,7 +101,7 @@ namespace UnityEngine.UI
     }
 
     // A left-to-right slider: a press or drag on it moves the value to the pointer.
-    public partial class Slider : Selectable, IPointerDownHandler, IDragHandler
+    public partial class Slider : Selectable, IDragHandler
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
@@ -131,7 +135,7 @@ namespace UnityEngine.UI
             value = Mathf.Lerp(minValue, maxValue, Mathf.InverseLerp(r.xMin, r.xMax, local.x));
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData) => SetFromPointer(eventData);
+        public override void OnPointerDown(PointerEventData eventData) => SetFromPointer(eventData);
         public virtual void OnDrag(PointerEventData eventData) => SetFromPointer(eventData);
     }
 
