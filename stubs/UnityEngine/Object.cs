@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-
     public partial class Object
     {
         static int nextId;
