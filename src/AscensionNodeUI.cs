@@ -48,6 +48,7 @@ public class AscensionNodeUI : DefaultButton
     private Sprite revealedIconSprite;
     private Vector3 hoverBumpBaseScale = Vector3.one;
     private Tween nodeAnimationTween;
+    private Vector3? animationBaseScale;
 
     private static readonly Color LockedIconColor = new Color32( 77,  77,  77, 255);
 
@@ -483,7 +484,7 @@ public class AscensionNodeUI : DefaultButton
 
         if (icon != null)
         {
-            icon.gameObject.SetActive(true);
+            icon.gameObject.SetActive(isUnlocked);
             if (isRevealed)
             {
                 if (revealedIconSprite != null)
@@ -497,7 +498,7 @@ public class AscensionNodeUI : DefaultButton
 
         if (unknownIcon != null)
         {
-            unknownIcon.gameObject.SetActive(!isRevealed);
+            unknownIcon.gameObject.SetActive(!isRevealed && isUnlocked);
             if (!isRevealed && unknownIconSprite != null)
                 unknownIcon.sprite = unknownIconSprite;
         }
@@ -540,8 +541,8 @@ public class AscensionNodeUI : DefaultButton
         if (bumpTarget == null)
             return;
 
-        // The base scale is read from this node's own scale, not from the tweened target, so
-        // repeated hovers do not compound. For example, at node scale 1 the peak is 1.045.
+        // The base scale is the target's resting scale, not its tweened scale, so repeated
+        // hovers do not compound. For example, at a resting scale of 1 the peak is 1.045.
         hoverBumpBaseScale = GetAnimationBaseScale();
         ResetAnimationTarget(bumpTarget);
 
@@ -638,9 +639,14 @@ public class AscensionNodeUI : DefaultButton
 
     private Vector3 GetAnimationBaseScale()
     {
-        // The base scale is uniform and taken from the x scale only. It has a floor of 0.1 so a
-        // zero-scaled node cannot animate to nothing.
-        return Vector3.one * Mathf.Max(0.1f, transform.localScale.x);
+        // The base scale is the target's own resting scale, captured before any animation
+        // changes it.
+        if (!animationBaseScale.HasValue)
+        {
+            Transform bumpTarget = GetHoverBumpTarget();
+            animationBaseScale = bumpTarget != null ? bumpTarget.localScale : Vector3.one;
+        }
+        return animationBaseScale.Value;
     }
 
     private void ResetAnimationTarget()

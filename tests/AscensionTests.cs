@@ -59,6 +59,8 @@ namespace Tests
             Assert.Contains("Header: \"Fortune's Favor\"", info);
             Assert.Contains("Description: \"+10% coin value.\"", info);
             game.Do("click", "run 0.3", TwinCoinage, "click", "run 0.3", BattleHardened, "click", "run 0.3");
+            // Reinforcement lies behind Rapid Onslaught, still undiscovered: nothing of it shows.
+            Assert.Contains("Reinforcement\n      Icon (hidden)\n      Unknown (hidden)", game.Do("show AscensionTreePopup"));
             game.Do("call AscensionTreePopup.OnFinalizeButtonClicked", "run 0.5", "call AscensionFinalizationPopup.OnYesButtonClicked", "run 2");
             Assert.Contains("PlayButton", game.Do("show UpgradePopup"));
             var save = game.Saved();
