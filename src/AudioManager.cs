@@ -296,7 +296,7 @@ public class AudioManager
     private LoopAudioPair FindLoopAudio(AudioType type)
     {
         if (loopAudios == null) return null;
-        for (var i = 0; i < loopAudios.Count; i++)
+        for (var i = loopAudios.Count - 1; i >= 0; i--)
         {
             var pair = loopAudios[i];
             if (pair != null && pair.type == type)
