@@ -174,7 +174,7 @@ public sealed class BatFlightPointCache
         bottomPoints = new Vector3[capacity];
 
         AddHorizontalEdge(tilemap, cellBounds.xMin, cellBounds.xMax, cellBounds.yMin, BatFlightZone.Bottom);
-        AddHorizontalEdge(tilemap, cellBounds.xMin, cellBounds.xMax, cellBounds.yMax - 1, BatFlightZone.Top);
+        if (height > 1) AddHorizontalEdge(tilemap, cellBounds.xMin, cellBounds.xMax, cellBounds.yMax - 1, BatFlightZone.Top);
         // The vertical edges skip the first and last rows, because the horizontal edges already
         // cover the corners.
         AddVerticalEdge(tilemap, cellBounds.yMin + 1, cellBounds.yMax - 1, cellBounds.xMin, BatFlightZone.Left);
