@@ -53,9 +53,9 @@ public class BlessingSelectionPopup : Popup
     {
         background.DOFade(1, 0.2f);
         yield return new WaitForSeconds(0.2f);
-        // Draws three distinct blessings without replacement; fewer than three candidates makes
-        // the index out of range.
-        for (int i = 0; i < 3; i++)
+        // Draws up to three distinct blessings without replacement; stops early when fewer than
+        // three candidates remain.
+        for (int i = 0; i < 3 && blessings.Count > 0; i++)
         {
             var rand = Random.Range(0, blessings.Count);
             var blessing = blessings[rand];
