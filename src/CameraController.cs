@@ -37,7 +37,8 @@ public class CameraController : MonoBehaviour
 	void Awake()
 	{
 		StateManager.cameraController = this;
-		defaultColor = cam.backgroundColor;
+		if (cam != null)
+			defaultColor = cam.backgroundColor;
 		// Falls back to this object's own PixelPerfectCamera when no camera is assigned.
 		pixelPerfectCamera = cam != null ? cam.GetComponent<PixelPerfectCamera>() : GetComponent<PixelPerfectCamera>();
 		CacheScreenSize();
@@ -254,7 +255,8 @@ public class CameraController : MonoBehaviour
 			pixelPerfectCamera.enabled = true;
 
 		yield return null;
-		CacheDefaultOrthographicSize();
+		if (pixelPerfectCamera != null)
+			CacheDefaultOrthographicSize();
 
 		if (isExpeditionPopupZoomActive)
 			ApplyZoomMultiplier(zoomSettings.ExpeditionMultiplier);
