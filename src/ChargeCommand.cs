@@ -125,12 +125,14 @@ public class ChargeCommand : MonoBehaviour
         float maximumOffset = offsetRange.y;
         float totalOffset = Mathf.Max(0f, maximumOffset - minimumOffset);
 
+        int guardCount = activeGuards.Count;
+
         // Loops backwards so that RemoveGuard can delete entries without skipping indices.
         for (int i = activeGuards.Count - 1; i >= 0; --i)
         {
             // Lanes are spread evenly from the minimum to the maximum offset, and a single guard
             // takes the middle lane.
-            float ratio = activeGuards.Count == 1 ? 0.5f : i / (activeGuards.Count - 1f);
+            float ratio = guardCount == 1 ? 0.5f : i / (guardCount - 1f);
             float lateralOffset = minimumOffset + totalOffset * ratio;
 
             if (!TryGetLanePath(lateralOffset, out Vector3 startPosition, out Vector3 endPosition))
