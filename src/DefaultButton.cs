@@ -45,6 +45,14 @@ public class DefaultButton : MonoBehaviour, ISelectHandler, IDeselectHandler, IP
     public virtual void OnEnable()
     {
         rectTransform = GetComponent<RectTransform>();
+        if (HoldScaleCR != null)
+        {
+            // A hold cut short by deactivation never reached its release step.
+            HoldScaleCR = null;
+            DOTween.Kill(transform);
+            t?.Kill();
+            rectTransform.localScale = Vector3.one;
+        }
         // Rest position is taken on every enable; Move and the shake reset are relative to it.
         defaultPos = rectTransform.anchoredPosition;
         button = GetComponent<Button>();
