@@ -27,6 +27,7 @@ public class DiagonalScroll : MonoBehaviour, IBeginDragHandler, IDragHandler, IE
 
 		scrollPos = eventData.position;
 		var dir = scrollPos - cachedScrollPos;
+		cachedScrollPos = scrollPos;
 
 		// The averaged x and y delta means horizontal or vertical drags both move along the
 		// diagonal.
