@@ -130,6 +130,8 @@ public class DropItem : MonoBehaviour
         // DOTween.Kill(transform) removes the scale tweens; the outline tween targets this
         // component, so it is killed on its own.
         DOTween.Kill(transform);
+        collectSeq?.Kill();
+        collectSeq = null;
         ResetOutlineTween();
 
         if (poolParent != null)
