@@ -27,7 +27,8 @@ public class ExpeditionEnemyAnimator : MonoBehaviour
 
         if (spriteRenderer == null)
         {
-            spriteRenderer = GetComponent<SpriteRenderer>() ?? GetComponentInChildren<SpriteRenderer>();
+            spriteRenderer = GetComponent<SpriteRenderer>();
+            if (spriteRenderer == null) spriteRenderer = GetComponentInChildren<SpriteRenderer>();
         }
     }
 
@@ -101,10 +102,9 @@ public class ExpeditionEnemyAnimator : MonoBehaviour
         // Maps Atan2's -180..180 range to 0..360.
         angle = (angle + 360f) % 360f;
 
-        // Rounds to the nearest 45 degree sector; angles near 360 round to 8, which is folded into
-        // 7 rather than wrapping to 0.
+        // Rounds to the nearest 45 degree sector; angles near 360 round to 8, which wraps to 0.
         directionIndex = Mathf.RoundToInt(angle / 360f * 8f); // 0,45,90,135,180,225,270,315
-        if (directionIndex == 8) directionIndex = 7;
+        if (directionIndex == 8) directionIndex = 0;
     }
 
     private void SetAnimation(AnimationType type)
