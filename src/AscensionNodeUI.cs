@@ -423,11 +423,10 @@ public class AscensionNodeUI : DefaultButton
     {
         // 여덟 방향 슬롯: Right 시작, CCW 45도 오프셋
         int index = Mathf.RoundToInt((Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg + 360f) % 360f / 45f);
-        // Angles of 337.5 degrees or more round up to 8, which is past the eight slots. They are
-        // clamped to 7, not wrapped to slot 0, so a nearly-right direction just below the axis
-        // uses the lower-right connector.
+        // Angles of 337.5 degrees or more round up to 8, which is past the eight slots. They wrap
+        // to slot 0, so a nearly-right direction just below the axis uses the right connector.
         if (index == 8)
-            index = 7;
+            index = 0;
         return index;
     }
 

@@ -27,7 +27,8 @@ public class ExpeditionHeroAnimator : MonoBehaviour
 
         if (spriteRenderer == null)
         {
-            spriteRenderer = GetComponent<SpriteRenderer>() ?? GetComponentInChildren<SpriteRenderer>();
+            spriteRenderer = GetComponent<SpriteRenderer>();
+            if (spriteRenderer == null) spriteRenderer = GetComponentInChildren<SpriteRenderer>();
         }
     }
 
@@ -107,9 +108,9 @@ public class ExpeditionHeroAnimator : MonoBehaviour
         float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
         angle = (angle + 360f) % 360f;
 
-        // Rounds to the nearest 45 degree sector; 8 is folded into 7 rather than wrapping to 0.
+        // Rounds to the nearest 45 degree sector; 8 wraps to 0.
         directionIndex = Mathf.RoundToInt(angle / 360f * 8f); // 0,45,90,135,180,225,270,315
-        if (directionIndex == 8) directionIndex = 7;
+        if (directionIndex == 8) directionIndex = 0;
     }
 
     private void SetAnimation(AnimationType type)

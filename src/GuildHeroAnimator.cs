@@ -66,15 +66,14 @@ public class GuildHeroAnimator : MonoBehaviour
 
     /// <summary>
     /// The direction maps to one of eight 45 degree sectors counted counterclockwise from +x.
-    /// Example: (0, 1) gives 90 degrees, index 2. Angles that round to 360 wrap into index 7, not
-    /// 0.
+    /// Example: (0, 1) gives 90 degrees, index 2. Angles that round to 360 wrap to index 0.
     /// </summary>
     public void SetDirectionIndex(Vector2 dir)
     {
         float angle = Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg;
         angle = (angle + 360f) % 360f;
         directionIndex = Mathf.RoundToInt(angle / 45f);
-        if (directionIndex == 8) directionIndex = 7;
+        if (directionIndex == 8) directionIndex = 0;
     }
 
     public void Play(AnimationType type, Vector3 direction)

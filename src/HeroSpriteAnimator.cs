@@ -100,7 +100,7 @@ public class HeroSpriteAnimator : MonoBehaviour
         float angle = Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg;
         angle = (angle + 360f) % 360f;
         directionIndex = Mathf.RoundToInt(angle / 45f);
-        if (directionIndex == 8) directionIndex = 7;
+        if (directionIndex == 8) directionIndex = 0;
     }
 
     private HeroType AnimationType => animationTypeOverride == HeroType.None ? hero.unitType : animationTypeOverride;

@@ -118,7 +118,7 @@ public class MobSpriteAnimator : MonoBehaviour
 
         // Safety wrap for 0–7
         if ( directionIndex == 8 )
-            directionIndex = 7;
+            directionIndex = 0;
     }
 
     public void Play( AnimationType type, Vector3 direction )

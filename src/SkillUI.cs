@@ -486,11 +486,10 @@ public class SkillUI : DefaultButton
         // Adding 360 before the modulo brings Atan2's -180..180 range into 0..360, so the index is
         // never negative.
         int index = Mathf.RoundToInt(((angle + 360f) % 360f) / 45f);
-        // Angles from 337.5 up to 360 round to 8, one past the last connector. They are folded to
-        // 7, not wrapped to 0.
+        // Angles from 337.5 up to 360 round to 8, one past the last connector. They wrap to 0.
         if (index == 8)
         {
-            index = 7;
+            index = 0;
         }
 
         return index;
