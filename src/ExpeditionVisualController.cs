@@ -48,6 +48,9 @@ public class ExpeditionVisualController : MonoBehaviour
         GameEvents.ExpeditionEvents.PopupOpened += Show;
         GameEvents.ExpeditionEvents.PopupClosed += Hide;
         GameEvents.ExpeditionEvents.StateChanged += Refresh;
+
+        if (isVisible && state != null)
+            Refresh(state);
     }
 
     private void OnDisable()
@@ -55,6 +58,7 @@ public class ExpeditionVisualController : MonoBehaviour
         GameEvents.ExpeditionEvents.PopupOpened -= Show;
         GameEvents.ExpeditionEvents.PopupClosed -= Hide;
         GameEvents.ExpeditionEvents.StateChanged -= Refresh;
+        StopVisualRoutine();
     }
 
     public void Show(ExpeditionRuntimeSnapshot runtimeSnapshot)
