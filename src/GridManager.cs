@@ -322,9 +322,10 @@ public class GridManager : MonoBehaviour
             return null;
         }
 
-        // A TileData already on the tilemap is reused, otherwise one is added. The ?? operator
-        // works here because GetComponent returns a real null when no component is found.
-        return tilemap.GetComponent<TileData>() ?? tilemap.gameObject.AddComponent<TileData>();
+        // A TileData already on the tilemap is reused, otherwise one is added. Unity's null
+        // comparison is used because GetComponent may return a fake-null object in the editor.
+        TileData existingTileData = tilemap.GetComponent<TileData>();
+        return existingTileData != null ? existingTileData : tilemap.gameObject.AddComponent<TileData>();
     }
 
     private void ApplyGuildHeroParentOffset()
@@ -492,6 +493,17 @@ public class GridManager : MonoBehaviour
 
     public IEnumerator DeleteRoomAfterCleaning()
     {
+        // The current room's objects are recorded now, so a room loaded during the wait is kept.
+        List<GameObject> roomObjects = new List<GameObject>();
+        Transform startParent = GameplayGridParent;
+        if (startParent != null)
+        {
+            for (int i = 0; i < startParent.childCount; i++)
+            {
+                roomObjects.Add(startParent.GetChild(i).gameObject);
+            }
+        }
+
         // A one-frame wait gives ClearMobs listeners time to start before enemyParent is checked.
         yield return null;
 
@@ -506,9 +518,12 @@ public class GridManager : MonoBehaviour
         // If that child is missing, GetChild throws every frame.
         yield return new WaitUntil(() => gameplayParent.GetChild(0).GetComponent<TileData>().enemyParent.childCount == 0);
 
-        for (int i = gameplayParent.childCount - 1; i >= 0; i--)
+        for (int i = roomObjects.Count - 1; i >= 0; i--)
         {
-            Destroy(gameplayParent.GetChild(i).gameObject);
+            if (roomObjects[i] != null)
+            {
+                Destroy(roomObjects[i]);
+            }
         }
     }
 
