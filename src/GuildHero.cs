@@ -219,6 +219,7 @@ public class GuildHero : MonoBehaviour
 
     private void KillFloatingReferenceTweenGuild()
     {
+        floatingReferenceTweenGuild?.Rewind();
         floatingReferenceTweenGuild?.Kill();
         floatingReferenceTweenGuild = null;
 
@@ -245,6 +246,7 @@ public class GuildHero : MonoBehaviour
 
     private void KillFloatingReferenceTweenExpedition()
     {
+        floatingReferenceTweenExpedition?.Rewind();
         floatingReferenceTweenExpedition?.Kill();
         floatingReferenceTweenExpedition = null;
 

@@ -46,6 +46,13 @@ namespace DG.Tweening
     public static class TweenExtensions
     {
         public static void Kill(this Tween t, bool complete = false) => t.KillRoot(complete);
+        public static void Rewind(this Tween t, bool includeDelay = true)
+        {
+            if (!t.active || t.parent != null) return;
+            t.Rewind(true);
+            if (includeDelay) t.delayElapsed = 0f;
+            t.isPlaying = false;
+        }
         public static bool IsActive(this Tween t) => t.active;
         public static bool IsPlaying(this Tween t) => t.active && t.isPlaying;
         public static bool IsComplete(this Tween t) => t.isComplete;
