@@ -46,6 +46,7 @@ public class Hero : Attacker
     Tween floatingReferenceTween;
     MaterialPropertyBlock materialProperties;
     float baseMoveSpeed;
+    float ascensionScaledMoveSpeed;
     bool hasBaseMoveSpeed;
     public Coroutine OverTimeCR;
     #region States
@@ -194,6 +195,7 @@ public class Hero : Attacker
         if (!hasBaseMoveSpeed)
         {
             baseMoveSpeed = moveSpeed;
+            ascensionScaledMoveSpeed = moveSpeed;
             hasBaseMoveSpeed = true;
         }
 
@@ -739,8 +741,10 @@ public class Hero : Attacker
             return;
 
         float ascensionMoveSpeed = AscensionExtension.GetAscensionValue(AscensionValueType.HeroSpeed)?.value ?? 0f;
-        // Rebuilt from the base speed, so room and combat bonuses applied earlier are lost.
-        moveSpeed = baseMoveSpeed * (1f + ascensionMoveSpeed / 100f);
+        // Rebuilt from the base speed; room and combat bonuses applied earlier are kept as a factor.
+        float bonusFactor = ascensionScaledMoveSpeed > 0f ? moveSpeed / ascensionScaledMoveSpeed : 1f;
+        ascensionScaledMoveSpeed = baseMoveSpeed * (1f + ascensionMoveSpeed / 100f);
+        moveSpeed = ascensionScaledMoveSpeed * bonusFactor;
     }
 
     static float GetPartyDamageMultiplier()

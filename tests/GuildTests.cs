@@ -90,9 +90,11 @@ namespace Tests
         [Fact]
         public void TheBarbarianHitsThroughItsColliderAndCrimsonGripsSendsAWave()
         {
-            using var game = Hub("1", 0, "[2]");
+            using var game = Hub("1", 0, "[2,3]");
             game.Do("call UpgradePopup.PlayButton", "run 25");
             Assert.True(StateManager.SessionData.GatheredKills >= 3);
+            // Quickstep Boots' 20% still holds once the run has started.
+            Assert.Equal(0.96f, Object.FindObjectOfType<Barbarian>().moveSpeed, 3);
             Assert.Contains(Object.FindObjectsOfType<ProjectileCollider>(true), p => p.name == "BloodWave(Clone)");
         }
 
