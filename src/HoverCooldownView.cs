@@ -183,6 +183,11 @@ public class HoverCooldownView : MonoBehaviour
 
         if (!value)
         {
+            if (cooldownImage != null)
+            {
+                cooldownImage.enabled = false;
+            }
+
             StopCooldownRoutine();
             StopReadyPulse();
             return;
