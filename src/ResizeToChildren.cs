@@ -20,6 +20,7 @@ public class ResizeToChildren : MonoBehaviour {
     void OnDisable() {
         GameEvents.VisualEvents.UpdateSkillTreeArea -= RequestResize;
         GameEvents.VisualEvents.UpdateAscensionTreeArea -= RequestResize;
+        resizeQueued = false;
     }
 
     public void Init(ITreeViewportPopup treePopup) => RequestResize();
