@@ -127,6 +127,7 @@ public class RoomSelectionPopup : Popup
 
         // Disabled at once so repeated clicks cannot start more than one scene load.
         button.interactable = false;
+        RoomUI playRoom = selectedRoom;
         EnemyExtension.CreateEnemyPool(selectedRoom.room.type);
 
         AudioManager.SwitchMusic(selectedRoom.room.music);
@@ -135,12 +136,12 @@ public class RoomSelectionPopup : Popup
 
         SceneTransition.instance.LoadScene(() =>
         {
-            Utils.Coins.CoinExtension.CreateCoinPool(selectedRoom.room.type);
+            Utils.Coins.CoinExtension.CreateCoinPool(playRoom.room.type);
             // RoomType is set again after the load in case browsing changed it during the
             // transition.
-            StateManager.PlayerData.RoomType = selectedRoom.room.type;
+            StateManager.PlayerData.RoomType = playRoom.room.type;
             Viewers.Popups.RoomSelectionPopup().Close();
-            GameEvents.LoadRoom?.Invoke(selectedRoom.room);
+            GameEvents.LoadRoom?.Invoke(playRoom.room);
 
         }, GameState.Play);
     }
@@ -153,6 +154,7 @@ public class RoomSelectionPopup : Popup
             return;
         }
 
+        RoomUI playRoom = selectedRoom;
         EnemyExtension.CreateEnemyPool(selectedRoom.room.type);
 
         AudioManager.SwitchMusic(selectedRoom.room.music);
@@ -161,10 +163,10 @@ public class RoomSelectionPopup : Popup
 
         SceneTransition.instance.LoadScene(() =>
         {
-            Utils.Coins.CoinExtension.CreateCoinPool(selectedRoom.room.type);
-            StateManager.PlayerData.RoomType = selectedRoom.room.type;
+            Utils.Coins.CoinExtension.CreateCoinPool(playRoom.room.type);
+            StateManager.PlayerData.RoomType = playRoom.room.type;
             Viewers.Popups.RoomSelectionPopup().Close();
-            GameEvents.LoadRoom?.Invoke(selectedRoom.room);
+            GameEvents.LoadRoom?.Invoke(playRoom.room);
 
         }, GameState.Play);
     }

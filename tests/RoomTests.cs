@@ -10,7 +10,7 @@ namespace Tests
     public class RoomTests
     {
         // The room map fills the screen: its Back button sits at (-820, -460), i.e. screen (140, 80).
-        const string BackButton = "mouse 140 80";
+        const string BackButton = "mouse 140 80", LootButton = "mouse 1780 80", LeftArrow = "mouse 80 540";
 
         // Mossy Antechamber and Rusty Mines unlocked, Crystal Hollows (third on the map) locked.
         static Game Hub(int mossyXP = 0, string sharedValues = "", int guildXP = 0)
@@ -71,7 +71,8 @@ namespace Tests
             Assert.Contains("Value: \"0\"", game.Do("show UpgradePopup"));
             Assert.Equal("no live RoomSelectionPopup\n", game.Do("show RoomSelectionPopup"));
 
-            game.Do("call UpgradePopup.MapButton", "run 1", "call RoomSelectionPopup.ChangeLevelIndexClick 1", "run 0.5", "call RoomSelectionPopup.Play", "run 4");
+            // Browsing on during the transition changes nothing: the room played is the one chosen.
+            game.Do("call UpgradePopup.MapButton", "run 1", "call RoomSelectionPopup.ChangeLevelIndexClick 1", "run 0.5", LootButton, "click", "run 0.1", LeftArrow, "click", "run 4");
             Assert.Contains("dungeonName: \"Rusty Mines [Lv. 0]\"", game.Do("show SessionRoomInfoPopup"));
             Assert.Contains(Object.FindObjectsOfType<Mob>(), m => m.unitType == EnemyType.Warrior || m.unitType == EnemyType.Archer);
         }
