@@ -121,7 +121,7 @@ public class SecondAscensionBoss : PortalBossBase
     {
         // Runs only once, when HP first falls to 55% or below. The damage clamp makes sure this
         // lands at exactly 55% and not past it.
-        if (!phaseReady || phaseUsed || currentFraction > 0.55f)
+        if (!phaseReady || phaseUsed || (currentFraction > 0.55f && !Mathf.Approximately(currentFraction, 0.55f)))
             return;
 
         phaseUsed = true;
