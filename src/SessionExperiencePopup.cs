@@ -61,7 +61,7 @@ public class SessionExperiencePopup : Popup
         levelUpPanel.DOFade(1, 0.5f)
             .OnComplete(() => {levelUpPanel.DOFade(0, 2f);} );
 
-        levelUpPanelRect.DOAnchorPosY(levelUpPanelRect.position.y + 100f, 2f, false)
+        levelUpPanelRect.DOAnchorPosY(levelUpPanelRect.anchoredPosition.y + 100f, 2f, false)
             .OnComplete(()=> {levelUpPanelRect.position = panelOriginalPos; levelUpText.SetActive(false);} );
         
         UpdateValues();
