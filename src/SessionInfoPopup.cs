@@ -44,7 +44,8 @@ public class SessionInfoPopup : Popup
         durationRoutine = null;
         action?.Invoke();
         
-        Close();
+        if(durationRoutine == null)
+            Close();
     }
 
     /// <summary>
