@@ -57,7 +57,7 @@ namespace Utils.Ascension
 
             if (node == null)
             {
-                return node.Clone();
+                return null;
             }
 
             return node;
