@@ -414,7 +414,7 @@ public class WeaponAnimatorManager : MonoBehaviour
             if (!IsWeaponAnimationValid(weapon))
             {
                 RemoveWeaponAnimationAt(i, true);
-                i = Mathf.Min(i - 1, activeWeaponAnimations.Count - 1);
+                i = Mathf.Min(i, activeWeaponAnimations.Count);
                 continue;
             }
 
@@ -426,7 +426,7 @@ public class WeaponAnimatorManager : MonoBehaviour
             // the copy back would bring back a cancelled swing or overwrite an unrelated one.
             if (!IsWeaponAnimationStillAt(i, weapon))
             {
-                i = Mathf.Min(i - 1, activeWeaponAnimations.Count - 1);
+                i = Mathf.Min(i, activeWeaponAnimations.Count);
                 continue;
             }
 
@@ -439,7 +439,7 @@ public class WeaponAnimatorManager : MonoBehaviour
                 RemoveWeaponAnimationAt(i, true);
             }
 
-            i = Mathf.Min(i - 1, activeWeaponAnimations.Count - 1);
+            i = Mathf.Min(i, activeWeaponAnimations.Count);
         }
     }
 
@@ -1258,7 +1258,7 @@ public class WeaponAnimatorManager : MonoBehaviour
             if (!IsStaffAnimationValid(weapon))
             {
                 RemoveStaffAnimationAt(i, true);
-                i = Mathf.Min(i - 1, activeStaffAnimations.Count - 1);
+                i = Mathf.Min(i, activeStaffAnimations.Count);
                 continue;
             }
 
@@ -1277,8 +1277,7 @@ public class WeaponAnimatorManager : MonoBehaviour
                 {
                     activeStaffAnimations[i] = animation;
                     // The early continue skips the clamp at the bottom of the loop. No removal can
-                    // have happened on this path, so a plain decrement is enough.
-                    i--;
+                    // have happened on this path, so the loop's own decrement is enough.
                     continue;
                 }
 
@@ -1313,7 +1312,6 @@ public class WeaponAnimatorManager : MonoBehaviour
                 if (normalized < 1f)
                 {
                     activeStaffAnimations[i] = animation;
-                    i--;
                     continue;
                 }
 
@@ -1351,14 +1349,13 @@ public class WeaponAnimatorManager : MonoBehaviour
                 if (normalized < 1f)
                 {
                     activeStaffAnimations[i] = animation;
-                    i--;
                     continue;
                 }
 
                 RemoveStaffAnimationAt(i, true);
             }
 
-            i = Mathf.Min(i - 1, activeStaffAnimations.Count - 1);
+            i = Mathf.Min(i, activeStaffAnimations.Count);
         }
     }
 

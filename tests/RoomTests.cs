@@ -98,6 +98,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TwoMobsUnderTheWeaponAreBothHit()
+        {
+            using var game = Hub();
+            Play(game, 0);
+            var mobs = Object.FindObjectsOfType<Mob>().Where(m => m.gameObject.activeInHierarchy && m.currentState != UnitState.Die).Take(2).ToList();
+            mobs[1].transform.position = mobs[0].transform.position;
+            var screen = StateManager.cameraController.cam.WorldToScreenPoint(mobs[0].transform.position);
+            game.Do($"mouse {screen.x + 200} {screen.y}", "run 0.1", $"mouse {screen.x} {screen.y}", "run 0.5");
+            Assert.All(mobs, m => Assert.True(m.HP < m.maxHP));
+        }
+
+        [Fact]
         public void ABrokenWoodenChestPaysCoinsAndRoomXP()
         {
             using var game = Hub(sharedValues: "{\"type\":\"WoodenChestChance\",\"value\":100}");
