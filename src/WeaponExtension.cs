@@ -124,10 +124,11 @@ public static class WeaponExtension
     {
         // Looks up the list position of the last unlocked weapon; the weapon after it is the
         // showcased one.
-        int currentWeaponIndex = StateManager.WeaponsData.weapons.IndexOf(StateManager.WeaponsData.weapons
+        int currentWeaponIndex = StateManager.PlayerData.Weapons.Count == 0 ? -1 : StateManager.WeaponsData.weapons.IndexOf(StateManager.WeaponsData.weapons
             .FirstOrDefault(x => x.weaponType == StateManager.PlayerData.Weapons[StateManager.PlayerData.Weapons.Count-1]));
 
-        return type == StateManager.WeaponsData.weapons[currentWeaponIndex + 1].weaponType;
+        return currentWeaponIndex + 1 < StateManager.WeaponsData.weapons.Count
+            && type == StateManager.WeaponsData.weapons[currentWeaponIndex + 1].weaponType;
     }
 
     public static bool IsUnlockable(this WeaponType type)

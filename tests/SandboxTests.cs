@@ -25,6 +25,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TheForgeListsEveryWeaponAfterTheLastOneIsUnlockedOutOfOrder()
+        {
+            using var game = new Game();
+            StateManager.sandboxBuildSettings.buildMode = SandboxBuildMode.Sandbox;
+            StateManager.PlayerData.isTutorialDone = true;
+            game.Do("call MenuPopup.ContinueButton", "run 2", "call TestEnvironmentService.UnlockWeapon GroveStaff", "run 0.5");
+            var forge = game.Do("call UpgradeTabButton.OpenBlacksmith", "run 1", "show BlacksmithPopup");
+            Assert.Contains("Name: \"Thief's Dagger\"", forge);
+            Assert.Contains("Name: \"Grove Staff\"", forge);
+        }
+
+        [Fact]
         public void AProductionBuildRefusesTheSandboxCalls()
         {
             using var game = new Game();
