@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 4: the engine's runtime rules, seen through the game's own classes on the booted scene.</summary>
+    /// <summary>The engine's runtime rules, seen through the game's own classes on the booted scene.</summary>
     public class EngineTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 7: continue, save, load, migrate and recover a save, from the start.</summary>
+    /// <summary>Continue, save, load, migrate and recover a save, from the start.</summary>
     public class SaveTests
     {
         static string SavePath(Game game) => Path.Combine(game.SaveFolder, "PlayerData.json");
