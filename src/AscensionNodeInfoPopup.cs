@@ -104,7 +104,7 @@ public class AscensionNodeInfoPopup : Popup
         var canvasRect = GetComponentInParent<Canvas>().GetComponent<RectTransform>();
 
         var xOffset = 0f;
-        var yOffset = 10f;
+        var offset = 10f;
 
         // The node's world position is mapped through screen space into canvas-local units. A null
         // camera means screen-space overlay.
@@ -122,20 +122,19 @@ public class AscensionNodeInfoPopup : Popup
         var nodeY = nodePosition.y;
         var nodeHeight = node.rect.height;
 
-        // popupHeight is the node's height scaled, used as the gap around the node.
-        // popupHeightScaled is the popup's own height.
-        var popupHeight = nodeHeight * popupScale;
+        // The node's scaled height is used as the gap around the node.
+        var scaledNodeHeight = nodeHeight * popupScale;
         var popupWidth = rectTransform.rect.width * devicePopupScale;
-        var popupHeightScaled = rectTransform.rect.height * devicePopupScale;
+        var popupHeight = rectTransform.rect.height * devicePopupScale;
 
         if (nodeX < 0)
         {
-            // The half-width tests assume a centred canvas pivot, and yOffset doubles as a 10-unit
-            // margin. Example: canvas 1920, node x -900, popup 400. The left edge is -1100, which
-            // is less than -960, so the shift is -960 + 1100 + 10 = 150.
+            // The half-width tests assume a centred canvas pivot, and offset is a 10-unit margin.
+            // Example: canvas 1920, node x -900, popup 400. The left edge is -1100, which is less
+            // than -960, so the shift is -960 + 1100 + 10 = 150.
             if (nodeX - popupWidth / 2f < -canvasWidth / 2f)
             {
-                xOffset = -(canvasWidth / 2f) - (nodeX - popupWidth / 2f) + yOffset;
+                xOffset = -(canvasWidth / 2f) - (nodeX - popupWidth / 2f) + offset;
                 popupPosition += new Vector2(xOffset, 0f);
             }
         }
@@ -143,17 +142,17 @@ public class AscensionNodeInfoPopup : Popup
         {
             if (nodeX + popupWidth / 2f > canvasWidth / 2f)
             {
-                xOffset = nodeX + popupWidth / 2f - canvasWidth / 2f + yOffset;
+                xOffset = nodeX + popupWidth / 2f - canvasWidth / 2f + offset;
                 popupPosition -= new Vector2(xOffset, 0f);
             }
         }
 
         // The popup goes above the node unless it would come within 100 units of the top edge; in
         // that case it goes below.
-        if (nodeY + popupHeight / 2f + yOffset + popupHeightScaled > canvasHeight / 2f - 100f)
-            popupPosition -= new Vector2(0f, popupHeight / 2f + yOffset + popupHeightScaled / 2f);
+        if (nodeY + scaledNodeHeight / 2f + offset + popupHeight > canvasHeight / 2f - 100f)
+            popupPosition -= new Vector2(0f, scaledNodeHeight / 2f + offset + popupHeight / 2f);
         else
-            popupPosition += new Vector2(0f, popupHeight / 2f + yOffset + popupHeightScaled / 2f);
+            popupPosition += new Vector2(0f, scaledNodeHeight / 2f + offset + popupHeight / 2f);
 
         rectTransform.anchoredPosition = popupPosition;
         // Moving it to the last sibling draws it over the tree and the other siblings.

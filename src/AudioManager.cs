@@ -459,7 +459,7 @@ public class AudioManager
 
         // The tween reads the volume captured at start rather than the live value, so it always
         // interpolates from startVolume to targetVolume.
-        t.Add(DOTween.To(() => startVolume, x => src.volume = x, targetVolume, time).OnUpdate(() => { })
+        volumeTweens.Add(DOTween.To(() => startVolume, x => src.volume = x, targetVolume, time).OnUpdate(() => { })
             .OnComplete(() =>
             {
                 // Sets the exact target at the end so the last tween step cannot leave the volume
@@ -467,12 +467,12 @@ public class AudioManager
                 src.volume = targetVolume;
                 action?.Invoke();
                 // Finished tweens are pruned from the shared list on each completion.
-                t.RemoveAll(x => !x.IsPlaying());
+                volumeTweens.RemoveAll(x => !x.IsPlaying());
             }));
     }
 
 
-    public static List<Tweener> t = new();
+    public static List<Tweener> volumeTweens = new();
 
     public static void UpdateLoopVolumes()
     {

@@ -102,9 +102,9 @@ public class Barbarian : MeleeHero
         bool usedRisingFury = HasBlessing(BlessingType.Barbarian_RisingFury);
         // Rising Fury's stored chance is added to the weapon crit chance, and a crit resets it to
         // zero.
-        bool random = Random.Range(0f, 1f) <= weapon.criticalChance + risingFuryCriticalChance;
+        bool isCritical = Random.Range(0f, 1f) <= weapon.criticalChance + risingFuryCriticalChance;
 
-        if (random)
+        if (isCritical)
         {
             risingFuryCriticalChance = 0;
         }
@@ -117,7 +117,7 @@ public class Barbarian : MeleeHero
             UseBlessing(BlessingType.Barbarian_RisingFury);
         }
 
-        int dmg = CalculateDamage(random);
+        int dmg = CalculateDamage(isCritical);
 
         // willKill is recomputed after each multiplier so a kill counts on the final damage, not
         // the base roll.
@@ -146,7 +146,7 @@ public class Barbarian : MeleeHero
             willKill = dmg >= damagable.HP;
         }
 
-        damagable.GetDamage(attacker, dmg, random);
+        damagable.GetDamage(attacker, dmg, isCritical);
 
         GameEvents.CombatEvents.HeroDamage?.Invoke(this, dmg);
 
@@ -157,7 +157,7 @@ public class Barbarian : MeleeHero
             WarCry();
 
             // Pillage is tried only on a critical kill.
-            if (random)
+            if (isCritical)
             {
                 AncientPillage(damagable);
             }

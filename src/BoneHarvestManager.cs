@@ -78,7 +78,7 @@ public class BoneHarvestManager : MonoBehaviour
         if (!isActive || activeHarvests.Count == 0)
             return;
 
-        int sp = 0;
+        int spawnCount = 0;
 
         for (int i = 0; i < activeHarvests.Count; i++)
         {
@@ -89,13 +89,13 @@ public class BoneHarvestManager : MonoBehaviour
             if (harvest.KillCounter >= harvest.KillsPerSkeleton)
             {
                 // Remainder is kept: with N = 3, counter 3 spawns 1 and resets to 0.
-                sp += harvest.KillCounter / harvest.KillsPerSkeleton;
+                spawnCount += harvest.KillCounter / harvest.KillsPerSkeleton;
                 harvest.KillCounter %= harvest.KillsPerSkeleton;
             }
         }
 
-        if (sp > 0)
-            GameEvents.GameplayEvents.SpawnEnemy?.Invoke(sp);
+        if (spawnCount > 0)
+            GameEvents.GameplayEvents.SpawnEnemy?.Invoke(spawnCount);
     }
 
     private void RefreshActiveHarvests()

@@ -287,10 +287,10 @@ public class ChargeCommand : MonoBehaviour
 
         // Trims each end by the padding but never by more than a quarter of the chord, so short
         // lanes keep half their length.
-        float usableLength = Mathf.Min(boundaryPadding, (tMax - tMin) * 0.25f);
+        float endTrim = Mathf.Min(boundaryPadding, (tMax - tMin) * 0.25f);
 
-        startPosition = lineBase + normalizedChargeDirection * (tMin + usableLength);
-        endPosition = lineBase + normalizedChargeDirection * (tMax - usableLength);
+        startPosition = lineBase + normalizedChargeDirection * (tMin + endTrim);
+        endPosition = lineBase + normalizedChargeDirection * (tMax - endTrim);
 
         return (endPosition - startPosition).sqrMagnitude > 0.01f;
     }

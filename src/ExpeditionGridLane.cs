@@ -134,11 +134,11 @@ public class ExpeditionGridLane : MonoBehaviour
         // Resuming partway covers only the distance that is left. For example, a total of 6 units
         // with 0.25 completed moves 4.5 units over the full spawnInterval.
         float remainingTravelProgress = 1f - Mathf.Clamp01(completedTravelProgress);
-        float durationDistance = totalTravelDistance * remainingTravelProgress;
-        if (durationDistance <= 0.001f)
+        float remainingDistance = totalTravelDistance * remainingTravelProgress;
+        if (remainingDistance <= 0.001f)
             return;
 
-        activeMoveDistance = durationDistance;
+        activeMoveDistance = remainingDistance;
         appliedMoveDistance = 0f;
         moveRoutine = StartCoroutine(MoveRoutine(spawnInterval));
     }

@@ -36,7 +36,7 @@ public class GameManager : MonoBehaviour
     public List<string> supportedResolutions;
 
     public SFX music;
-    private bool val;
+    private bool hasGameplayData;
 
     private void Awake()
     {
@@ -63,9 +63,9 @@ public class GameManager : MonoBehaviour
         AscensionExtension.ApplySkillTreeShape();
         AscensionExtension.ApplyUpgradePopupShape();
         SteamDeckPopupScaleUtility.ApplyPrefabForDevice(ViewerType.RoomInfoPopup, roomInfoPopupSteamDeckPrefab);
-        // val holds whatever HasGameplayData last reported before Start, and is false if it never
-        // fired.
-        Viewers.Popups.MenuPopup(null).Show(val);
+        // hasGameplayData holds whatever HasGameplayData last reported before Start, and is false
+        // if it never fired.
+        Viewers.Popups.MenuPopup(null).Show(hasGameplayData);
 
         // LastMusicRoom None, or a room without a clip, falls back to this manager's default
         // music.
@@ -92,9 +92,9 @@ public class GameManager : MonoBehaviour
         GameEvents.HasGameplayData -= InitGame;
     }
 
-    public void InitGame(bool val)
+    public void InitGame(bool hasGameplayData)
     {
-        this.val = val;
+        this.hasGameplayData = hasGameplayData;
     }
 
     /// <summary>

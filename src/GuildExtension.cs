@@ -135,11 +135,11 @@ public static class GuildExtension
             playerHero.level = 1;
         }
 
-        long normalizedTokenRefund = CoinExtension.GetCoinBalance(CoinType.GuildToken).value + tokenRefund;
+        long newTokenBalance = CoinExtension.GetCoinBalance(CoinType.GuildToken).value + tokenRefund;
         // FirstOrDefault throws here if the hero is missing, but playerHero was already checked
         // for null above.
         StateManager.PlayerData.Heroes.FirstOrDefault(x => x.heroType == type).resetCount -= 1;
-        CoinExtension.SetCoinBalance(CoinType.GuildToken, normalizedTokenRefund);
+        CoinExtension.SetCoinBalance(CoinType.GuildToken, newTokenBalance);
 
         GameEvents.UpgradeEvents.BlessingReset?.Invoke(type);
     }

@@ -589,9 +589,9 @@ public class Hero : Attacker
         GameEvents.CombatEvents.HeroDamage?.Invoke(this, damage);
     }
 
-    public void ShaderEffect(int name, float start, float target, float duration)
+    public void ShaderEffect(int propertyId, float start, float target, float duration)
     {
-        TweenMaterialFloat(name, start, target, duration);
+        TweenMaterialFloat(propertyId, start, target, duration);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ public class LightningManager : Attacker
     public PoolObject lightningPool;
     public float lightningSpawnChanceAfterKill;
     private bool isSpawnable;
-    private Mob random;
+    private Mob target;
 
     [SerializeField]
     private float lightningLightIntensity = 1f;
@@ -113,12 +113,12 @@ public class LightningManager : Attacker
 
     public void LightningAttack()
     {
-        random = Radar.GetRandomEnemy();
-        if (random == null)
+        target = Radar.GetRandomEnemy();
+        if (target == null)
         {
             return;
         }
-        LightningAttack(random.transform.position);
+        LightningAttack(target.transform.position);
     }
 
     public void LightningAttack(Vector3 worldPos)

@@ -122,8 +122,8 @@ public class PlayerAbilitySlot : DefaultButton
 
     public void SetTutorialText()
     {
-        string dom = SteamDeckPopupScaleUtility.IsRunningOnSteamDeck() ? "_Deck" : "";
-        tutorialText.text = LocalizationManager.GetString(Table.UI, "Tutorial_AbilitySelection" + dom);
+        string deckSuffix = SteamDeckPopupScaleUtility.IsRunningOnSteamDeck() ? "_Deck" : "";
+        tutorialText.text = LocalizationManager.GetString(Table.UI, "Tutorial_AbilitySelection" + deckSuffix);
     }
 
     private bool ShouldShowSlot()

@@ -138,8 +138,8 @@ public class RoomInfoPopup : Popup
         {
             bool isMissing = !room.coinDropRates[i].type.HasCoin();
             bool isInactive = isRoomLocked || isMissing;
-            var itemDrop = Instantiate(coinDropPrefab, coinDropContent);
-            itemDrop.GetComponent<RoomDropUI>().Init(room.coinDropRates[i], isInactive, isRoomLocked, isMissing);
+            var coinDrop = Instantiate(coinDropPrefab, coinDropContent);
+            coinDrop.GetComponent<RoomDropUI>().Init(room.coinDropRates[i], isInactive, isRoomLocked, isMissing);
 
             if (isInactive)
             {
@@ -149,7 +149,7 @@ public class RoomInfoPopup : Popup
             }
             else
             {
-                unlockedCoinDrops.Add(itemDrop.GetComponent<RoomDropUI>());
+                unlockedCoinDrops.Add(coinDrop.GetComponent<RoomDropUI>());
             }
         }
 

@@ -46,10 +46,10 @@ public class TileData : MonoBehaviour
         float lateralSpacing = Mathf.Min(0.8f, horizontalSpacing);
         float depthSpacing = Mathf.Min(0.45f, verticalSpacing);
 
-        float leftOffset = Mathf.Clamp(lateralSlotIndex * lateralSpacing, -horizontalSpacing, horizontalSpacing);
-        float bottomOffset = Mathf.Clamp(-depthIndex * depthSpacing, -verticalSpacing, verticalSpacing);
+        float lateralOffset = Mathf.Clamp(lateralSlotIndex * lateralSpacing, -horizontalSpacing, horizontalSpacing);
+        float depthOffset = Mathf.Clamp(-depthIndex * depthSpacing, -verticalSpacing, verticalSpacing);
 
-        return new Vector3(leftOffset, bottomOffset, 0f);
+        return new Vector3(lateralOffset, depthOffset, 0f);
     }
 
     /// <summary>

@@ -64,30 +64,30 @@ public class VersionMigrator : MonoBehaviour
         Debug.Log("Migrating save → 1.0.3");
 
 
-        List<PlayerHero> oldHeroList = new List<PlayerHero>();
+        List<PlayerHero> migratedHeroes = new List<PlayerHero>();
         // The loop reads from this clone, so the rebuilt list below does not share the old list
         // with playerData.Heroes.
-        List<PlayerHero> newHeroList = playerData.Heroes.ClonePlayerHero();
-        for (int i = 0; i < newHeroList.Count; i++)
+        List<PlayerHero> sourceHeroes = playerData.Heroes.ClonePlayerHero();
+        for (int i = 0; i < sourceHeroes.Count; i++)
         {
 
             PlayerHero hero = new PlayerHero();
             hero.blessings = new List<BlessingType>();
-            hero.heroType = newHeroList[i].heroType;
+            hero.heroType = sourceHeroes[i].heroType;
 
 
-            for (int j = 0; j < newHeroList[i].blessings.Count; j++)
+            for (int j = 0; j < sourceHeroes[i].blessings.Count; j++)
             {
-                hero.blessings.Add(newHeroList[i].blessings[j]);
+                hero.blessings.Add(sourceHeroes[i].blessings[j]);
             }
-            hero.level = newHeroList[i].level;
+            hero.level = sourceHeroes[i].level;
             // Every hero starts from a reset count of 3, whatever value it had before.
             hero.resetCount = 3;
-            oldHeroList.Add(hero);
+            migratedHeroes.Add(hero);
 
         }
 
-        playerData.Heroes =oldHeroList;
+        playerData.Heroes =migratedHeroes;
 
 
         // Saves in the middle of the chain, before the version stamp at the end of Migrate is set.

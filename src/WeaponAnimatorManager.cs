@@ -655,9 +655,9 @@ public class WeaponAnimatorManager : MonoBehaviour
             return true;
         }
 
-        float normalized2 = GetNormalized(animation.Elapsed, animation.DurationC);
-        weapon.sprite.localRotation = Quaternion.Lerp(animation.RotationB, animation.RotationA, normalized2);
-        return normalized2 < 1f;
+        float finalNormalized = GetNormalized(animation.Elapsed, animation.DurationC);
+        weapon.sprite.localRotation = Quaternion.Lerp(animation.RotationB, animation.RotationA, finalNormalized);
+        return finalNormalized < 1f;
     }
 
     /// <summary>
@@ -1200,7 +1200,7 @@ public class WeaponAnimatorManager : MonoBehaviour
         PrepareStaff(weapon, isLeft);
         // The staff uses three equal phases, each one third of the cooldown, with the same 10 ms
         // floor. For example, a 0.9 s cooldown gives 0.3 s per phase.
-        float half = Mathf.Max(0.01f, StateManager.attacker.weapon.attackCooldown / 3f);
+        float phaseDuration = Mathf.Max(0.01f, StateManager.attacker.weapon.attackCooldown / 3f);
         Vector3 projStart = weapon.spriteProj.localPosition;
         Quaternion start = weapon.sprite.localRotation;
         // These are absolute z angles, not offsets from the start pose.
@@ -1233,7 +1233,7 @@ public class WeaponAnimatorManager : MonoBehaviour
             StartRotation = start,
             FirstTargetRotation = target,
             SecondTargetRotation = target2,
-            PhaseDuration = half,
+            PhaseDuration = phaseDuration,
             Elapsed = 0f,
             Phase = 0
         });

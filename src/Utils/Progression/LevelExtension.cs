@@ -45,9 +45,9 @@ namespace Utils.Progression
         {
             // Level 0 uses 1 as the base, so the first requirement is (100 + 20) * 0.95 = 114,
             // rounded to 110.
-            var zeroBasedLevel = Mathf.Max(1, currentLevel + 1);
+            var oneBasedLevel = Mathf.Max(1, currentLevel + 1);
             // The result is always a positive multiple of 10, never below 10.
-            return RoundToStep((100f + (20f * Mathf.Pow(zeroBasedLevel, 3.05f))) * GuildXPRequirementMultiplier, 10);
+            return RoundToStep((100f + (20f * Mathf.Pow(oneBasedLevel, 3.05f))) * GuildXPRequirementMultiplier, 10);
         }
 
         public static void SetLevel(int level)
