@@ -64,7 +64,7 @@ public class AreaDamageEffect : MonoBehaviour
             return;
         }
 
-        source.GiveDamage((Attacker)source, (IDamagable)mob, damage);
+        source.GiveDamage(source, mob, damage);
     }
 
     /// <summary>

@@ -163,7 +163,7 @@ public class Boss : BossBase
         int batchCount = Mathf.CeilToInt((float)PortalWaveSize / WaveEnemiesPerBatch);
         // The delay falls between batches only: 250 enemies in batches of 5 is 50 batches and 49
         // gaps, so 5 seconds gives about 0.102 seconds per gap.
-        WaitForSeconds spawnDelay = new WaitForSeconds(Mathf.Max(0.5f, waveSpawnDuration) /((float)batchCount - 1));
+        WaitForSeconds spawnDelay = new WaitForSeconds(Mathf.Max(0.5f, waveSpawnDuration) /(batchCount - 1));
 
         for (int i = 0; i < PortalWaveSize; i++)
         {

@@ -153,7 +153,7 @@ public static class BossFightRuntime
         PlayerData playerData = StateManager.PlayerData;
         // Test fight forces tier 2; otherwise the stored pending tier, or None when there is no
         // player data.
-        BossFightTier pendingTier = (BossFightTier)(tier2TestPending ? 2 : playerData != null ? (int)playerData.PendingBossTier : 0);
+        BossFightTier pendingTier = tier2TestPending ? BossFightTier.Tier2 : playerData != null ? playerData.PendingBossTier : BossFightTier.None;
         if (playerData == null || pendingTier == BossFightTier.None
             || (!tier2TestPending && playerData.AscensionCount != (int)pendingTier)
             || GetBossTypeForTier(pendingTier) == EnemyType.None)

@@ -729,7 +729,7 @@ public class EndingSequenceController : MonoBehaviour
         // hero snaps exactly onto its slot so small remaining errors do not carry over.
         if (toTarget.sqrMagnitude > targetReachDistance * targetReachDistance)
         {
-            Vector2 direction = (Vector2)toTarget.normalized;
+            Vector2 direction = toTarget.normalized;
             hero.PlayRun(direction);
             hero.Transform.position = Vector3.MoveTowards(currentPosition, desiredPosition, moveSpeed * Time.deltaTime);
             return;
@@ -944,9 +944,9 @@ public class EndingSequenceController : MonoBehaviour
             case 0:
                 return Utils.Extensions.StringManipulation.FormatBigNumber(stats != null ? stats.SessionsPlayed : 0);
             case 1:
-                return Utils.Extensions.StringManipulation.FormatBigNumber(stats != null ? (long)stats.TotalEnemiesKilled : 0);
+                return Utils.Extensions.StringManipulation.FormatBigNumber(stats != null ? stats.TotalEnemiesKilled : 0);
             case 2:
-                return Utils.Extensions.StringManipulation.FormatBigNumber(stats != null ? (long)stats.TotalCoinsCollected : 0);
+                return Utils.Extensions.StringManipulation.FormatBigNumber(stats != null ? stats.TotalCoinsCollected : 0);
             default:
                 return string.Empty;
         }
@@ -1151,8 +1151,8 @@ public class EndingSequenceController : MonoBehaviour
         // null assignment lets StartCameraFollow start a new follow on the next Play().
         while (isPlaying)
         {
-            Vector3 heroCenter = GetHeroCenter();
-            Vector2 cameraTarget = (Vector2)heroCenter + cameraOffset + (currentGroupDirection * cameraLookAheadDistance);
+            Vector2 heroCenter = GetHeroCenter();
+            Vector2 cameraTarget = heroCenter + cameraOffset + (currentGroupDirection * cameraLookAheadDistance);
             Vector3 destination = new Vector3(cameraTarget.x, cameraTarget.y, cameraTransform.position.z);
             cameraTransform.position = Vector3.SmoothDamp(
                 cameraTransform.position,

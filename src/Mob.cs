@@ -346,7 +346,7 @@ public class Mob : Damagable
             collider.enabled = false;
 
         GameEvents.CombatEvents.MobDied?.Invoke(this);
-        animator.Play(AnimationType.Die, (Vector3)moveDirection);
+        animator.Play(AnimationType.Die, moveDirection);
         AudioManager.Play(
             dieSFX.clip,
             AudioType.Gameplay,
@@ -474,7 +474,7 @@ public class Mob : Damagable
     public virtual void DamageEffect()
     {
         hitTime = Time.time;
-        animator.Play(AnimationType.GetHit, (Vector3)moveDirection);
+        animator.Play(AnimationType.GetHit, moveDirection);
         // Only the first hit in a streak records the state to return to; repeated hits keep it
         // instead of storing GetHit.
         if (currentState != UnitState.GetHit)
@@ -487,7 +487,7 @@ public class Mob : Damagable
         moveDirection = new Vector2(Random.Range(-1f, 1f), Random.Range(-1f, 1f));
         patrolInterval = Random.Range(2f, 4f); // 랜덤 대기 시간 (2~4초)
         currentState = UnitState.Idle;
-        animator.Play(AnimationType.Idle, (Vector3)moveDirection);
+        animator.Play(AnimationType.Idle, moveDirection);
     }
 
     private void ResetRuntimeMaterialEffects()
@@ -694,13 +694,13 @@ public class Mob : Damagable
     public void SetMobStateToPatrol()
     {
         SetTargetPos(patrolRadius);
-        animator.Play(AnimationType.Walk, (Vector3)moveDirection);
+        animator.Play(AnimationType.Walk, moveDirection);
         currentState = UnitState.Patrol;
     }
 
     public void SetMobStateToIdle()
     {
-        animator.Play(AnimationType.Idle, (Vector3)moveDirection);
+        animator.Play(AnimationType.Idle, moveDirection);
         lastPatrolTime = Time.time;
         patrolInterval = Random.Range(1f, 4f);
         currentState = UnitState.Idle;
