@@ -156,8 +156,7 @@ public static class EnemyExtension
                 continue;
             }
 
-            bool isOpen = IsEnemyUnlocked(roomEnemy.type);
-            if (!isOpen)
+            if (!IsEnemyUnlocked(roomEnemy.type))
             {
                 lockedChance += Mathf.Max(0f, roomEnemy.spawnChance);
                 continue;

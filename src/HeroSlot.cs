@@ -71,8 +71,7 @@ public class HeroSlot : DefaultButton
     {
         // Steam Deck uses a separate localization key with the "_Deck" suffix for the hint text.
         string textkeysuffix = SteamDeckPopupScaleUtility.IsRunningOnSteamDeck() ? "_Deck" : "";
-        string message = LocalizationManager.GetString(Table.UI, "Tutorial_HeroAssign" + textkeysuffix);
-        tutorialText.text = message;
+        tutorialText.text = LocalizationManager.GetString(Table.UI, "Tutorial_HeroAssign" + textkeysuffix);
     }
 
     public void OnActivateHeroSelectionTutorial(bool value)

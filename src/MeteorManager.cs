@@ -91,9 +91,7 @@ public class MeteorManager : Attacker
         weapon.damage = PlayerAbilityType.Meteor.GetDamage();
         // A zero or negative radius is raised to 0.01 so the range query still hits a target
         // standing on the point.
-        float delayedRadius = Mathf.Max(0.01f, radius);
-
-        PlayEffect(worldPos, delayedRadius);
+        PlayEffect(worldPos, Mathf.Max(0.01f, radius));
     }
 
     private void PlayEffect(Vector3 worldPos, float radius)

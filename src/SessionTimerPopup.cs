@@ -132,8 +132,7 @@ public class SessionTimerPopup : Popup
         StopRuntimeAnimations();
         filler.DOSizeDelta(new Vector2(0, filler.sizeDelta.y), duration: .5f);
         torchFire.DOScale(0, duration: .5f);
-        string formatted =LocalizationManager.GetString(Table.UI,"Cooldown_Seconds");
-        timerTextTween = TextExtension.TextAnimForSeconds(formatted, currentTimer, 0, timer, .5f);
+        timerTextTween = TextExtension.TextAnimForSeconds(LocalizationManager.GetString(Table.UI,"Cooldown_Seconds"), currentTimer, 0, timer, .5f);
         torchSmoke.gameObject.SetActive(true);
         torchSmoke.DOScale(Vector3.one, 2);
 

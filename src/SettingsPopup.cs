@@ -74,8 +74,7 @@ public class SettingsPopup : Popup
 
     public void GameplayVolume(float val)
     {
-        float temp = val/10f;
-		StateManager.PlayerData.settingsData.Volume_Gameplay = temp;
+		StateManager.PlayerData.settingsData.Volume_Gameplay = val/10f;
 		GameEvents.SettingsEvents.VolumeChanged?.Invoke();
 		AudioManager.UpdateLoopVolumes();
         AudioManager.Play(toggleSFX.clip, AudioType.Gameplay, toggleSFX.volume);
@@ -83,8 +82,7 @@ public class SettingsPopup : Popup
 
     public void MusicVolume(float val)
     {
-        float temp = val/10f;
-		StateManager.PlayerData.settingsData.Volume_Music = temp;
+		StateManager.PlayerData.settingsData.Volume_Music = val/10f;
 		GameEvents.SettingsEvents.VolumeChanged?.Invoke();
         AudioManager.UpdateLoopVolumes();
     }

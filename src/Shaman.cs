@@ -259,8 +259,7 @@ public class Shaman : SupportHero
 
         // The result is used directly as the world position, with z kept from the current
         // position.
-        Vector3 localPos = new Vector3(localX, localY, transform.position.z);
-        return localPos;
+        return new Vector3(localX, localY, transform.position.z);
     }
     // --------------------------------------------------------------------- //
     //  Skill

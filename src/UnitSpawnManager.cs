@@ -407,8 +407,7 @@ public class UnitSpawnManager : MonoBehaviour {
         float _sX = (_x + _y - 1) * tileData.tileBoundaries.x;
         float _sY = (_x - _y) * tileData.tileBoundaries.y;
 
-        var _spawnPos = new Vector2(_sX, _sY);
-        return _spawnPos;
+        return new Vector2(_sX, _sY);
     }
 
     private Vector2 GetSpawnPointNear(Vector3 center, float radius) {

@@ -974,10 +974,9 @@ public class WeaponAnimatorManager : MonoBehaviour
         AudioManager.Play(StateManager.attacker.weapon.attackSFX.clip, AudioType.Gameplay,StateManager.attacker.weapon.attackSFX.volume, false, RandomPitch.None, StateManager.attacker.weapon.attackSFX.priority, true); //attack sfx   
          StateManager.attacker.GiveDamage(StateManager.attacker, weapon.mob); //give damage
         //start of 2nd half of the animation, scale up weapon
-        float moveTime = pause;
         // A DOTween shake stands in for the pulse. It is killed after the pause so that the scale
         // can be restored cleanly.
-        weapon.sprite.DOShakeScale(moveTime, new Vector3(0.4f, 0.4f, 0), 5, 25, false);
+        weapon.sprite.DOShakeScale(pause, new Vector3(0.4f, 0.4f, 0), 5, 25, false);
         yield return new WaitForSeconds(pause);
         //reset scale and return weapon to start pos by lerping via timer
         DOTween.Kill(weapon.sprite);

@@ -53,14 +53,7 @@ namespace Utils.Ascension
 
         public static AscensionNode GetNode(AscensionNodeType type)
         {
-            AscensionNode node = StateManager.AscensionTreeData.Nodes.FirstOrDefault(x => x.type == type);
-
-            if (node == null)
-            {
-                return null;
-            }
-
-            return node;
+            return StateManager.AscensionTreeData.Nodes.FirstOrDefault(x => x.type == type);
         }
 
         /// <summary>
