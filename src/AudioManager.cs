@@ -97,10 +97,10 @@ public class AudioManager
     {
         if (StateManager.PlayerData?.settingsData == null) return false;
 
-        // The global mute silences every type; the gameplay slider only mutes type 0 and the music
-        // slider only Music.
+        // The global mute silences every type; the gameplay slider only mutes Gameplay and the
+        // music slider only Music.
         return StateManager.PlayerData.settingsData.IsMuted || 
-               (type == 0 && IsGameplayMuted()) ||
+               (type == AudioType.Gameplay && IsGameplayMuted()) ||
                (type == AudioType.Music && IsMusicMuted());
     }
 
@@ -176,9 +176,8 @@ public class AudioManager
         src.priority = priority;
         src.loop = isLoop;
 
-        // AudioType value 0 uses the gameplay multiplier; every other type uses the music
-        // multiplier.
-        float mul = type == 0 ? GameplayAudioMultiplier() : MusicAudioMultiplier();
+        // Gameplay uses the gameplay multiplier; every other type uses the music multiplier.
+        float mul = type == AudioType.Gameplay ? GameplayAudioMultiplier() : MusicAudioMultiplier();
         float vol = isMuted ? 0f : volume * mul;
         
         // loop seslerini beklemeden başlatmak daha uygun gibi
@@ -489,7 +488,7 @@ public class AudioManager
                 continue;
             }
             
-            _instance.loopAudios[i].src.volume = _instance.loopAudios[i].type == 0 
+            _instance.loopAudios[i].src.volume = _instance.loopAudios[i].type == AudioType.Gameplay 
                 ? _instance.loopAudios[i].baseVolume * GameplayAudioMultiplier() 
                 : _instance.loopAudios[i].baseVolume * MusicAudioMultiplier();
         }

@@ -313,9 +313,9 @@ public class Chest : Mob
     private float GetMaxHP()
     {
         if (chestType == ChestType.GoldenChest)
-            return 100f;
+            return GoldenChestHP;
 
-        return 50f;
+        return WoodenChestHP;
     }
 
     private void PlayDieSFX()

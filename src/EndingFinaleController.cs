@@ -883,8 +883,7 @@ public sealed class EndingFinaleController : MonoBehaviour
 
     private bool HaveHeroesReached(Vector3 center)
     {
-        float reachDistance = 0.04f;
-        float reachSqr = reachDistance * reachDistance;
+        float reachSqr = HeroExitReachDistance * HeroExitReachDistance;
         for (int i = 0; i < activeHeroes.Count; i++)
         {
             Hero hero = activeHeroes[i];
@@ -910,8 +909,7 @@ public sealed class EndingFinaleController : MonoBehaviour
             return true;
         }
 
-        float reachDistance = 0.04f;
-        float reachSqr = reachDistance * reachDistance;
+        float reachSqr = HeroExitReachDistance * HeroExitReachDistance;
         int heroCount = Mathf.Min(activeHeroes.Count, targetPositions.Length);
         for (int i = 0; i < heroCount; i++)
         {

@@ -1092,7 +1092,7 @@ public class GameplaySimulation : MonoBehaviour
         // This fallback plan has no Distinct step and no owned-weapon filter, unlike
         // PopulateFocusedWeaponsIfEmpty. Owned weapons are skipped later, by target resolution.
         return sourceWeapons
-            .Where(x => x != null && x.weaponType != WeaponType.None && (int)x.weaponType < 17)
+            .Where(x => x != null && x.weaponType != WeaponType.None && x.weaponType < WeaponType.LightningSkill)
             .Select(x => x.weaponType)
             .ToList();
     }
@@ -1113,7 +1113,7 @@ public class GameplaySimulation : MonoBehaviour
         // This is built once per run. Duplicates and weapons already owned at the start are
         // removed.
         focusedWeapons = sourceWeapons
-            .Where(x => x != null && x.weaponType != WeaponType.None && (int)x.weaponType < 17)
+            .Where(x => x != null && x.weaponType != WeaponType.None && x.weaponType < WeaponType.LightningSkill)
             .Select(x => x.weaponType)
             .Where(type => !type.HasWeapon())
             .Distinct()

@@ -71,7 +71,7 @@ public class SessionExperiencePopup : Popup
     {
         // At level 120 the bar is set to full once. After that maxValue is 1 no longer, so the
         // check falls through to the XP path, which sets maxValue from GetNextLevelXP again.
-        if(LevelExtension.GetLevel() == 120 && xpBar.maxValue != 1f)
+        if(LevelExtension.GetLevel() == LevelExtension.MaxGuildLevel && xpBar.maxValue != 1f)
         {
             SetMax();
             return;
@@ -95,7 +95,7 @@ public class SessionExperiencePopup : Popup
 
         level.text = $"{LevelExtension.GetLevel()}";
 
-        if(LevelExtension.GetLevel() == 120)
+        if(LevelExtension.GetLevel() == LevelExtension.MaxGuildLevel)
         {
             SetMax();
             return;

@@ -9,7 +9,7 @@ public class UnitSpawnManager : MonoBehaviour {
     /// Equals int.MinValue and stands for "no signature"; a computed signature could in rare cases
     /// equal it.
     /// </summary>
-    private const int NoPreparedPoolSignature = -2147483647 - 1;
+    private const int NoPreparedPoolSignature = int.MinValue;
     private const int EnemyPoolsPerFrame = 3;
     private const int InitialEnemiesPerFrame = 15;
 

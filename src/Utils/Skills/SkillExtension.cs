@@ -344,9 +344,9 @@ namespace Utils.Skills {
             // at {0}.
             bool hasUpgradeValueArg = upgradeValue.HasValue && displayUpgradeValue != 0f;
             if (skill.type == SkillType.Tornado_Spawn) {
-                // Tornado_Spawn always takes two arguments: {0} is fixed at 3 and {1} is the
-                // chance value, or 0 when it is missing.
-                return new object[] { 3f, hasUpgradeValueArg ? displayUpgradeValue : 0f };
+                // Tornado_Spawn always takes two arguments: {0} is the tornado auto-spawn interval
+                // and {1} is the chance value, or 0 when it is missing.
+                return new object[] { TornadoManager.AutoSpawnIntervalSeconds, hasUpgradeValueArg ? displayUpgradeValue : 0f };
             }
 
             int upgradeValueArgCount = hasUpgradeValueArg ? 1 : 0;
