@@ -69,8 +69,7 @@ public class PlayerData
 public class CoinSessionHighScore
 {
     /// <summary>
-    /// Turkish summary comment above; type is unique per entry only by convention of callers, not
-    /// enforced here.
+    /// Callers keep type unique per entry; it is not enforced here.
     /// </summary>
     public CoinType type;
     public long value;

@@ -38,8 +38,8 @@ public class SessionHeroUI : MonoBehaviour
 
     private void Awake()
     {
-        // Passing false to GetOrAdd is kept as is; blessing icons request a rebuild through this
-        // optimizer after they are laid out.
+        // Only blessingParent's own layout is managed (includeChildren false); blessing icons
+        // request a rebuild through this optimizer after they are laid out.
         blessingLayoutOptimizer = RuntimeLayoutOptimizer.GetOrAdd(blessingParent, false);
     }
 

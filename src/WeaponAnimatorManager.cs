@@ -175,8 +175,7 @@ public class WeaponAnimatorManager : MonoBehaviour
             {
                 weaponPool.poolCount = 1;
             }
-            // Fetches once right away, which looks meant to warm the pool up. The returned object
-            // is not kept.
+            // Fetches once right away to warm the pool up; the returned object is not kept.
             weaponPool.GetObjFromPool<WeaponAnimator>();
             return;
         }
