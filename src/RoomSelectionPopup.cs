@@ -127,23 +127,7 @@ public class RoomSelectionPopup : Popup
 
         // Disabled at once so repeated clicks cannot start more than one scene load.
         button.interactable = false;
-        RoomUI playRoom = selectedRoom;
-        EnemyExtension.CreateEnemyPool(selectedRoom.room.type);
-
-        AudioManager.SwitchMusic(selectedRoom.room.music);
-
-        StateManager.PlayerData.LastMusicRoom = selectedRoom.room.type;
-
-        SceneTransition.instance.LoadScene(() =>
-        {
-            Utils.Coins.CoinExtension.CreateCoinPool(playRoom.room.type);
-            // RoomType is set again after the load in case browsing changed it during the
-            // transition.
-            StateManager.PlayerData.RoomType = playRoom.room.type;
-            Viewers.Popups.RoomSelectionPopup().Close();
-            GameEvents.LoadRoom?.Invoke(playRoom.room);
-
-        }, GameState.Play);
+        Play();
     }
 
     public void Play()
@@ -164,6 +148,8 @@ public class RoomSelectionPopup : Popup
         SceneTransition.instance.LoadScene(() =>
         {
             Utils.Coins.CoinExtension.CreateCoinPool(playRoom.room.type);
+            // RoomType is set again after the load in case browsing changed it during the
+            // transition.
             StateManager.PlayerData.RoomType = playRoom.room.type;
             Viewers.Popups.RoomSelectionPopup().Close();
             GameEvents.LoadRoom?.Invoke(playRoom.room);
