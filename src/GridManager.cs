@@ -24,6 +24,7 @@ public class GridManager : MonoBehaviour
     private const int CarpetTileOrder = 1;
     private const int WaterDeeperFrontOrder = 2;
     private const int BackgroundObjectOrder = 2;
+    private const int MaxRejectedBackgroundPicks = 100;
     public const int ExpeditionGridSize = 4;
     protected static readonly int MainColor = Shader.PropertyToID("_Color");
     [Header("Parents")]
@@ -820,6 +821,7 @@ public class GridManager : MonoBehaviour
         for (int a = 0; a < regions.Length; a++)
         {
             tileAmount = Random.Range(2, 5);
+            int rejectedPicks = 0;
             for (int i = 0; i < tileAmount; i++)
             {
                 Vector3Int position = GetRandomOuterTileCam(negativeOffset, regions[a]);
@@ -829,12 +831,13 @@ public class GridManager : MonoBehaviour
                     // and the indexer would throw.
                     cameraBackgroundTilemap.SetTile(position, tiles[Random.Range(0, tiles.Count)]);
                 }
-                else
+                else if (++rejectedPicks < MaxRejectedBackgroundPicks)
                 {
                     // A zero cell means the pick fell inside the floor's protected area, so the
-                    // loop tries again for this region. If the camera view sits entirely inside
-                    // that area, the loop never ends. Because Vector3Int.zero doubles as the
-                    // rejection value, a real pick of cell (0,0) is also rejected.
+                    // loop tries again for this region, up to MaxRejectedBackgroundPicks times, so
+                    // a camera view entirely inside that area ends the region. Because
+                    // Vector3Int.zero doubles as the rejection value, a real pick of cell (0,0) is
+                    // also rejected.
                     i--;
                 }
             }

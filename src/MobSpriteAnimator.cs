@@ -73,8 +73,8 @@ public class MobSpriteAnimator : MonoBehaviour
             AnimationType completedType = currentAnimation.animationType;
             completionPending = false;
             // Restores the last looping animation; before any looping animation has been set,
-            // cachedAnimation is null and this line throws.
-            SetAnimation( cachedAnimation.animationType );
+            // cachedAnimation is null and playback stops on the last frame.
+            currentAnimation = cachedAnimation;
             currentFrameIndex = 0;
             AnimationCompleted?.Invoke( completedType );
             return;
@@ -96,7 +96,7 @@ public class MobSpriteAnimator : MonoBehaviour
             }
             else
             {
-                SetAnimation( cachedAnimation.animationType );
+                currentAnimation = cachedAnimation;
                 currentFrameIndex = 0;
             }
             return;

@@ -207,9 +207,9 @@ public class UnitSpawnManager : MonoBehaviour {
             spawnedBoss = null;
         }
         ClearTrackedEnemies();
+        ClearExistingHeroes();
         mobParent = tileData.enemyParent;
         heroParent = tileData.heroParent;
-        ClearExistingHeroes();
         ClearPartyUI();
 
         if (BossFightRuntime.IsActive) {
